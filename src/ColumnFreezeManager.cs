@@ -334,7 +334,7 @@ namespace AldaLia
                 
                 // 检查是否冻结
                 bool isFrozen = _freezeStates.ContainsKey(dataGridView) && 
-                              _freezeStates[dataGridView].GetValueOrDefault(column.Name, false);
+                              (_freezeStates[dataGridView].TryGetValue(column.Name, out var frozenState) && frozenState);
 
                 // 绘制悬停效果的背景
                 if (isHovered)
@@ -417,7 +417,7 @@ namespace AldaLia
                 if (!_freezeStates.ContainsKey(dataGridView)) return;
 
                 // 获取当前冻结状态并取反
-                var currentState = _freezeStates[dataGridView].GetValueOrDefault(column.Name, false);
+                var currentState = (_freezeStates[dataGridView].TryGetValue(column.Name, out var frozenState) && frozenState);
                 // Freezing cascades toward the left and unfreezing toward the right. This matches
                 // the grid rule that frozen columns must form one block starting at the left edge.
                 var newState = !currentState;

@@ -135,14 +135,16 @@ namespace AldaLia
             
             // The first marker found wins, and everything before it is the game root. Example:
             // "D:\Game\Mud2\DB" gives "D:\Game". A path that starts with the marker gives an empty
-            // root. With no marker, the unnormalized input is returned as it stands.
+            // root. The root is cut from the input as given, so its own separators stay (a
+            // "/srv/Game/Mud2/DB" path gives "/srv/Game"). With no marker, the unnormalized input
+            // is returned as it stands.
             foreach (string marker in markers)
             {
                 int index = normalizedPath.IndexOf(marker, StringComparison.OrdinalIgnoreCase);
                 if (index >= 0)
                 {
                     // 返回 Mud2 之前的部分
-                    return normalizedPath.Substring(0, index);
+                    return fullPath.Substring(0, index);
                 }
             }
             

@@ -1018,11 +1018,11 @@ namespace AldaLia
                 string[] row;
                 if (detectedDelimiter == '\t')
                 {
-                    row = line.Split('\t', StringSplitOptions.None);
+                    row = line.Split(new[] { '\t' }, StringSplitOptions.None);
                 }
                 else
                 {
-                    row = line.Split(detectedDelimiter, StringSplitOptions.None);
+                    row = line.Split(new[] { detectedDelimiter }, StringSplitOptions.None);
                 }
                 
                 // 清理每个字段的前后空白和引号

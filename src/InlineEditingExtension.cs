@@ -1429,7 +1429,7 @@ namespace AldaLia
         /// 保存RichTextBox中的行内编辑更改
         /// </summary>
         /// <param name="textBox">目标RichTextBox</param>
-        public static void SaveInlineChanges(RichTextBox textBox)
+        public static void SaveInlineChanges(this RichTextBox textBox)
         {
             try
             {

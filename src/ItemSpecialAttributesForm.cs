@@ -55,7 +55,6 @@ namespace AldaLia
             {
                 Width = 250,
                 Font = new Font("微软雅黑", 9F),
-                PlaceholderText = "输入属性功能名称进行搜索...",
                 Anchor = AnchorStyles.Right | AnchorStyles.Top
             };
             textBoxSearch.TextChanged += TextBoxSearch_TextChanged;

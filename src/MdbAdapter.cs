@@ -658,7 +658,7 @@ namespace AldaLia
         /// <summary>
         /// 批量更新Idx字段（用于MDB数据库）
         /// </summary>
-        public int BatchUpdateIndexes(string tableName, string idxColumnName, string pkColumnName, List<(object pkValue, int idx)> updates)
+        public int BatchUpdateIndexes(string tableName, string idxColumnName, string pkColumnName, List<(object pkValue, int newIdx)> updates)
         {
             if (_connection == null)
                 throw new InvalidOperationException("数据库未打开");

@@ -723,7 +723,6 @@ namespace AldaLia
                 Width = textBoxWidth,
                 Height = textBoxHeight,
                 Location = new Point(inputStartX, hpInnerPadding), // 使用 hpInnerPadding 而不是 isSmallScreen 判断
-                PlaceholderText = "最小值",
                 Margin = isSmallScreen ? new Padding(0, 1, 0, 1) : new Padding(3),
                 TextAlign = HorizontalAlignment.Center
             };
@@ -747,7 +746,6 @@ namespace AldaLia
                 Width = textBoxWidth,
                 Height = textBoxHeight,
                 Location = new Point(maxBoxX, hpInnerPadding), // 使用 hpInnerPadding 而不是 isSmallScreen 判断
-                PlaceholderText = "最大值",
                 Margin = isSmallScreen ? new Padding(0, 1, 0, 1) : new Padding(3)
             };
             
@@ -780,7 +778,6 @@ namespace AldaLia
                 Width = textBoxWidth,
                 Height = textBoxHeight,
                 Location = new Point(inputStartX, hpInnerPadding), // 使用 hpInnerPadding 而不是 isSmallScreen 判断
-                PlaceholderText = "最小值",
                 Margin = isSmallScreen ? new Padding(0, 1, 0, 1) : new Padding(3),
                 TextAlign = HorizontalAlignment.Center
             };
@@ -804,7 +801,6 @@ namespace AldaLia
                 Width = textBoxWidth,
                 Height = textBoxHeight,
                 Location = new Point(maxBoxX, hpInnerPadding), // 使用 hpInnerPadding 而不是 isSmallScreen 判断
-                PlaceholderText = "最大值",
                 Margin = isSmallScreen ? new Padding(0, 1, 0, 1) : new Padding(3)
             };
             
@@ -3104,23 +3100,5 @@ namespace AldaLia
         }
         
         #endregion
-    }
-
-    /// <summary>
-    /// 爆率保存事件参数
-    /// </summary>
-    public class DropRateSavedEventArgs : EventArgs
-    {
-        public string MonsterName { get; }
-        public string Content { get; }
-
-        /// <summary>
-        /// Content is the exact text written to disk, as taken from the box at save time.
-        /// </summary>
-        public DropRateSavedEventArgs(string monsterName, string content)
-        {
-            MonsterName = monsterName;
-            Content = content;
-        }
     }
 }

@@ -468,15 +468,15 @@ namespace AldaLia
             {
                 // The declared type is taken as written. An undeclared type comes back empty and
                 // maps to string with no length.
-                string sqliteType = reader.GetString("type");
+                string sqliteType = reader.GetString(reader.GetOrdinal("type"));
                 var columnInfo = new ColumnInfo
                 {
-                    Name = reader.GetString("name"),
+                    Name = reader.GetString(reader.GetOrdinal("name")),
                     DataType = GetNetTypeFromSqliteType(sqliteType),
                     OriginalTypeName = sqliteType,
                     MaxLength = ParseLengthFromType(sqliteType),
-                    AllowNull = reader.GetInt32("notnull") == 0, // 'notnull' = 1 means NOT NULL, 0 means allows NULL
-                    IsPrimaryKey = reader.GetInt32("pk") > 0
+                    AllowNull = reader.GetInt32(reader.GetOrdinal("notnull")) == 0, // 'notnull' = 1 means NOT NULL, 0 means allows NULL
+                    IsPrimaryKey = reader.GetInt32(reader.GetOrdinal("pk")) > 0
                 };
                 columns.Add(columnInfo);
             }

@@ -10,7 +10,6 @@ namespace AldaLia
         {
             textBox.AutoSize = true;
             textBox.Location = new Point(x, y);
-            textBox.PlaceholderText = placeholderText;
             textBox.Visible = visible;
             textBox.Width = width;
         }

@@ -1,0 +1,232 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+
+namespace AldaLia
+{
+    /// <summary>
+    /// 主窗体：服务端目录、数据库类型、物品 / 怪物 / 技能三个表格页和状态栏
+    /// </summary>
+    public partial class Form1 : Form
+    {
+        // 当前数据库（XlsAdapter、ItemSelectionHandler、MonsterDropPanel 通过反射读取这些字段）
+        private IDatabaseAdapter? _currentAdapter;
+        private string _databasePath = string.Empty;
+        private string selectedDirectory = string.Empty;
+        private string? _currentDbType;
+
+        private readonly DatabaseOperationManager.DatabaseControls databaseControls;
+        private MonsterDropPanel? monsterDropPanel;
+        private RadioButton? _checkedRadioButton;
+
+        public Form1()
+        {
+            InitializeComponent();
+
+            // 标题与状态栏链接文字只取自 UIProtection
+            UIProtection.ApplyFormProtection(this);
+            toolStripStatusLabelContact.Text = UIProtection.GetProtectedContactText();
+            toolStripStatusLabelGroup.Text = UIProtection.GetProtectedGroupText();
+            toolStripStatusLabelWebsite.Text = UIProtection.GetProtectedWebsiteText();
+            UIProtection.ApplyStatusBarProtection(statusStrip1);
+
+            databaseControls = new DatabaseOperationManager.DatabaseControls
+            {
+                Form = this,
+                TabControl = tabControl2,
+                TabPage1 = tabPage1,
+                TabPage2 = tabPage2,
+                TabPage3 = tabPage3,
+                DataGridView1 = dataGridView1,
+                DataGridView2 = dataGridView2,
+                DataGridView3 = dataGridView3,
+                ChineseCheckBox1 = checkBox1,
+                ChineseCheckBox2 = checkBox3,
+                ChineseCheckBox3 = checkBox5
+            };
+
+            // 路径与数据库类型
+            button1.Click += (s, e) => selectedDirectory = DatabasePathManager.SelectDirectory(textBox1, selectedDirectory, databaseControls, SelectDatabaseRadioButton);
+            textBox1.KeyDown += TextBox1_KeyDown;
+            foreach (var radioButton in new[] { radioButton1, radioButton2, radioButton3, radioButton4 })
+            {
+                radioButton.Click += DatabaseRadioButton_Click;
+            }
+
+            // 搜索、清空、排序与表格切换
+            TableEventHandler.InitializeEventHandlers(this, tabControl2, tabPage2, tabPage3, textBox2, textBox3, textBox4, button5, button6, button8, button10);
+
+            // 各页的新增 / 删除 / 保存 / 刷新
+            BindCrudButtons(btnItemsAdd, btnItemsDelete, btnItemsSave, btnItemsRefresh, dataGridView1, "StdItems");
+            BindCrudButtons(btnMonsterAdd, btnMonsterDelete, btnMonsterSave, btnMonsterRefresh, dataGridView2, "Monster");
+            BindCrudButtons(btnMagicAdd, btnMagicDelete, btnMagicSave, btnMagicRefresh, dataGridView3, "Magic");
+
+            ConfigurationManager.RestoreWindowSize(this);
+        }
+
+        private void Form1_Load(object sender, EventArgs e)
+        {
+            DpiAwareLayoutManager.ApplyDpiAwareLayout(this);
+            IconScalingManager.InitializeDpiAwareIcons(this);
+
+            // 载入上次使用的服务端目录
+            ConfigurationManager.InitializeLastPath(dir =>
+            {
+                textBox1.Text = dir;
+                selectedDirectory = dir;
+                DatabasePathManager.ProcessDirectoryChange(dir, databaseControls, SelectDatabaseRadioButton);
+            });
+        }
+
+        private void Form1_FormClosing(object sender, FormClosingEventArgs e)
+        {
+            ConfigurationManager.SaveWindowSize(this);
+        }
+
+        private void BindCrudButtons(Button add, Button delete, Button save, Button refresh, DataGridView grid, string tableName)
+        {
+            add.Click += (s, e) => DatabaseCrudManager.AddNewRecord(grid, tableName);
+            delete.Click += (s, e) => DatabaseCrudManager.DeleteSelectedRecord(grid, tableName);
+            save.Click += (s, e) => DatabaseCrudManager.SaveChanges(grid, tableName);
+            refresh.Click += (s, e) => RefreshDatabase();
+        }
+
+        /// <summary>
+        /// 在路径框中输入目录后按回车载入
+        /// </summary>
+        private void TextBox1_KeyDown(object sender, KeyEventArgs e)
+        {
+            if (e.KeyCode == Keys.Enter && Directory.Exists(textBox1.Text.Trim()))
+            {
+                selectedDirectory = textBox1.Text.Trim();
+                DatabasePathManager.ProcessDirectoryChange(selectedDirectory, databaseControls, SelectDatabaseRadioButton);
+                e.SuppressKeyPress = true;
+            }
+        }
+
+        private void DatabaseRadioButton_Click(object sender, EventArgs e)
+        {
+            var radioButton = (RadioButton)sender;
+            if (DatabasePathManager.OnDatabaseRadioButtonClicked((string)radioButton.Tag, selectedDirectory, textBox1, databaseControls))
+            {
+                _checkedRadioButton = radioButton;
+            }
+            else
+            {
+                // 未找到该类型的数据库：恢复之前的选择
+                radioButton.Checked = false;
+                if (_checkedRadioButton != null)
+                {
+                    _checkedRadioButton.Checked = true;
+                }
+            }
+        }
+
+        /// <summary>
+        /// 按检测到的数据库类型选中单选按钮；没有对应按钮的类型（如 BlueM2.DB）则全部不选
+        /// </summary>
+        private void SelectDatabaseRadioButton(string dbType)
+        {
+            string type = string.Equals(dbType, "XLS", StringComparison.OrdinalIgnoreCase) ? "XLS数据库" : dbType;
+            _checkedRadioButton = new[] { radioButton1, radioButton2, radioButton3, radioButton4 }
+                .FirstOrDefault(r => string.Equals((string)r.Tag, type, StringComparison.OrdinalIgnoreCase));
+            foreach (var radioButton in new[] { radioButton1, radioButton2, radioButton3, radioButton4 })
+            {
+                radioButton.Checked = radioButton == _checkedRadioButton;
+            }
+        }
+
+        /// <summary>
+        /// 数据库载入完成（由 DatabaseOperationManager 调用）
+        /// </summary>
+        internal void OnDatabaseLoaded(IDatabaseAdapter adapter, string dbPath, string? dbType)
+        {
+            _currentAdapter = adapter;
+            _databasePath = dbPath;
+            _currentDbType = dbType;
+
+            string dbName = adapter.DatabaseType == "XLS" ? "XLS数据库" : Path.GetFileName(dbPath);
+            UIProtection.UpdateFormTitle(this, dbName, textBox1.Text);
+
+            var grid = tabControl2.SelectedTab == null ? null : GetDataGridViewForTab(tabControl2.SelectedTab);
+            if (grid?.DataSource is DataTable table)
+            {
+                UpdateStatusBar($"{tabControl2.SelectedTab!.Text} 共 {table.Rows.Count} 条数据");
+            }
+        }
+
+        public MonsterDropPanel GetMonsterDropPanel()
+        {
+            return monsterDropPanel!;
+        }
+
+        /// <summary>
+        /// 更新状态栏主文字
+        /// </summary>
+        public void UpdateStatusBar(string text)
+        {
+            statusStrip1.Items[0].Text = text;
+        }
+
+        public DataGridView GetDataGridViewForTab(TabPage tabPage)
+        {
+            if (tabPage == tabPage1) return dataGridView1;
+            if (tabPage == tabPage2) return dataGridView2;
+            if (tabPage == tabPage3) return dataGridView3;
+            return null!;
+        }
+
+        /// <summary>
+        /// 重新载入当前数据库，保留当前页
+        /// </summary>
+        private void RefreshDatabase()
+        {
+            if (string.IsNullOrEmpty(_databasePath)) return;
+
+            var selectedTab = tabControl2.SelectedTab;
+            DatabaseOperationManager.LoadDatabaseData(_databasePath, databaseControls, _currentDbType);
+            if (selectedTab != null && tabControl2.TabPages.Contains(selectedTab))
+            {
+                tabControl2.SelectedTab = selectedTab;
+            }
+        }
+
+        /// <summary>
+        /// 只重新载入该表格的表，保留滚动位置和当前单元格
+        /// </summary>
+        private void RefreshDatabaseWithPosition(DataGridView dataGridView)
+        {
+            if (_currentAdapter == null || !(dataGridView.DataSource is DataTable table) || !(dataGridView.Parent is TabPage page)) return;
+
+            int firstRow = dataGridView.FirstDisplayedScrollingRowIndex;
+            int row = dataGridView.CurrentCell?.RowIndex ?? -1;
+            int column = dataGridView.CurrentCell?.ColumnIndex ?? -1;
+
+            var chineseBox = page == tabPage1 ? checkBox1 : page == tabPage2 ? checkBox3 : checkBox5;
+            DatabaseOperationManager.LoadTableIntoGrid(_currentAdapter, table.TableName, dataGridView, page, chineseBox.Checked);
+
+            if (firstRow >= 0 && firstRow < dataGridView.Rows.Count)
+            {
+                dataGridView.FirstDisplayedScrollingRowIndex = firstRow;
+            }
+            if (row >= 0 && row < dataGridView.Rows.Count && column >= 0 && column < dataGridView.Columns.Count && dataGridView.Columns[column].Visible)
+            {
+                dataGridView.CurrentCell = dataGridView[column, row];
+            }
+        }
+
+        /// <summary>
+        /// 记录一次保存（供自动备份计数）
+        /// </summary>
+        private void RecordSaveOperation()
+        {
+        }
+
+        private string GetCurrentDatabasePath()
+        {
+            return _databasePath ?? string.Empty;
+        }
+    }
+}

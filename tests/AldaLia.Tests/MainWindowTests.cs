@@ -1,0 +1,139 @@
+using System;
+using System.Data;
+using System.Linq;
+using System.Reflection;
+using System.Windows.Forms;
+using Xunit;
+
+namespace AldaLia.Tests
+{
+    public class MainWindowTests
+    {
+        [Fact]
+        public void StartShowsOnlyTheWelcomePage()
+        {
+            using var server = new TestServer();
+            var form = server.StartForm(remember: false);
+
+            var tabs = TestServer.Get<TabControl>(form, "tabControl2");
+            Assert.Equal(new[] { "欢迎" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
+            Assert.Equal("就绪", form.Controls.OfType<StatusStrip>().Single().Items[0].Text);
+        }
+
+        [Fact]
+        public void OpeningTheLastServerFolderFillsThreePages()
+        {
+            using var server = new TestServer();
+            var form = server.StartForm();
+
+            var tabs = TestServer.Get<TabControl>(form, "tabControl2");
+            Assert.Equal(new[] { "欢迎", "物品数据库", "怪物数据库", "技能数据库" }, tabs.TabPages.Cast<TabPage>().Select(p => p.Text));
+            Assert.Equal(3, TestServer.Get<DataGridView>(form, "dataGridView1").Rows.Count);
+            Assert.Equal(2, TestServer.Get<DataGridView>(form, "dataGridView2").Rows.Count);
+            Assert.Equal("火球术", TestServer.Get<DataGridView>(form, "dataGridView3").Rows[0].Cells["MagName"].Value);
+            Assert.Equal("物品数据库 共 3 条数据", form.Controls.OfType<StatusStrip>().Single().Items[0].Text);
+            Assert.Equal(server.Root, TestServer.Get<TextBox>(form, "textBox1").Text);
+            Assert.True(TestServer.Get<RadioButton>(form, "radioButton1").Checked);
+        }
+
+        [Fact]
+        public void EditedCellIsSavedToTheFile()
+        {
+            using var server = new TestServer();
+            var form = server.StartForm();
+            var grid = TestServer.Get<DataGridView>(form, "dataGridView1");
+
+            ((DataTable)grid.DataSource).Rows[1]["Price"] = 999;
+            server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
+
+            Assert.Equal(999L, server.Query("SELECT Price FROM StdItems WHERE Name='铁剑'").Single()[0]);
+        }
+
+        [Fact]
+        public void AddedRecordIsSavedAndSelectedRecordsAreDeleted()
+        {
+            using var server = new TestServer();
+            var form = server.StartForm();
+            var grid = TestServer.Get<DataGridView>(form, "dataGridView1");
+
+            server.Run(() => TestServer.Get<Button>(form, "btnItemsAdd").PerformClick());
+            server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
+            Assert.Equal(4L, server.Query("SELECT COUNT(*) FROM StdItems").Single()[0]);
+            Assert.Single(server.Query("SELECT Idx FROM StdItems WHERE Name='新增数据'"));
+
+            grid.ClearSelection();
+            grid.Rows[0].Cells["Name"].Selected = true;
+            grid.Rows[1].Cells["Name"].Selected = true;
+            var deleted = new[] { grid.Rows[0].Cells["Name"].Value, grid.Rows[1].Cells["Name"].Value };
+            server.Run(() => TestServer.Get<Button>(form, "btnItemsDelete").PerformClick());
+
+            var names = server.Query("SELECT Name FROM StdItems").Select(r => r[0]).ToList();
+            Assert.Equal(2, names.Count);
+            Assert.DoesNotContain(deleted[0], names);
+            Assert.DoesNotContain(deleted[1], names);
+        }
+
+        [Fact]
+        public void SearchFiltersRowsAndClearRestoresThem()
+        {
+            using var server = new TestServer();
+            var form = server.StartForm();
+            var grid = TestServer.Get<DataGridView>(form, "dataGridView1");
+
+            TestServer.Get<TextBox>(form, "textBox2").Text = "铁剑";
+            TestServer.Pump();
+            Assert.Equal(new object[] { "铁剑" }, grid.Rows.Cast<DataGridViewRow>().Where(r => r.Visible).Select(r => r.Cells["Name"].Value));
+
+            TestServer.Get<Button>(form, "button5").PerformClick();
+            TestServer.Pump();
+            Assert.Equal(3, grid.Rows.Cast<DataGridViewRow>().Count(r => r.Visible));
+        }
+
+        [Fact]
+        public void SortRenumbersIdxFromZeroInTheFile()
+        {
+            using var server = new TestServer();
+            var form = server.StartForm();
+
+            server.Run(() => TestServer.Get<Button>(form, "button6").PerformClick());
+
+            Assert.Equal(new object[] { 0L, 1L, 2L }, server.Query("SELECT Idx FROM StdItems ORDER BY Idx").Select(r => r[0]));
+            Assert.Equal(new object[] { 0, 1, 2 }, TestServer.Get<DataGridView>(form, "dataGridView1").Rows.Cast<DataGridViewRow>().Select(r => Convert.ToInt32(r.Cells["Idx"].Value)).Cast<object>());
+        }
+
+        [Fact]
+        public void RadioForAnAbsentDatabaseIsRefused()
+        {
+            using var server = new TestServer();
+            var form = server.StartForm(remember: false);
+            TestServer.Get<TextBox>(form, "textBox1").Text = server.Root;
+            var geem2 = TestServer.Get<RadioButton>(form, "radioButton2");
+
+            server.Run(() => geem2.PerformClick());
+
+            Assert.False(geem2.Checked);
+            Assert.Single(TestServer.Get<TabControl>(form, "tabControl2").TabPages);
+            Assert.Contains(server.Messages, m => m.StartsWith("未找到数据库"));
+        }
+
+        [Fact]
+        public void FrozenColumnIsRemembered()
+        {
+            using var server = new TestServer();
+            var form = server.StartForm();
+            var grid = TestServer.Get<DataGridView>(form, "dataGridView1");
+            int name = grid.Columns["Name"].Index;
+            Assert.False(grid.Columns["Name"].Frozen);
+
+            // A click on the star at the right of the Name header.
+            var width = grid.GetCellDisplayRectangle(name, -1, true).Width;
+            typeof(DataGridView).GetMethod("OnColumnHeaderMouseClick", BindingFlags.NonPublic | BindingFlags.Instance)!
+                .Invoke(grid, new object[] { new DataGridViewCellMouseEventArgs(name, -1, width - 5, 5, new MouseEventArgs(MouseButtons.Left, 1, 0, 0, 0)) });
+            Assert.True(grid.Columns["Name"].Frozen);
+
+            form.Close();
+            var again = server.StartForm();
+            Assert.True(TestServer.Get<DataGridView>(again, "dataGridView1").Columns["Name"].Frozen);
+        }
+    }
+}
