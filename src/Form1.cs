@@ -18,7 +18,8 @@ namespace AldaLia
         private string? _currentDbType;
 
         private readonly DatabaseOperationManager.DatabaseControls databaseControls;
-        private MonsterDropPanel? monsterDropPanel;
+        private readonly MonsterDropPanel monsterDropPanel;
+        private readonly CheckBoxEventHandler checkBoxEventHandler;
         private RadioButton? _checkedRadioButton;
 
         public Form1()
@@ -63,7 +64,71 @@ namespace AldaLia
             BindCrudButtons(btnMonsterAdd, btnMonsterDelete, btnMonsterSave, btnMonsterRefresh, dataGridView2, "Monster");
             BindCrudButtons(btnMagicAdd, btnMagicDelete, btnMagicSave, btnMagicRefresh, dataGridView3, "Magic");
 
+            // 怪物扩展栏：MonsterDropPanel 构造时在窗体中查找 dataGridView2，构造期间让怪物页在窗体中
+            tabControl2.TabPages.Add(tabPage2);
+            monsterDropPanel = new MonsterDropPanel(this);
+            tabControl2.TabPages.Remove(tabPage2);
+            new MonsterSelectionHandler(this).BindMonsterSelectionEvent(dataGridView2);
+
+            // 中文 / 扩展栏 / 爆率 / 编辑 复选框
+            checkBoxEventHandler = new CheckBoxEventHandler(new CheckBoxEventHandler.CheckBoxControls
+            {
+                ChineseCheckBox1 = checkBox1,
+                ChineseCheckBox2 = checkBox3,
+                ChineseCheckBox3 = checkBox5,
+                ExtensionCheckBox1 = checkBox2,
+                ExtensionCheckBox2 = checkBox4,
+                ExtensionCheckBox3 = checkBox6,
+                MonsterDropCheckBox = checkBoxDropRate,
+                MonsterEditCheckBox = checkBoxMonsterEdit,
+                TabControl = tabControl2,
+                TabPage1 = tabPage1,
+                TabPage2 = tabPage2,
+                TabPage3 = tabPage3
+            });
+            checkBoxEventHandler.InitializeEventHandlers();
+            tabControl2.SelectedIndexChanged += (s, e) => checkBoxEventHandler.SyncCheckBoxStates();
+            // 三个中文框始终同步，各自的设置也一起保存，重启时无论先恢复哪个都一致
+            foreach (var chineseBox in new[] { checkBox1, checkBox3, checkBox5 })
+            {
+                chineseBox.CheckedChanged += (s, e) => SaveChineseToggleSettings(chineseBox.Checked);
+            }
+
+            // 物品页：Need / NeedLevel 单元格的“...”按钮，按 StdMode 显示字段名
+            CellButtonHandler.BindCellButtonEvents(dataGridView1);
+            dataGridView1.CellClick += (s, e) =>
+            {
+                if (e.RowIndex >= 0 && e.ColumnIndex >= 0 && CellButtonHandler.IsNeedOrNeedLevelField(dataGridView1.Columns[e.ColumnIndex].Name))
+                {
+                    CellButtonHandler.ShowCellButton(dataGridView1, e.RowIndex, e.ColumnIndex);
+                }
+            };
+            dataGridView1.SelectionChanged += (s, e) => DynamicFieldNameManager.UpdateFieldNamesBasedOnStdMode(dataGridView1,
+                DynamicFieldNameManager.GetStdModeFromSelectedRow(dataGridView1), DynamicFieldNameManager.GetChineseToggleState(this));
+
             ConfigurationManager.RestoreWindowSize(this);
+        }
+
+        /// <summary>
+        /// 恢复复选框保存的状态（事件处理器会据此切换中文列名和扩展栏）。
+        /// 每次载入后调用：这时表格页已在窗体中，扩展栏才能找到主窗体
+        /// </summary>
+        private void RestoreCheckBoxStates()
+        {
+            checkBox1.Checked = ConfigurationManager.GetSetting("ChineseToggleItem", false);
+            checkBox3.Checked = ConfigurationManager.GetSetting("ChineseToggleMonster", false);
+            checkBox5.Checked = ConfigurationManager.GetSetting("ChineseToggleMagic", false);
+            checkBox2.Checked = ConfigurationManager.GetSetting("ExtensionPanelItem", false);
+            checkBox4.Checked = ConfigurationManager.GetSetting("ExtensionPanelMonster", false);
+            checkBox6.Checked = ConfigurationManager.GetSetting("ExtensionPanelMagic", false);
+            checkBoxDropRate.Checked = ConfigurationManager.GetSetting("ShowDropRate", false);
+        }
+
+        private static void SaveChineseToggleSettings(bool isChecked)
+        {
+            ConfigurationManager.SaveSetting("ChineseToggleItem", isChecked);
+            ConfigurationManager.SaveSetting("ChineseToggleMonster", isChecked);
+            ConfigurationManager.SaveSetting("ChineseToggleMagic", isChecked);
         }
 
         private void Form1_Load(object sender, EventArgs e)
@@ -150,6 +215,9 @@ namespace AldaLia
             string dbName = adapter.DatabaseType == "XLS" ? "XLS数据库" : Path.GetFileName(dbPath);
             UIProtection.UpdateFormTitle(this, dbName, textBox1.Text);
 
+            monsterDropPanel.SetBasePath(textBox1.Text);
+            RestoreCheckBoxStates();
+
             var grid = tabControl2.SelectedTab == null ? null : GetDataGridViewForTab(tabControl2.SelectedTab);
             if (grid?.DataSource is DataTable table)
             {
@@ -159,7 +227,7 @@ namespace AldaLia
 
         public MonsterDropPanel GetMonsterDropPanel()
         {
-            return monsterDropPanel!;
+            return monsterDropPanel;
         }
 
         /// <summary>
