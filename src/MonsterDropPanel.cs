@@ -1926,8 +1926,8 @@ namespace AldaLia
 
             try
             {
-                // 规范化路径分隔符
-                dbPath = dbPath.Replace('/', '\\');
+                // 规范化路径分隔符（统一为本系统的分隔符）
+                dbPath = dbPath.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar);
                 
                 // 基于常见模式的目录遍历策略
                 var searchStrategies = new List<(string name, Func<string, string> locator)>
