@@ -261,6 +261,8 @@ namespace AldaLia
 
                                 // 提交编辑的值到DataGridView
                                 _currentDataGridView.CommitEdit(DataGridViewDataErrorContexts.Commit);
+                                // 结束数据行的编辑，让新值进入 DataTable（Mono 的表格设值后数据行仍处于编辑中）
+                                _currentDataGridView.BindingContext[_currentDataGridView.DataSource].EndCurrentEdit();
 
                                 // 保存更改到数据库
                                 string tableName = GetTableNameFromDataGridView(_currentDataGridView);

@@ -30,8 +30,8 @@ namespace AldaLia.Tests
             {
                 Execute("CREATE TABLE StdItems(Idx INTEGER, Name TEXT, StdMode INTEGER, Shape INTEGER, AniCount INTEGER, AC INTEGER, AC2 INTEGER, MAC INTEGER, MAC2 INTEGER, Need INTEGER, NeedLevel INTEGER, Price INTEGER);" +
                         "INSERT INTO StdItems VALUES(5,'木剑',5,1,0,0,0,0,0,0,1,100),(7,'铁剑',5,2,0,0,0,0,0,0,8,300),(9,'布衣(男)',10,0,0,2,2,0,0,0,1,100);" +
-                        "CREATE TABLE Monster(Name TEXT, Race INTEGER, Lvl INTEGER, Exp INTEGER, HP INTEGER, MP INTEGER, AC INTEGER, MAC INTEGER, DC INTEGER, DCMAX INTEGER);" +
-                        "INSERT INTO Monster VALUES('鸡',0,1,3,5,0,0,0,0,1),('鹿',0,3,8,20,0,0,0,1,3);" +
+                        "CREATE TABLE Monster(Name TEXT, Race INTEGER, RaceImg INTEGER, Lvl INTEGER, Exp INTEGER, HP INTEGER, MP INTEGER, AC INTEGER, MAC INTEGER, DC INTEGER, DCMAX INTEGER);" +
+                        "INSERT INTO Monster VALUES('鸡',0,0,1,3,5,0,0,0,0,1),('鹿',0,0,3,8,20,0,0,0,1,3);" +
                         "CREATE TABLE Magic(MagID INTEGER, MagName TEXT, Job INTEGER, NeedL1 INTEGER, L1Train INTEGER, NeedL2 INTEGER, L2Train INTEGER, NeedL3 INTEGER, L3Train INTEGER);" +
                         "INSERT INTO Magic VALUES(1,'火球术',1,7,50,11,200,16,400),(2,'治愈术',2,7,50,11,200,16,400);");
             }
@@ -75,14 +75,21 @@ namespace AldaLia.Tests
             return form;
         }
 
-        /// <summary>Runs an action that may open modal dialogs; each dialog's caption and text are recorded and it is answered with Yes/OK.</summary>
-        public void Run(Action action)
+        /// <summary>Runs an action that may open modal dialogs; each dialog's caption and text are recorded and it is
+        /// answered with Yes/OK, or by answer for a dialog of the program's own.</summary>
+        public void Run(Action action, Action<Form>? answer = null)
         {
             var timer = new Timer { Interval = 50 };
+            var answered = new HashSet<Form>();
             timer.Tick += (s, e) =>
             {
-                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && answered.Add(f)).ToList())
                 {
+                    if (answer != null && !(dialog.GetType().FullName ?? "").StartsWith("System."))
+                    {
+                        answer(dialog);
+                        continue;
+                    }
                     var text = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) as string;
                     Messages.Add(dialog.Text + ": " + text);
                     var yes = AllControls(dialog).OfType<Button>().FirstOrDefault(b => b.DialogResult == DialogResult.Yes || b.DialogResult == DialogResult.OK || b.Text == "Yes" || b.Text == "OK");
@@ -115,6 +122,27 @@ namespace AldaLia.Tests
         public static T Get<T>(Form form, string name) where T : Control
         {
             return (T)form.Controls.Find(name, true).Single();
+        }
+
+        public static T Field<T>(object target, string name)
+        {
+            var type = target as Type ?? target.GetType();
+            return (T)type.GetField(name, BindingFlags.NonPublic | BindingFlags.Instance | BindingFlags.Static)!.GetValue(target is Type ? null : target);
+        }
+
+        /// <summary>Raises a protected On... event method of a control, as a user's click or key would.</summary>
+        public static void Raise(Control control, string method, EventArgs args)
+        {
+            var info = control.GetType().GetMethod(method, BindingFlags.NonPublic | BindingFlags.Instance, null, new[] { args.GetType() }, null);
+            info!.Invoke(control, new object[] { args });
+            Pump(100);
+        }
+
+        /// <summary>Clicks the text at the given index of a rich text box.</summary>
+        public static void ClickText(RichTextBox box, int index)
+        {
+            var point = box.GetPositionFromCharIndex(index);
+            Raise(box, "OnMouseClick", new MouseEventArgs(MouseButtons.Left, 1, point.X + 2, point.Y + 2, 0));
         }
 
         public static IEnumerable<Control> AllControls(Control parent)
