@@ -82,6 +82,15 @@ namespace AldaLia
                 throw new System.InvalidOperationException("NPOI插件加载失败，无法打开XLS文件");
             }
 
+            return NewXlsAdapter();
+        }
+
+        /// <summary>
+        /// XlsAdapter 的字段是 NPOI 类型：在单独的方法中创建，编译上面的插件检查时不必先载入 NPOI
+        /// </summary>
+        [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
+        private static IDatabaseAdapter NewXlsAdapter()
+        {
             return new XlsAdapter();
         }
 

@@ -2046,7 +2046,8 @@ namespace AldaLia
         /// </summary>
         private string FindMonItemsByRecursiveSearch(string dbPath)
         {
-            var currentDir = Path.GetDirectoryName(dbPath);
+            // An XLS database's path is the server folder itself, which is then the first one checked.
+            var currentDir = Directory.Exists(dbPath) ? dbPath : Path.GetDirectoryName(dbPath);
             const int maxLevels = 5;
             
             // Checks the database's folder and at most four parents above it, stopping early at

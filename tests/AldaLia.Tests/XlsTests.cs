@@ -1,0 +1,132 @@
+using System;
+using System.Data;
+using System.IO;
+using System.Linq;
+using System.Windows.Forms;
+using Xunit;
+
+namespace AldaLia.Tests
+{
+    public class XlsTests
+    {
+        [Fact]
+        public void XlsServerOpensWithAttributesExpanded()
+        {
+            using var server = new TestServer(withDatabase: false);
+            XlsServer.Create(server);
+            var form = server.StartForm(remember: false);
+            TestServer.Get<TextBox>(form, "textBox1").Text = server.Root;
+
+            server.Run(() => TestServer.Get<RadioButton>(form, "radioButton4").PerformClick());
+
+            var items = TestServer.Get<DataGridView>(form, "dataGridView1");
+            Assert.Equal(4, TestServer.Get<TabControl>(form, "tabControl2").TabPages.Count);
+            Assert.Equal(2, items.Rows.Count);
+            Assert.Equal("9", items.Rows.Cast<DataGridViewRow>().Single(r => (string)r.Cells["Name"].Value == "铁剑").Cells["DC2"].Value.ToString());
+            Assert.Equal("20", TestServer.Get<DataGridView>(form, "dataGridView2").Rows[1].Cells["HP"].Value.ToString());
+            Assert.True(TestServer.Get<RadioButton>(form, "radioButton4").Checked);
+        }
+
+        private static Form1 StartXls(TestServer server)
+        {
+            XlsServer.Create(server);
+            ConfigurationManager.SaveDbPath(server.Root, p => p);
+            return server.StartForm(remember: false);
+        }
+
+        [Fact]
+        public void EditedCellAndAttributeAreSavedAndRowsAreAddedAndDeleted()
+        {
+            using var server = new TestServer(withDatabase: false);
+            var form = StartXls(server);
+            var items = TestServer.Get<DataGridView>(form, "dataGridView1");
+            var table = (DataTable)items.DataSource;
+            var iron = table.Rows.Cast<DataRow>().Single(r => (string)r["Name"] == "铁剑");
+
+            iron["Price"] = 999;
+            iron["DC2"] = 11;
+            server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
+            Assert.Equal("999", XlsServer.Cell(server, "cfg_item.xls", 1, "Price"));
+            Assert.Contains("3#4#11", XlsServer.Cell(server, "cfg_item.xls", 1, "Attribute"));
+
+            server.Run(() => TestServer.Get<Button>(form, "btnItemsAdd").PerformClick());
+            server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
+            Assert.Equal(3, XlsServer.RowCount(server, "cfg_item.xls"));
+
+            items.ClearSelection();
+            items.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Name"].Value == "木剑").Cells["Name"].Selected = true;
+            server.Run(() => TestServer.Get<Button>(form, "btnItemsDelete").PerformClick());
+            Assert.Equal(2, XlsServer.RowCount(server, "cfg_item.xls"));
+            Assert.NotEqual("木剑", XlsServer.Cell(server, "cfg_item.xls", 0, "Name"));
+        }
+
+        [Fact]
+        public void SortRenumbersIdxInTheFile()
+        {
+            using var server = new TestServer(withDatabase: false);
+            var form = StartXls(server);
+
+            server.Run(() => TestServer.Get<Button>(form, "button6").PerformClick());
+
+            var byName = Enumerable.Range(0, 2).ToDictionary(r => XlsServer.Cell(server, "cfg_item.xls", r, "Name"), r => XlsServer.Cell(server, "cfg_item.xls", r, "Idx"));
+            Assert.Equal("0", byName["铁剑"]);
+            Assert.Equal("1", byName["木剑"]);
+        }
+
+        [Fact]
+        public void ChineseBoxShowsTheXlsNamesAndBack()
+        {
+            using var server = new TestServer(withDatabase: false);
+            var form = StartXls(server);
+            var monsters = TestServer.Get<DataGridView>(form, "dataGridView2");
+
+            TestServer.Get<CheckBox>(form, "checkBox1").Checked = true;
+            Assert.Equal("出售价格\nPrice", TestServer.Get<DataGridView>(form, "dataGridView1").Columns["Price"].HeaderText);
+            Assert.Equal("怪物等级\nLvl", monsters.Columns["Lvl"].HeaderText);
+
+            TestServer.Get<CheckBox>(form, "checkBox1").Checked = false;
+            Assert.Equal("Lvl", monsters.Columns["Lvl"].HeaderText);
+        }
+
+        [Fact]
+        public void DropFileOfAnXlsServerIsFound()
+        {
+            using var server = new TestServer(withDatabase: false);
+            var monItems = Path.Combine(server.Root, "Mir200", "Envir", "MonItems");
+            Directory.CreateDirectory(monItems);
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            File.WriteAllText(Path.Combine(monItems, "鹿.txt"), "1/5 鹿角\r\n", System.Text.Encoding.GetEncoding("GBK"));
+            var form = StartXls(server);
+            TestServer.Get<TabControl>(form, "tabControl2").SelectedTab = TestServer.Get<TabPage>(form, "tabPage2");
+            TestServer.Get<CheckBox>(form, "checkBoxDropRate").Checked = true;
+            var monsters = TestServer.Get<DataGridView>(form, "dataGridView2");
+            monsters.CurrentCell = monsters["Name", 1];
+            TestServer.Pump();
+
+            Assert.Contains("鹿角", TestServer.Field<RichTextBox>(form.GetMonsterDropPanel(), "_dropTextBox").Text);
+        }
+
+        [Fact]
+        public void MissingPluginsFolderIsReportedAndNothingLoads()
+        {
+            using var server = new TestServer(withDatabase: false);
+            XlsServer.Create(server);
+            var plugins = PluginManagers.NpoiPluginManager.PluginDirectory;
+            Directory.Move(plugins, plugins + ".away");
+            try
+            {
+                Assert.False(DatabaseAdapterFactory.CheckXlsDriverStatus().IsAvailable);
+                var form = server.StartForm(remember: false);
+                TestServer.Get<TextBox>(form, "textBox1").Text = server.Root;
+                server.Run(() => TestServer.Get<RadioButton>(form, "radioButton4").PerformClick());
+
+                Assert.Contains(server.Messages, m => m.StartsWith("缺少NPOI插件") && m.Contains(plugins));
+                Assert.Single(TestServer.Get<TabControl>(form, "tabControl2").TabPages);
+            }
+            finally
+            {
+                Directory.Move(plugins + ".away", plugins);
+            }
+        }
+    }
+}
