@@ -28,6 +28,34 @@ namespace AldaLia
         /// </summary>
         private void InitializeComponent()
         {
+            this.menuStrip1 = new System.Windows.Forms.MenuStrip();
+            this.fileMenu = new System.Windows.Forms.ToolStripMenuItem();
+            this.importMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.exportMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolStripSeparator1 = new System.Windows.Forms.ToolStripSeparator();
+            this.exitMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.editMenu = new System.Windows.Forms.ToolStripMenuItem();
+            this.insertMonsterMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.insertSkillMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolStripSeparator2 = new System.Windows.Forms.ToolStripSeparator();
+            this.duplicateMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.backupMenu = new System.Windows.Forms.ToolStripMenuItem();
+            this.backupMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.restoreMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.manageBackupsMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolStripSeparator3 = new System.Windows.Forms.ToolStripSeparator();
+            this.autoBackupMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.toolsMenu = new System.Windows.Forms.ToolStripMenuItem();
+            this.specialAttributesMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.mdbDriverMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.statusBarTestMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.helpMenu = new System.Windows.Forms.ToolStripMenuItem();
+            this.checkUpdateMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.aboutMenuItem = new System.Windows.Forms.ToolStripMenuItem();
+            this.buttonTop = new System.Windows.Forms.Button();
+            this.buttonUp = new System.Windows.Forms.Button();
+            this.buttonDown = new System.Windows.Forms.Button();
+            this.buttonBottom = new System.Windows.Forms.Button();
             this.topPanel = new System.Windows.Forms.Panel();
             this.textBoxPanel = new System.Windows.Forms.Panel();
             this.textBox1 = new System.Windows.Forms.TextBox();
@@ -94,6 +122,7 @@ namespace AldaLia
             this.tabPage3.SuspendLayout();
             this.magicTopPanel.SuspendLayout();
             this.statusStrip1.SuspendLayout();
+            this.menuStrip1.SuspendLayout();
             this.SuspendLayout();
             // 
             // topPanel
@@ -106,6 +135,10 @@ namespace AldaLia
             this.topPanel.Controls.Add(this.textBox2);
             this.topPanel.Controls.Add(this.button5);
             this.topPanel.Controls.Add(this.button6);
+            this.topPanel.Controls.Add(this.buttonTop);
+            this.topPanel.Controls.Add(this.buttonUp);
+            this.topPanel.Controls.Add(this.buttonDown);
+            this.topPanel.Controls.Add(this.buttonBottom);
             this.topPanel.Dock = System.Windows.Forms.DockStyle.Top;
             this.topPanel.Location = new System.Drawing.Point(0, 0);
             this.topPanel.Name = "topPanel";
@@ -140,7 +173,7 @@ namespace AldaLia
             // radioButton1
             // 
             this.radioButton1.AutoSize = true;
-            this.radioButton1.Location = new System.Drawing.Point(450, 12);
+            this.radioButton1.Location = new System.Drawing.Point(446, 12);
             this.radioButton1.Name = "radioButton1";
             this.radioButton1.TabIndex = 2;
             this.radioButton1.Tag = "ApexM2.DB";
@@ -150,7 +183,7 @@ namespace AldaLia
             // radioButton2
             // 
             this.radioButton2.AutoSize = true;
-            this.radioButton2.Location = new System.Drawing.Point(550, 12);
+            this.radioButton2.Location = new System.Drawing.Point(546, 12);
             this.radioButton2.Name = "radioButton2";
             this.radioButton2.TabIndex = 3;
             this.radioButton2.Tag = "GEEM2.DB";
@@ -160,7 +193,7 @@ namespace AldaLia
             // radioButton3
             // 
             this.radioButton3.AutoSize = true;
-            this.radioButton3.Location = new System.Drawing.Point(650, 12);
+            this.radioButton3.Location = new System.Drawing.Point(646, 12);
             this.radioButton3.Name = "radioButton3";
             this.radioButton3.TabIndex = 4;
             this.radioButton3.Tag = "HeroDB.MDB";
@@ -170,7 +203,7 @@ namespace AldaLia
             // radioButton4
             // 
             this.radioButton4.AutoSize = true;
-            this.radioButton4.Location = new System.Drawing.Point(750, 12);
+            this.radioButton4.Location = new System.Drawing.Point(746, 12);
             this.radioButton4.Name = "radioButton4";
             this.radioButton4.TabIndex = 5;
             this.radioButton4.Tag = "XLS数据库";
@@ -179,14 +212,14 @@ namespace AldaLia
             // 
             // textBox2
             // 
-            this.textBox2.Location = new System.Drawing.Point(860, 11);
+            this.textBox2.Location = new System.Drawing.Point(840, 11);
             this.textBox2.Name = "textBox2";
-            this.textBox2.Size = new System.Drawing.Size(200, 24);
+            this.textBox2.Size = new System.Drawing.Size(130, 24);
             this.textBox2.TabIndex = 6;
             // 
             // button5
             // 
-            this.button5.Location = new System.Drawing.Point(1066, 7);
+            this.button5.Location = new System.Drawing.Point(976, 7);
             this.button5.Name = "button5";
             this.button5.Size = new System.Drawing.Size(80, 32);
             this.button5.TabIndex = 7;
@@ -195,12 +228,48 @@ namespace AldaLia
             // 
             // button6
             // 
-            this.button6.Location = new System.Drawing.Point(1152, 7);
+            this.button6.Location = new System.Drawing.Point(1062, 7);
             this.button6.Name = "button6";
             this.button6.Size = new System.Drawing.Size(99, 32);
             this.button6.TabIndex = 8;
             this.button6.Text = "排序";
             this.button6.UseVisualStyleBackColor = true;
+            // 
+            // buttonTop
+            // 
+            this.buttonTop.Location = new System.Drawing.Point(1163, 7);
+            this.buttonTop.Name = "buttonTop";
+            this.buttonTop.Size = new System.Drawing.Size(28, 32);
+            this.buttonTop.TabIndex = 20;
+            this.buttonTop.Text = "首";
+            this.buttonTop.UseVisualStyleBackColor = true;
+            // 
+            // buttonUp
+            // 
+            this.buttonUp.Location = new System.Drawing.Point(1192, 7);
+            this.buttonUp.Name = "buttonUp";
+            this.buttonUp.Size = new System.Drawing.Size(28, 32);
+            this.buttonUp.TabIndex = 21;
+            this.buttonUp.Text = "上";
+            this.buttonUp.UseVisualStyleBackColor = true;
+            // 
+            // buttonDown
+            // 
+            this.buttonDown.Location = new System.Drawing.Point(1221, 7);
+            this.buttonDown.Name = "buttonDown";
+            this.buttonDown.Size = new System.Drawing.Size(28, 32);
+            this.buttonDown.TabIndex = 22;
+            this.buttonDown.Text = "下";
+            this.buttonDown.UseVisualStyleBackColor = true;
+            // 
+            // buttonBottom
+            // 
+            this.buttonBottom.Location = new System.Drawing.Point(1250, 7);
+            this.buttonBottom.Name = "buttonBottom";
+            this.buttonBottom.Size = new System.Drawing.Size(28, 32);
+            this.buttonBottom.TabIndex = 23;
+            this.buttonBottom.Text = "末";
+            this.buttonBottom.UseVisualStyleBackColor = true;
             // 
             // tabControl2
             // 
@@ -598,6 +667,143 @@ namespace AldaLia
             this.toolStripStatusLabelWebsite.Name = "toolStripStatusLabelWebsite";
             this.toolStripStatusLabelWebsite.ToolTipText = "访问官方网站";
             // 
+            // menuStrip1
+            // 
+            this.menuStrip1.Items.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.fileMenu,
+            this.editMenu,
+            this.backupMenu,
+            this.toolsMenu,
+            this.helpMenu});
+            this.menuStrip1.Location = new System.Drawing.Point(0, 0);
+            this.menuStrip1.Name = "menuStrip1";
+            this.menuStrip1.Size = new System.Drawing.Size(1280, 24);
+            this.menuStrip1.TabIndex = 11;
+            // 
+            // importMenuItem
+            // 
+            this.importMenuItem.Name = "importMenuItem";
+            this.importMenuItem.Text = "导入数据...";
+            // 
+            // exportMenuItem
+            // 
+            this.exportMenuItem.Name = "exportMenuItem";
+            this.exportMenuItem.Text = "导出数据...";
+            // 
+            // exitMenuItem
+            // 
+            this.exitMenuItem.Name = "exitMenuItem";
+            this.exitMenuItem.Text = "退出";
+            // 
+            // fileMenu
+            // 
+            this.fileMenu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.importMenuItem,
+            this.exportMenuItem,
+            this.toolStripSeparator1,
+            this.exitMenuItem});
+            this.fileMenu.Name = "fileMenu";
+            this.fileMenu.Text = "文件(&F)";
+            // 
+            // insertMonsterMenuItem
+            // 
+            this.insertMonsterMenuItem.Name = "insertMonsterMenuItem";
+            this.insertMonsterMenuItem.Text = "插入自定义怪物";
+            // 
+            // insertSkillMenuItem
+            // 
+            this.insertSkillMenuItem.Name = "insertSkillMenuItem";
+            this.insertSkillMenuItem.Text = "插入自定义技能";
+            // 
+            // duplicateMenuItem
+            // 
+            this.duplicateMenuItem.Name = "duplicateMenuItem";
+            this.duplicateMenuItem.Text = "只显示重复名称";
+            this.duplicateMenuItem.CheckOnClick = true;
+            // 
+            // editMenu
+            // 
+            this.editMenu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.insertMonsterMenuItem,
+            this.insertSkillMenuItem,
+            this.toolStripSeparator2,
+            this.duplicateMenuItem});
+            this.editMenu.Name = "editMenu";
+            this.editMenu.Text = "编辑(&E)";
+            // 
+            // backupMenuItem
+            // 
+            this.backupMenuItem.Name = "backupMenuItem";
+            this.backupMenuItem.Text = "备份数据库";
+            // 
+            // restoreMenuItem
+            // 
+            this.restoreMenuItem.Name = "restoreMenuItem";
+            this.restoreMenuItem.Text = "恢复数据库...";
+            // 
+            // manageBackupsMenuItem
+            // 
+            this.manageBackupsMenuItem.Name = "manageBackupsMenuItem";
+            this.manageBackupsMenuItem.Text = "管理备份...";
+            // 
+            // autoBackupMenuItem
+            // 
+            this.autoBackupMenuItem.Name = "autoBackupMenuItem";
+            this.autoBackupMenuItem.Text = "自动备份设置...";
+            // 
+            // backupMenu
+            // 
+            this.backupMenu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.backupMenuItem,
+            this.restoreMenuItem,
+            this.manageBackupsMenuItem,
+            this.toolStripSeparator3,
+            this.autoBackupMenuItem});
+            this.backupMenu.Name = "backupMenu";
+            this.backupMenu.Text = "备份(&B)";
+            // 
+            // specialAttributesMenuItem
+            // 
+            this.specialAttributesMenuItem.Name = "specialAttributesMenuItem";
+            this.specialAttributesMenuItem.Text = "物品特殊属性表";
+            // 
+            // mdbDriverMenuItem
+            // 
+            this.mdbDriverMenuItem.Name = "mdbDriverMenuItem";
+            this.mdbDriverMenuItem.Text = "MDB驱动检测...";
+            // 
+            // statusBarTestMenuItem
+            // 
+            this.statusBarTestMenuItem.Name = "statusBarTestMenuItem";
+            this.statusBarTestMenuItem.Text = "状态栏测试...";
+            // 
+            // toolsMenu
+            // 
+            this.toolsMenu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.specialAttributesMenuItem,
+            this.mdbDriverMenuItem,
+            this.statusBarTestMenuItem});
+            this.toolsMenu.Name = "toolsMenu";
+            this.toolsMenu.Text = "工具(&T)";
+            // 
+            // checkUpdateMenuItem
+            // 
+            this.checkUpdateMenuItem.Name = "checkUpdateMenuItem";
+            this.checkUpdateMenuItem.Text = "检查更新";
+            // 
+            // aboutMenuItem
+            // 
+            this.aboutMenuItem.Name = "aboutMenuItem";
+            this.aboutMenuItem.Text = "关于...";
+            // 
+            // helpMenu
+            // 
+            this.helpMenu.DropDownItems.AddRange(new System.Windows.Forms.ToolStripItem[] {
+            this.checkUpdateMenuItem,
+            this.aboutMenuItem});
+            this.helpMenu.Name = "helpMenu";
+            this.helpMenu.Text = "帮助(&H)";
+            // 
             // Form1
             // 
             this.AutoScaleDimensions = new System.Drawing.SizeF(7F, 17F);
@@ -606,6 +812,8 @@ namespace AldaLia
             this.Controls.Add(this.tabControl2);
             this.Controls.Add(this.topPanel);
             this.Controls.Add(this.statusStrip1);
+            this.Controls.Add(this.menuStrip1);
+            this.MainMenuStrip = this.menuStrip1;
             this.MinimumSize = new System.Drawing.Size(800, 600);
             this.Name = "Form1";
             this.StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen;
@@ -614,6 +822,8 @@ namespace AldaLia
             ((System.ComponentModel.ISupportInitialize)(this.dataGridView1)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridView2)).EndInit();
             ((System.ComponentModel.ISupportInitialize)(this.dataGridView3)).EndInit();
+            this.menuStrip1.ResumeLayout(false);
+            this.menuStrip1.PerformLayout();
             this.statusStrip1.ResumeLayout(false);
             this.statusStrip1.PerformLayout();
             this.magicTopPanel.ResumeLayout(false);
@@ -689,5 +899,33 @@ namespace AldaLia
         private System.Windows.Forms.ToolStripStatusLabel toolStripStatusLabelContact;
         private System.Windows.Forms.ToolStripStatusLabel toolStripStatusLabelGroup;
         private System.Windows.Forms.ToolStripStatusLabel toolStripStatusLabelWebsite;
+        private System.Windows.Forms.MenuStrip menuStrip1;
+        private System.Windows.Forms.ToolStripMenuItem fileMenu;
+        private System.Windows.Forms.ToolStripMenuItem importMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem exportMenuItem;
+        private System.Windows.Forms.ToolStripSeparator toolStripSeparator1;
+        private System.Windows.Forms.ToolStripMenuItem exitMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem editMenu;
+        private System.Windows.Forms.ToolStripMenuItem insertMonsterMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem insertSkillMenuItem;
+        private System.Windows.Forms.ToolStripSeparator toolStripSeparator2;
+        private System.Windows.Forms.ToolStripMenuItem duplicateMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem backupMenu;
+        private System.Windows.Forms.ToolStripMenuItem backupMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem restoreMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem manageBackupsMenuItem;
+        private System.Windows.Forms.ToolStripSeparator toolStripSeparator3;
+        private System.Windows.Forms.ToolStripMenuItem autoBackupMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem toolsMenu;
+        private System.Windows.Forms.ToolStripMenuItem specialAttributesMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem mdbDriverMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem statusBarTestMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem helpMenu;
+        private System.Windows.Forms.ToolStripMenuItem checkUpdateMenuItem;
+        private System.Windows.Forms.ToolStripMenuItem aboutMenuItem;
+        private System.Windows.Forms.Button buttonTop;
+        private System.Windows.Forms.Button buttonUp;
+        private System.Windows.Forms.Button buttonDown;
+        private System.Windows.Forms.Button buttonBottom;
     }
 }

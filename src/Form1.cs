@@ -21,6 +21,7 @@ namespace AldaLia
         private readonly MonsterDropPanel monsterDropPanel;
         private readonly CheckBoxEventHandler checkBoxEventHandler;
         private RadioButton? _checkedRadioButton;
+        private readonly AutoBackupManager autoBackupManager;
 
         public Form1()
         {
@@ -106,7 +107,63 @@ namespace AldaLia
             dataGridView1.SelectionChanged += (s, e) => DynamicFieldNameManager.UpdateFieldNamesBasedOnStdMode(dataGridView1,
                 DynamicFieldNameManager.GetStdModeFromSelectedRow(dataGridView1), DynamicFieldNameManager.GetChineseToggleState(this));
 
+            // 当前表格的首行 / 上一行 / 下一行 / 末行
+            buttonTop.Click += (s, e) => CurrentNavigation()?.NavigateToTop();
+            buttonUp.Click += (s, e) => CurrentNavigation()?.NavigateUp();
+            buttonDown.Click += (s, e) => CurrentNavigation()?.NavigateDown();
+            buttonBottom.Click += (s, e) => CurrentNavigation()?.NavigateToBottom();
+
+            // 菜单
+            importMenuItem.Click += (s, e) => ImportExportManager.ImportData(tabControl2, RefreshDatabase, GetCurrentDatabasePath, selectedDirectory);
+            exportMenuItem.Click += (s, e) => ImportExportManager.ExportData(tabControl2, GetCurrentDatabasePath, selectedDirectory);
+            exitMenuItem.Click += (s, e) => Close();
+            insertMonsterMenuItem.Click += (s, e) => DatabaseCrudManager.InsertCustomMonster(dataGridView2);
+            insertSkillMenuItem.Click += (s, e) => DatabaseCrudManager.InsertCustomSkill(dataGridView3);
+            duplicateMenuItem.CheckedChanged += (s, e) =>
+            {
+                var grid = tabControl2.SelectedTab == null ? null : GetDataGridViewForTab(tabControl2.SelectedTab);
+                if (grid != null) DuplicateFilterManager.ApplyDuplicateFilter(grid, duplicateMenuItem.Checked);
+            };
+            backupMenuItem.Click += (s, e) => DatabaseBackupManager.BackupDatabase(_databasePath, this, false, false, _currentDbType);
+            restoreMenuItem.Click += (s, e) =>
+            {
+                if (DatabaseBackupManager.RestoreDatabase(_databasePath, this, _currentDbType)) RefreshDatabase();
+            };
+            manageBackupsMenuItem.Click += (s, e) => DatabaseBackupManager.ManageBackups(_databasePath, this, _currentDbType);
+            autoBackupMenuItem.Click += (s, e) =>
+            {
+                using (var configForm = new AutoBackupConfigForm(autoBackupManager)) configForm.ShowDialog(this);
+            };
+            specialAttributesMenuItem.Click += (s, e) => new ItemSpecialAttributesForm().Show(this);
+            mdbDriverMenuItem.Click += (s, e) =>
+            {
+                using (var testForm = new MdbDriverTestForm()) testForm.ShowDialog(this);
+            };
+            statusBarTestMenuItem.Click += (s, e) =>
+            {
+                using (var testForm = new StatusBarTestForm()) testForm.ShowDialog(this);
+            };
+            checkUpdateMenuItem.Click += async (s, e) =>
+            {
+                var updateInfo = await VersionChecker.CheckForUpdateAsync();
+                if (updateInfo.HasUpdate)
+                    VersionChecker.ShowUpdateDialog(updateInfo);
+                else
+                    MessageBox.Show(string.IsNullOrEmpty(updateInfo.Error) ? $"当前已是最新版本 {updateInfo.CurrentVersion}" : $"检查更新失败: {updateInfo.Error}", "检查更新", MessageBoxButtons.OK, MessageBoxIcon.Information);
+            };
+            aboutMenuItem.Click += (s, e) => MessageBox.Show(AppInfo.GetAboutMessage(), "关于", MessageBoxButtons.OK, MessageBoxIcon.Information);
+
+            // 自动备份（打开、关闭、定时、按保存次数）
+            autoBackupManager = new AutoBackupManager(this);
+            autoBackupManager.Start();
+
             ConfigurationManager.RestoreWindowSize(this);
+        }
+
+        private NavigationButtonHandler? CurrentNavigation()
+        {
+            var grid = tabControl2.SelectedTab == null ? null : GetDataGridViewForTab(tabControl2.SelectedTab);
+            return grid == null ? null : new NavigationButtonHandler(grid);
         }
 
         /// <summary>
@@ -147,6 +204,7 @@ namespace AldaLia
 
         private void Form1_FormClosing(object sender, FormClosingEventArgs e)
         {
+            autoBackupManager.BackupOnClose();
             ConfigurationManager.SaveWindowSize(this);
         }
 
@@ -216,6 +274,7 @@ namespace AldaLia
             UIProtection.UpdateFormTitle(this, dbName, textBox1.Text);
 
             monsterDropPanel.SetBasePath(textBox1.Text);
+            autoBackupManager.SetDatabasePath(dbPath, dbType);
             RestoreCheckBoxStates();
 
             var grid = tabControl2.SelectedTab == null ? null : GetDataGridViewForTab(tabControl2.SelectedTab);
@@ -290,6 +349,7 @@ namespace AldaLia
         /// </summary>
         private void RecordSaveOperation()
         {
+            autoBackupManager.RecordSaveOperation();
         }
 
         private string GetCurrentDatabasePath()

@@ -18,6 +18,18 @@ namespace AldaLia
         private static readonly HttpClient _httpClient = new HttpClient();
 
         /// <summary>
+        /// 环境变量 ALDALIA_VERSION_URL 设置时用它（如本机的版本服务替身），否则用 VERSION_URL
+        /// </summary>
+        private static string VersionUrl
+        {
+            get
+            {
+                string? url = Environment.GetEnvironmentVariable("ALDALIA_VERSION_URL");
+                return string.IsNullOrEmpty(url) ? VERSION_URL : url!;
+            }
+        }
+
+        /// <summary>
         /// 获取当前应用程序版本
         /// </summary>
         public static string GetCurrentVersion()
@@ -51,7 +63,7 @@ namespace AldaLia
                 _httpClient.DefaultRequestHeaders.Add("User-Agent", "PM-App-VersionChecker/1.0");
 
                 // 发送HTTP请求
-                string jsonContent = await _httpClient.GetStringAsync(VERSION_URL);
+                string jsonContent = await _httpClient.GetStringAsync(VersionUrl);
 
                 // 解析版本信息
                 var versionInfo = JsonConvert.DeserializeObject<VersionInfo>(jsonContent);

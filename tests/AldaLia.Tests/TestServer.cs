@@ -81,13 +81,24 @@ namespace AldaLia.Tests
         {
             var timer = new Timer { Interval = 50 };
             var answered = new HashSet<Form>();
+            var started = DateTime.Now;
             timer.Tick += (s, e) =>
             {
-                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && answered.Add(f)).ToList())
+                // a dialog the test did not close is closed after a while, so a test fails instead of hanging
+                if ((DateTime.Now - started).TotalSeconds > 30)
+                {
+                    foreach (var stuck in Application.OpenForms.Cast<Form>().Where(f => f.Modal).ToList())
+                    {
+                        Messages.Add("NOT CLOSED: " + stuck.Text);
+                        stuck.Close();
+                    }
+                }
+                foreach (var dialog in Application.OpenForms.Cast<Form>().Where(f => f.Modal && f.Visible && answered.Add(f)).ToList())
                 {
                     if (answer != null && !(dialog.GetType().FullName ?? "").StartsWith("System."))
                     {
-                        answer(dialog);
+                        // answered outside this tick, so the timer goes on answering the message boxes it opens
+                        dialog.BeginInvoke(new Action(() => answer(dialog)));
                         continue;
                     }
                     var text = dialog.GetType().GetField("msgbox_text", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(dialog) as string;
