@@ -157,7 +157,7 @@ namespace AldaLia.Tests
             var gbk = Encoding.GetEncoding("GBK");
             var monItems = Path.Combine(server.Root, "Mir200", "Envir", "MonItems");
             Directory.CreateDirectory(monItems);
-            File.WriteAllText(Path.Combine(monItems, "鸡.txt"), "1/10 金币 100\r\n1/100 木剑\r\n", gbk);
+            File.WriteAllText(Path.Combine(monItems, "鸡.txt"), "1/10 金币 100\r\n1/100 木剑\r\n#CHILD 1/1 [\\宝箱.txt]\r\n", gbk);
             var form = server.StartForm();
             TestServer.Get<TabControl>(form, "tabControl2").SelectedTab = TestServer.Get<TabPage>(form, "tabPage2");
             var monsters = TestServer.Get<DataGridView>(form, "dataGridView2");
@@ -167,6 +167,21 @@ namespace AldaLia.Tests
             var panel = form.GetMonsterDropPanel();
             var drops = TestServer.Field<RichTextBox>(panel, "_dropTextBox");
             Assert.Contains("金币", drops.Text);
+
+            // 格式规范 aligns the rates
+            var format = TestServer.Field<CheckBox>(panel, "_formatCheckBox");
+            format.Checked = false;
+            Select(monsters, "Name", 1);
+            Select(monsters, "Name", 0);
+            Assert.Contains("1/10 金币", drops.Text);
+            format.Checked = true;
+            Assert.Matches(@"1/10 {2,}金币", drops.Text);
+
+            // a [\x.txt] link is a file under QuestDiary: missing, it is offered and created there
+            server.Run(() => TestServer.ClickText(drops, drops.Text.IndexOf("宝箱")));
+            var linked = Path.Combine(server.Root, "Mir200", "Envir", "QuestDiary", "宝箱.txt");
+            Assert.Contains(server.Messages, m => m.StartsWith("文件不存在: 文件不存在:\n" + linked));
+            Assert.True(File.Exists(linked));
 
             // 新增 adds a line, 保存 writes the file in its own encoding
             TestServer.AllControls(panel).OfType<Button>().Single(b => b.Text == "新增").PerformClick();
