@@ -121,7 +121,7 @@ namespace AldaLia
             insertSkillMenuItem.Click += (s, e) => DatabaseCrudManager.InsertCustomSkill(dataGridView3);
             duplicateMenuItem.CheckedChanged += (s, e) =>
             {
-                var grid = tabControl2.SelectedTab == null ? null : GetDataGridViewForTab(tabControl2.SelectedTab);
+                var grid = CurrentGrid();
                 if (grid != null) DuplicateFilterManager.ApplyDuplicateFilter(grid, duplicateMenuItem.Checked);
             };
             backupMenuItem.Click += (s, e) => DatabaseBackupManager.BackupDatabase(_databasePath, this, false, false, _currentDbType);
@@ -160,9 +160,17 @@ namespace AldaLia
             ConfigurationManager.RestoreWindowSize(this);
         }
 
+        /// <summary>
+        /// 当前页的表格（欢迎页为 null）
+        /// </summary>
+        private DataGridView? CurrentGrid()
+        {
+            return tabControl2.SelectedTab == null ? null : GetDataGridViewForTab(tabControl2.SelectedTab);
+        }
+
         private NavigationButtonHandler? CurrentNavigation()
         {
-            var grid = tabControl2.SelectedTab == null ? null : GetDataGridViewForTab(tabControl2.SelectedTab);
+            var grid = CurrentGrid();
             return grid == null ? null : new NavigationButtonHandler(grid);
         }
 
@@ -277,8 +285,7 @@ namespace AldaLia
             autoBackupManager.SetDatabasePath(dbPath, dbType);
             RestoreCheckBoxStates();
 
-            var grid = tabControl2.SelectedTab == null ? null : GetDataGridViewForTab(tabControl2.SelectedTab);
-            if (grid?.DataSource is DataTable table)
+            if (CurrentGrid()?.DataSource is DataTable table)
             {
                 UpdateStatusBar($"{tabControl2.SelectedTab!.Text} 共 {table.Rows.Count} 条数据");
             }
