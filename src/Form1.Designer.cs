@@ -295,7 +295,7 @@ namespace AldaLia
             // 
             this.labelWelcome.Dock = System.Windows.Forms.DockStyle.Fill;
             this.labelWelcome.Name = "labelWelcome";
-            this.labelWelcome.Text = "请点击右上方的 ... 按钮选择服务端目录，程序会自动识别其中的数据库（ApexM2.db、GEEM2.db、HeroDB.MDB 或 cfg_*.xls）。";
+            this.labelWelcome.Text = "请点击上方的 ... 按钮选择服务端目录（或在其左边输入目录后按回车），程序会自动识别其中的数据库（ApexM2.db、GEEM2.db、HeroDB.MDB 或 cfg_*.xls）。";
             this.labelWelcome.TextAlign = System.Drawing.ContentAlignment.MiddleCenter;
             // 
             // tabPage1
