@@ -15,20 +15,13 @@ namespace AldaLia.Tests
             return TestServer.Get<TabPage>(form, page).Controls.OfType<Panel>().Single(p => (string)p.Tag == "ExtensionPanel");
         }
 
-        private static void Select(DataGridView grid, string column, int row)
-        {
-            grid.CurrentCell = grid[column, row];
-            TestServer.Pump(100);
-        }
-
         [Fact]
         public void ChineseBoxSwitchesAllPagesAndIsKeptAfterRestart()
         {
             using var server = new TestServer();
             server.Execute("INSERT INTO StdItems VALUES(20,'魔法戒指',19,0,0,1,2,3,4,0,1,100)");
             var form = server.StartForm();
-            var tabs = TestServer.Get<TabControl>(form, "tabControl2");
-            tabs.SelectedTab = TestServer.Get<TabPage>(form, "tabPage2");
+            TestServer.ShowPage(form, "tabPage2");
 
             TestServer.Get<CheckBox>(form, "checkBox3").Checked = true;
 
@@ -37,9 +30,9 @@ namespace AldaLia.Tests
             Assert.EndsWith("\nJob", TestServer.Get<DataGridView>(form, "dataGridView3").Columns["Job"].HeaderText);
 
             // StdMode 19 relabels AC / MAC of the items page
-            tabs.SelectedTab = TestServer.Get<TabPage>(form, "tabPage1");
+            TestServer.ShowPage(form, "tabPage1");
             var items = TestServer.Get<DataGridView>(form, "dataGridView1");
-            Select(items, "Name", 3);
+            TestServer.Select(items, "Name", 3);
             Assert.Equal("诅咒", items.Columns["MAC"].HeaderText);
 
             form.Close();
@@ -58,7 +51,7 @@ namespace AldaLia.Tests
             var form = server.StartForm();
             var items = TestServer.Get<DataGridView>(form, "dataGridView1");
             TestServer.Get<CheckBox>(form, "checkBox2").Checked = true;
-            Select(items, "Name", 1);
+            TestServer.Select(items, "Name", 1);
 
             var pane = TestServer.AllControls(ExtensionPanel(form, "tabPage1")).OfType<RichTextBox>().Single();
             Assert.Contains("铁剑", pane.Text);
@@ -80,7 +73,7 @@ namespace AldaLia.Tests
             var form = server.StartForm();
             var items = TestServer.Get<DataGridView>(form, "dataGridView1");
             TestServer.Get<CheckBox>(form, "checkBox2").Checked = true;
-            Select(items, "Name", 0);
+            TestServer.Select(items, "Name", 0);
 
             TestServer.Raise(items, "OnCellClick", new DataGridViewCellEventArgs(items.Columns["Need"].Index, 0));
             var button = items.Controls.OfType<Button>().Single(b => b.Text == "...");
@@ -96,8 +89,8 @@ namespace AldaLia.Tests
 
             var row = server.Query("SELECT Need, NeedLevel FROM StdItems WHERE Name='木剑'").Single();
             Assert.Equal(new object[] { 10L, 40L * 65536 + 1 }, row);
-            Select(items, "Name", 1);
-            Select(items, "Name", 0);
+            TestServer.Select(items, "Name", 1);
+            TestServer.Select(items, "Name", 0);
             var pane = TestServer.AllControls(ExtensionPanel(form, "tabPage1")).OfType<RichTextBox>().Single();
             Assert.Contains("特殊条件：佩带需 法师 职业且等级 40", pane.Text);
         }
@@ -114,7 +107,7 @@ namespace AldaLia.Tests
             var form = server.StartForm();
             var items = TestServer.Get<DataGridView>(form, "dataGridView1");
             TestServer.Get<CheckBox>(form, "checkBox2").Checked = true;
-            Select(items, "Name", 3);
+            TestServer.Select(items, "Name", 3);
 
             var jump = TestServer.AllControls(ExtensionPanel(form, "tabPage1")).OfType<Button>().Single(b => b.Text == "跳转触发函数");
             Assert.True(jump.Visible);
@@ -134,10 +127,10 @@ namespace AldaLia.Tests
         {
             using var server = new TestServer();
             var form = server.StartForm();
-            TestServer.Get<TabControl>(form, "tabControl2").SelectedTab = TestServer.Get<TabPage>(form, "tabPage2");
+            TestServer.ShowPage(form, "tabPage2");
             var monsters = TestServer.Get<DataGridView>(form, "dataGridView2");
             TestServer.Get<CheckBox>(form, "checkBoxMonsterEdit").Checked = true;
-            Select(monsters, "Name", 1);
+            TestServer.Select(monsters, "Name", 1);
 
             var pane = TestServer.Field<RichTextBox>(form.GetMonsterDropPanel(), "_filterEditTextBox");
             Assert.Contains("生命值: 20", pane.Text);
@@ -159,10 +152,10 @@ namespace AldaLia.Tests
             Directory.CreateDirectory(monItems);
             File.WriteAllText(Path.Combine(monItems, "鸡.txt"), "1/10 金币 100\r\n1/100 木剑\r\n#CHILD 1/1 [\\宝箱.txt]\r\n", gbk);
             var form = server.StartForm();
-            TestServer.Get<TabControl>(form, "tabControl2").SelectedTab = TestServer.Get<TabPage>(form, "tabPage2");
+            TestServer.ShowPage(form, "tabPage2");
             var monsters = TestServer.Get<DataGridView>(form, "dataGridView2");
             TestServer.Get<CheckBox>(form, "checkBoxDropRate").Checked = true;
-            Select(monsters, "Name", 0);
+            TestServer.Select(monsters, "Name", 0);
 
             var panel = form.GetMonsterDropPanel();
             var drops = TestServer.Field<RichTextBox>(panel, "_dropTextBox");
@@ -171,8 +164,8 @@ namespace AldaLia.Tests
             // 格式规范 aligns the rates
             var format = TestServer.Field<CheckBox>(panel, "_formatCheckBox");
             format.Checked = false;
-            Select(monsters, "Name", 1);
-            Select(monsters, "Name", 0);
+            TestServer.Select(monsters, "Name", 1);
+            TestServer.Select(monsters, "Name", 0);
             Assert.Contains("1/10 金币", drops.Text);
             format.Checked = true;
             Assert.Matches(@"1/10 {2,}金币", drops.Text);
@@ -190,7 +183,7 @@ namespace AldaLia.Tests
             Assert.Contains("1/1 新增爆率", File.ReadAllText(Path.Combine(monItems, "鸡.txt"), gbk));
 
             // a monster without a file offers 创建爆率
-            Select(monsters, "Name", 1);
+            TestServer.Select(monsters, "Name", 1);
             var create = TestServer.AllControls(panel).OfType<Button>().Single(b => b.Text == "创建爆率");
             Assert.True(create.Visible);
             server.Run(() => create.PerformClick());
@@ -203,25 +196,24 @@ namespace AldaLia.Tests
             using var server = new TestServer();
             server.Execute("INSERT INTO Monster VALUES('自定义怪',155,156,10,50,300,0,0,0,0,1)");
             var form = server.StartForm();
-            TestServer.Get<TabControl>(form, "tabControl2").SelectedTab = TestServer.Get<TabPage>(form, "tabPage2");
+            TestServer.ShowPage(form, "tabPage2");
             var monsters = TestServer.Get<DataGridView>(form, "dataGridView2");
             TestServer.Get<CheckBox>(form, "checkBoxMonsterEdit").Checked = true;
             var panel = form.GetMonsterDropPanel();
-            string[] Names() => monsters.Rows.Cast<DataGridViewRow>().Where(r => r.Visible).Select(r => (string)r.Cells["Name"].Value).ToArray();
 
             panel.Controls.Find("hpMinTextBox", true).Single().Text = "10";
             panel.Controls.Find("hpMaxTextBox", true).Single().Text = "100";
             TestServer.AllControls(panel).OfType<Button>().Single(b => b.Text == "应用筛选").PerformClick();
             TestServer.Pump();
-            Assert.Equal(new[] { "鹿" }, Names());
+            Assert.Equal(new[] { "鹿" }, TestServer.VisibleNames(monsters));
 
             TestServer.AllControls(panel).OfType<Button>().Single(b => b.Text == "清除筛选").PerformClick();
             TestServer.Pump();
-            Assert.Equal(3, Names().Length);
+            Assert.Equal(3, TestServer.VisibleNames(monsters).Length);
 
             ((CheckBox)panel.Controls.Find("customMonsterCheckBox", true).Single()).Checked = true;
             TestServer.Pump();
-            Assert.Equal(new[] { "自定义怪" }, Names());
+            Assert.Equal(new[] { "自定义怪" }, TestServer.VisibleNames(monsters));
         }
 
         [Fact]
@@ -229,21 +221,17 @@ namespace AldaLia.Tests
         {
             using var server = new TestServer();
             var form = server.StartForm();
-            TestServer.Get<TabControl>(form, "tabControl2").SelectedTab = TestServer.Get<TabPage>(form, "tabPage3");
+            TestServer.ShowPage(form, "tabPage3");
             var magic = TestServer.Get<DataGridView>(form, "dataGridView3");
             TestServer.Get<CheckBox>(form, "checkBox6").Checked = true;
-            Select(magic, "MagName", 1);
+            TestServer.Select(magic, "MagName", 1);
 
             var levels = TestServer.AllControls(ExtensionPanel(form, "tabPage3")).OfType<DataGridView>().Single();
             Assert.Equal(15, levels.Rows.Count);
             Assert.Equal("11", levels["RequiredLevel", 1].Value?.ToString());
             Assert.Equal("200", levels["RequiredExp", 1].Value?.ToString());
 
-            levels.CurrentCell = levels["RequiredLevel", 1];
-            levels.BeginEdit(true);
-            levels.EditingControl.Text = "12";
-            levels.EndEdit();
-            TestServer.Pump();
+            TestServer.EditCell(levels, "RequiredLevel", 1, "12");
 
             Assert.Equal(12L, server.Query("SELECT NeedL2 FROM Magic WHERE MagName='治愈术'").Single()[0]);
         }

@@ -82,11 +82,11 @@ namespace AldaLia.Tests
 
             TestServer.Get<TextBox>(form, "textBox2").Text = "铁剑";
             TestServer.Pump();
-            Assert.Equal(new object[] { "铁剑" }, grid.Rows.Cast<DataGridViewRow>().Where(r => r.Visible).Select(r => r.Cells["Name"].Value));
+            Assert.Equal(new[] { "铁剑" }, TestServer.VisibleNames(grid));
 
             TestServer.Get<Button>(form, "button5").PerformClick();
             TestServer.Pump();
-            Assert.Equal(3, grid.Rows.Cast<DataGridViewRow>().Count(r => r.Visible));
+            Assert.Equal(3, TestServer.VisibleNames(grid).Length);
         }
 
         [Fact]

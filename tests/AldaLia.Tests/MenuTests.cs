@@ -18,11 +18,6 @@ namespace AldaLia.Tests
             TestServer.Pump();
         }
 
-        private static string[] VisibleNames(DataGridView grid, string column = "Name")
-        {
-            return grid.Rows.Cast<DataGridViewRow>().Where(r => r.Visible).Select(r => r.Cells[column].Value?.ToString() ?? "").ToArray();
-        }
-
         [Fact]
         public void TemplateMonsterAndSkillAreInsertedAndSaved()
         {
@@ -30,11 +25,10 @@ namespace AldaLia.Tests
             server.Execute("ALTER TABLE Monster ADD COLUMN Appr INTEGER; ALTER TABLE Magic ADD COLUMN EffectType INTEGER");
             var form = server.StartForm();
 
-            var tabs = TestServer.Get<TabControl>(form, "tabControl2");
-            tabs.SelectedTab = TestServer.Get<TabPage>(form, "tabPage2");
+            TestServer.ShowPage(form, "tabPage2");
             server.Run(() => Click(form, "insertMonsterMenuItem"));
             server.Run(() => TestServer.Get<Button>(form, "btnMonsterSave").PerformClick());
-            tabs.SelectedTab = TestServer.Get<TabPage>(form, "tabPage3");
+            TestServer.ShowPage(form, "tabPage3");
             server.Run(() => Click(form, "insertSkillMenuItem"));
             server.Run(() => TestServer.Get<Button>(form, "btnMagicSave").PerformClick());
 
@@ -51,10 +45,10 @@ namespace AldaLia.Tests
             var items = TestServer.Get<DataGridView>(form, "dataGridView1");
 
             server.Run(() => Click(form, "duplicateMenuItem"));
-            Assert.Equal(new[] { "铁剑", "铁剑" }, VisibleNames(items));
+            Assert.Equal(new[] { "铁剑", "铁剑" }, TestServer.VisibleNames(items));
 
             server.Run(() => Click(form, "duplicateMenuItem"));
-            Assert.Equal(4, VisibleNames(items).Length);
+            Assert.Equal(4, TestServer.VisibleNames(items).Length);
         }
 
         [Fact]
@@ -80,7 +74,7 @@ namespace AldaLia.Tests
             Assert.True(refused);
             Assert.Contains(server.Messages, m => m.StartsWith("成功: 数据导入成功"));
             Assert.Equal(800L, server.Query("SELECT Price FROM StdItems WHERE Name='银剑'").Single()[0]);
-            Assert.Contains("青铜剑", VisibleNames(TestServer.Get<DataGridView>(form, "dataGridView1")));
+            Assert.Contains("青铜剑", TestServer.VisibleNames(TestServer.Get<DataGridView>(form, "dataGridView1")));
         }
 
         [Fact]
@@ -160,20 +154,15 @@ namespace AldaLia.Tests
             Assert.Equal(10, ConfigurationManager.GetSetting("AutoBackup_OperationThreshold", 0));
 
             // ten saves: levels edited in the magic pane
-            TestServer.Get<TabControl>(form, "tabControl2").SelectedTab = TestServer.Get<TabPage>(form, "tabPage3");
+            TestServer.ShowPage(form, "tabPage3");
             TestServer.Get<CheckBox>(form, "checkBox6").Checked = true;
             var magic = TestServer.Get<DataGridView>(form, "dataGridView3");
-            magic.CurrentCell = magic["MagName", 0];
-            TestServer.Pump();
+            TestServer.Select(magic, "MagName", 0);
             var levels = TestServer.AllControls(form).OfType<DataGridView>().Single(g => g.Columns.Contains("RequiredLevel"));
             for (int i = 0; i < 10; i++)
             {
                 Assert.False(Directory.Exists(backups) && Directory.GetDirectories(backups, "自动_*").Any());
-                levels.CurrentCell = levels["RequiredLevel", 0];
-                levels.BeginEdit(true);
-                levels.EditingControl.Text = (20 + i).ToString();
-                levels.EndEdit();
-                TestServer.Pump(50);
+                TestServer.EditCell(levels, "RequiredLevel", 0, (20 + i).ToString());
             }
             Assert.Equal(29L, server.Query("SELECT NeedL1 FROM Magic WHERE MagID=1").Single()[0]);
             Assert.Single(Directory.GetDirectories(backups, "自动_*"));

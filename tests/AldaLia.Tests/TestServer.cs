@@ -135,6 +135,33 @@ namespace AldaLia.Tests
             return (T)form.Controls.Find(name, true).Single();
         }
 
+        /// <summary>Brings one of Form1's pages (tabPage1/2/3) to the front, as a click on its tab would.</summary>
+        public static void ShowPage(Form form, string page)
+        {
+            Get<TabControl>(form, "tabControl2").SelectedTab = Get<TabPage>(form, page);
+        }
+
+        public static void Select(DataGridView grid, string column, int row)
+        {
+            grid.CurrentCell = grid[column, row];
+            Pump(100);
+        }
+
+        /// <summary>Types a new value into a grid cell and leaves it, as a user would.</summary>
+        public static void EditCell(DataGridView grid, string column, int row, string text)
+        {
+            grid.CurrentCell = grid[column, row];
+            grid.BeginEdit(true);
+            grid.EditingControl.Text = text;
+            grid.EndEdit();
+            Pump(50);
+        }
+
+        public static string[] VisibleNames(DataGridView grid, string column = "Name")
+        {
+            return grid.Rows.Cast<DataGridViewRow>().Where(r => r.Visible).Select(r => r.Cells[column].Value?.ToString() ?? "").ToArray();
+        }
+
         public static T Field<T>(object target, string name)
         {
             var type = target as Type ?? target.GetType();

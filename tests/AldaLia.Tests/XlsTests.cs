@@ -97,11 +97,10 @@ namespace AldaLia.Tests
             System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
             File.WriteAllText(Path.Combine(monItems, "鹿.txt"), "1/5 鹿角\r\n", System.Text.Encoding.GetEncoding("GBK"));
             var form = StartXls(server);
-            TestServer.Get<TabControl>(form, "tabControl2").SelectedTab = TestServer.Get<TabPage>(form, "tabPage2");
+            TestServer.ShowPage(form, "tabPage2");
             TestServer.Get<CheckBox>(form, "checkBoxDropRate").Checked = true;
             var monsters = TestServer.Get<DataGridView>(form, "dataGridView2");
-            monsters.CurrentCell = monsters["Name", 1];
-            TestServer.Pump();
+            TestServer.Select(monsters, "Name", 1);
 
             Assert.Contains("鹿角", TestServer.Field<RichTextBox>(form.GetMonsterDropPanel(), "_dropTextBox").Text);
         }
