@@ -115,6 +115,11 @@ namespace AldaLia
             grid.AutoGenerateColumns = true;
             grid.DataSource = dataTable;
             ColumnWidthManager.SetupColumnWidths(grid, tableName);
+            // rowid 由数据库分配（从不插入或更新），不可编辑：空的 rowid 在 Mono 下无法提交，会挡住对其他单元格的编辑
+            if (grid.Columns.Contains("rowid"))
+            {
+                grid.Columns["rowid"].ReadOnly = true;
+            }
             if (useChinese)
             {
                 ChineseToggleManager.ToggleChinese(true, tableName, page);

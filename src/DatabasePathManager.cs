@@ -182,7 +182,19 @@ namespace AldaLia
                 }
                 else
                 {
-                    // 数据库类型不匹配，尝试在子目录中搜索
+                    // 数据库类型不匹配：先在目录中找单选按钮自己的数据库文件
+                    string? ownDbPath = FindDatabaseFile(currentDir, GetDatabaseFileName(dbType));
+                    if (ownDbPath != null)
+                    {
+                        if (databaseControls != null)
+                        {
+                            DatabaseOperationManager.LoadDatabaseData(ownDbPath, databaseControls, dbType);
+                        }
+
+                        return true; // 允许选中状态改变
+                    }
+
+                    // 仍未找到，尝试在子目录中搜索
                     var (subFound, subDbPath, subDbType) = DatabasePathHelper.SearchDatabaseInSubdirectories(currentDir, 3);
 
                     bool subDbTypeMatches = string.Equals(subDbType, dbType, StringComparison.OrdinalIgnoreCase) ||

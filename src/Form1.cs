@@ -119,10 +119,13 @@ namespace AldaLia
             exitMenuItem.Click += (s, e) => Close();
             insertMonsterMenuItem.Click += (s, e) => DatabaseCrudManager.InsertCustomMonster(dataGridView2);
             insertSkillMenuItem.Click += (s, e) => DatabaseCrudManager.InsertCustomSkill(dataGridView3);
+            // 菜单只有一个选中状态：应用到所有页，使各页与菜单一致
             duplicateMenuItem.CheckedChanged += (s, e) =>
             {
-                var grid = CurrentGrid();
-                if (grid != null) DuplicateFilterManager.ApplyDuplicateFilter(grid, duplicateMenuItem.Checked);
+                foreach (var grid in new[] { dataGridView1, dataGridView2, dataGridView3 })
+                {
+                    DuplicateFilterManager.ApplyDuplicateFilter(grid, duplicateMenuItem.Checked);
+                }
             };
             backupMenuItem.Click += (s, e) => DatabaseBackupManager.BackupDatabase(_databasePath, this, false, false, _currentDbType);
             restoreMenuItem.Click += (s, e) =>

@@ -57,9 +57,10 @@ namespace AldaLia.Tests
             var grid = TestServer.Get<DataGridView>(form, "dataGridView1");
 
             server.Run(() => TestServer.Get<Button>(form, "btnItemsAdd").PerformClick());
+            TestServer.EditCell(grid, "Name", grid.CurrentCell.RowIndex, "金剑");
             server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
             Assert.Equal(4L, server.Query("SELECT COUNT(*) FROM StdItems").Single()[0]);
-            Assert.Single(server.Query("SELECT Idx FROM StdItems WHERE Name='新增数据'"));
+            Assert.Single(server.Query("SELECT Idx FROM StdItems WHERE Name='金剑'"));
 
             grid.ClearSelection();
             grid.Rows[0].Cells["Name"].Selected = true;
@@ -102,17 +103,28 @@ namespace AldaLia.Tests
         }
 
         [Fact]
-        public void RadioForAnAbsentDatabaseIsRefused()
+        public void RadiosLoadTheirOwnDatabaseAndAnAbsentOneIsRefused()
         {
             using var server = new TestServer();
-            var form = server.StartForm(remember: false);
-            TestServer.Get<TextBox>(form, "textBox1").Text = server.Root;
+            System.IO.File.Copy(server.DbPath, System.IO.Path.Combine(server.Root, "Mud2", "DB", "GEEM2.DB"));
+            server.Execute("DELETE FROM StdItems WHERE Idx=9");
+            var form = server.StartForm();
+            var grid = TestServer.Get<DataGridView>(form, "dataGridView1");
             var geem2 = TestServer.Get<RadioButton>(form, "radioButton2");
 
             server.Run(() => geem2.PerformClick());
+            Assert.True(geem2.Checked);
+            Assert.Equal(3, grid.Rows.Count);
+            Assert.Contains("GEEM2", form.Text);
 
-            Assert.False(geem2.Checked);
-            Assert.Single(TestServer.Get<TabControl>(form, "tabControl2").TabPages);
+            server.Run(() => TestServer.Get<RadioButton>(form, "radioButton1").PerformClick());
+            Assert.Equal(2, grid.Rows.Count);
+            Assert.Contains("ApexM2", form.Text);
+
+            var mdb = TestServer.Get<RadioButton>(form, "radioButton3");
+            server.Run(() => mdb.PerformClick());
+            Assert.False(mdb.Checked);
+            Assert.True(TestServer.Get<RadioButton>(form, "radioButton1").Checked);
             Assert.Contains(server.Messages, m => m.StartsWith("未找到数据库"));
         }
 

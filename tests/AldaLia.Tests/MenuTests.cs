@@ -47,8 +47,11 @@ namespace AldaLia.Tests
             server.Run(() => Click(form, "duplicateMenuItem"));
             Assert.Equal(new[] { "铁剑", "铁剑" }, TestServer.VisibleNames(items));
 
+            // unchecked on another page: every page shows all rows again
+            TestServer.ShowPage(form, "tabPage3");
             server.Run(() => Click(form, "duplicateMenuItem"));
             Assert.Equal(4, TestServer.VisibleNames(items).Length);
+            Assert.Equal(2, TestServer.VisibleNames(TestServer.Get<DataGridView>(form, "dataGridView3"), "MagName").Length);
         }
 
         [Fact]
