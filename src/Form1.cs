@@ -104,8 +104,17 @@ namespace AldaLia
                     CellButtonHandler.ShowCellButton(dataGridView1, e.RowIndex, e.ColumnIndex);
                 }
             };
-            dataGridView1.SelectionChanged += (s, e) => DynamicFieldNameManager.UpdateFieldNamesBasedOnStdMode(dataGridView1,
-                DynamicFieldNameManager.GetStdModeFromSelectedRow(dataGridView1), DynamicFieldNameManager.GetChineseToggleState(this));
+            dataGridView1.SelectionChanged += (s, e) =>
+            {
+                // 先恢复普通中文列名，再按所选行的 StdMode 显示特殊列名
+                bool useChinese = DynamicFieldNameManager.GetChineseToggleState(this);
+                if (useChinese)
+                {
+                    ChineseToggleManager.ToggleChinese(true, "StdItems", tabPage1);
+                }
+                DynamicFieldNameManager.UpdateFieldNamesBasedOnStdMode(dataGridView1,
+                    DynamicFieldNameManager.GetStdModeFromSelectedRow(dataGridView1), useChinese);
+            };
 
             // 当前表格的首行 / 上一行 / 下一行 / 末行
             buttonTop.Click += (s, e) => CurrentNavigation()?.NavigateToTop();

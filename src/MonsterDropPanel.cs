@@ -520,8 +520,8 @@ namespace AldaLia
                 
                 if (dataGridView != null && _filterEditTextBox != null)
                 {
-                    // 包含FilterEditTextBox的容器Panel
-                    var contentPanel = _filterEditTextBox.Parent as Panel;
+                    // 主容器Panel：包含FilterEditTextBox所在的内容容器和“当前怪物”标签
+                    var contentPanel = _filterEditTextBox.Parent?.Parent as Panel;
                     
                     // 绑定筛选功能
                     _monsterEditSelectionHandler.BindMonsterSelectionEvents(

@@ -34,6 +34,9 @@ namespace AldaLia.Tests
             var items = TestServer.Get<DataGridView>(form, "dataGridView1");
             TestServer.Select(items, "Name", 3);
             Assert.Equal("诅咒", items.Columns["MAC"].HeaderText);
+            // a StdMode without special names shows the normal names again
+            TestServer.Select(items, "Name", 0);
+            Assert.EndsWith("\nMAC", items.Columns["MAC"].HeaderText);
 
             form.Close();
             var again = server.StartForm();
@@ -134,6 +137,7 @@ namespace AldaLia.Tests
 
             var pane = TestServer.Field<RichTextBox>(form.GetMonsterDropPanel(), "_filterEditTextBox");
             Assert.Contains("生命值: 20", pane.Text);
+            Assert.Contains(pane.Parent!.Parent!.Controls.OfType<RichTextBox>(), b => b.Text == "当前怪物：鹿");
             TestServer.ClickText(pane, pane.Text.IndexOf("8", pane.Text.IndexOf("经验")));
             var editor = TestServer.Field<TextBox>(typeof(InlineEditingExtension), "_editingTextBox");
             editor.Text = "99";
