@@ -2497,6 +2497,8 @@ namespace AldaLia
                 {
                     basePathFromRelative = basePathFromRelative.Substring(1);
                 }
+                // 链接中的反斜杠换成本系统的路径分隔符
+                basePathFromRelative = basePathFromRelative.Replace('\\', Path.DirectorySeparatorChar);
                 
                 // 从数据库路径构建完整路径
                 var basePath = Path.Combine(_basePath, "Mir200", "Envir", "QuestDiary");

@@ -154,7 +154,7 @@ namespace AldaLia.Tests
             var gbk = Encoding.GetEncoding("GBK");
             var monItems = Path.Combine(server.Root, "Mir200", "Envir", "MonItems");
             Directory.CreateDirectory(monItems);
-            File.WriteAllText(Path.Combine(monItems, "鸡.txt"), "1/10 金币 100\r\n1/100 木剑\r\n#CHILD 1/1 [\\宝箱.txt]\r\n", gbk);
+            File.WriteAllText(Path.Combine(monItems, "鸡.txt"), "1/10 金币 100\r\n1/100 木剑\r\n#CHILD 1/1 [\\掉落\\宝箱.txt]\r\n", gbk);
             var form = server.StartForm();
             TestServer.ShowPage(form, "tabPage2");
             var monsters = TestServer.Get<DataGridView>(form, "dataGridView2");
@@ -174,9 +174,9 @@ namespace AldaLia.Tests
             format.Checked = true;
             Assert.Matches(@"1/10 {2,}金币", drops.Text);
 
-            // a [\x.txt] link is a file under QuestDiary: missing, it is offered and created there
+            // a [\掉落\x.txt] link is a file under QuestDiary, with this system's separator: missing, it is offered and created there
             server.Run(() => TestServer.ClickText(drops, drops.Text.IndexOf("宝箱")));
-            var linked = Path.Combine(server.Root, "Mir200", "Envir", "QuestDiary", "宝箱.txt");
+            var linked = Path.Combine(server.Root, "Mir200", "Envir", "QuestDiary", "掉落", "宝箱.txt");
             Assert.Contains(server.Messages, m => m.StartsWith("文件不存在: 文件不存在:\n" + linked));
             Assert.True(File.Exists(linked));
 
