@@ -536,6 +536,11 @@ namespace AldaLia
                 // 批量执行插入
                 foreach (var record in records)
                 {
+                    // 本条记录没有的字段写入 NULL，不沿用上一条记录的值
+                    foreach (SqliteParameter parameter in command.Parameters)
+                    {
+                        parameter.Value = DBNull.Value;
+                    }
                     foreach (var kvp in record)
                     {
                         command.Parameters[$"@{kvp.Key}"].Value = kvp.Value ?? DBNull.Value;

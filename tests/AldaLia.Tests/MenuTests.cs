@@ -59,7 +59,7 @@ namespace AldaLia.Tests
         {
             using var server = new TestServer();
             var csv = Path.Combine(server.Root, "items.csv");
-            File.WriteAllText(csv, "Idx,Name,StdMode,Price\r\n20,青铜剑,5,500\r\n21,银剑,5,800\r\n", new UTF8Encoding(false));
+            File.WriteAllText(csv, "Idx,Name,StdMode,Price\r\n20,青铜剑,5,500\r\n21,银剑,5,\r\n", new UTF8Encoding(false));
             var form = server.StartForm();
 
             bool refused = false;
@@ -76,7 +76,9 @@ namespace AldaLia.Tests
 
             Assert.True(refused);
             Assert.Contains(server.Messages, m => m.StartsWith("成功: 数据导入成功"));
-            Assert.Equal(800L, server.Query("SELECT Price FROM StdItems WHERE Name='银剑'").Single()[0]);
+            Assert.Equal(500L, server.Query("SELECT Price FROM StdItems WHERE Name='青铜剑'").Single()[0]);
+            // a blank field is NULL, not the row above's value
+            Assert.Equal(DBNull.Value, server.Query("SELECT Price FROM StdItems WHERE Name='银剑'").Single()[0]);
             Assert.Contains("青铜剑", TestServer.VisibleNames(TestServer.Get<DataGridView>(form, "dataGridView1")));
         }
 
