@@ -182,7 +182,7 @@ namespace AldaLia
                 }
 
                 // 执行轻量级备份（静默模式）- 传递自动备份标识
-                if (DatabaseBackupManager.BackupDatabase(_currentDatabasePath, _parentForm, true, true, _currentDatabaseType))
+                if (DatabaseBackupManager.BackupDatabase(_currentDatabasePath, _parentForm, true, true, _currentDatabaseType, MaxBackupCount))
                 {
                     // The time and the count only change when the backup reports success, so
                     // failed attempts do not reset the guard.

@@ -100,7 +100,7 @@ namespace AldaLia
         /// <summary>
         /// 备份数据库
         /// </summary>
-        public static bool BackupDatabase(string databasePath, Form parentForm = null, bool silent = false, bool isAutoBackup = false, string dbType = null)
+        public static bool BackupDatabase(string databasePath, Form parentForm = null, bool silent = false, bool isAutoBackup = false, string dbType = null, int keepCount = 30)
         {
             try
             {
@@ -220,18 +220,18 @@ namespace AldaLia
                     }
                 }
 
-                // 删除旧的备份（保留最近30个备份）
+                // 删除旧的备份（保留最近keepCount个备份，默认30个）
                 if (isXls)
                 {
                     // Cleanup happens after a successful copy, so a failed backup never triggers
                     // deletions. The file name passed for MDB is not used by CleanOldBackups; only
                     // the folder prefix and creation time decide what is kept.
-                    CleanOldBackups(backupDir, null, 30);
+                    CleanOldBackups(backupDir, null, keepCount);
                 }
                 else
                 {
                     string fileName = Path.GetFileName(databasePath);
-                    CleanOldBackups(backupDir, fileName, 30);
+                    CleanOldBackups(backupDir, fileName, keepCount);
                 }
 
                 return true;

@@ -597,6 +597,9 @@ namespace AldaLia
                     // 保存成功后接受所有更改
                     dataTable.AcceptChanges();
 
+                    // 记录保存操作以备份自动保存计数
+                    RecordSaveOperationForBackup();
+
                     MessageBox.Show($"{GetTableDisplayName(tableName)}数据已成功保存到数据库", "保存成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
                 else

@@ -152,25 +152,41 @@ namespace AldaLia.Tests
             {
                 TestServer.Field<CheckBox>(dialog, "chkOperationBackup").Checked = true;
                 TestServer.Field<ComboBox>(dialog, "cmbOperationCount").SelectedIndex = 0;
+                TestServer.Field<ComboBox>(dialog, "cmbMaxBackup").SelectedIndex = 0;
                 TestServer.Field<Button>(dialog, "btnOK").PerformClick();
                 if (!dialog.IsDisposed) dialog.Close();
             });
             Assert.True(ConfigurationManager.GetSetting("AutoBackup_OperationEnabled", false));
             Assert.Equal(10, ConfigurationManager.GetSetting("AutoBackup_OperationThreshold", 0));
 
-            // ten saves: levels edited in the magic pane
+            // six older automatic backups: with 5个 kept, the oldest go
+            for (int i = 0; i < 6; i++)
+            {
+                var old = Directory.CreateDirectory(Path.Combine(backups, "自动_old" + i)).FullName;
+                Directory.SetLastWriteTime(old, new DateTime(2020, 1, 1 + i));
+            }
+
+            // ten saves: five with the items page's 保存, five levels edited in the magic pane
+            var items = TestServer.Get<DataGridView>(form, "dataGridView1");
+            for (int i = 0; i < 5; i++)
+            {
+                ((DataTable)items.DataSource).Rows[0]["Price"] = 200 + i;
+                server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
+            }
             TestServer.ShowPage(form, "tabPage3");
             TestServer.Get<CheckBox>(form, "checkBox6").Checked = true;
             var magic = TestServer.Get<DataGridView>(form, "dataGridView3");
             TestServer.Select(magic, "MagName", 0);
             var levels = TestServer.AllControls(form).OfType<DataGridView>().Single(g => g.Columns.Contains("RequiredLevel"));
-            for (int i = 0; i < 10; i++)
+            for (int i = 0; i < 5; i++)
             {
-                Assert.False(Directory.Exists(backups) && Directory.GetDirectories(backups, "自动_*").Any());
+                Assert.Equal(6, Directory.GetDirectories(backups, "自动_*").Length);
                 TestServer.EditCell(levels, "RequiredLevel", 0, (20 + i).ToString());
             }
-            Assert.Equal(29L, server.Query("SELECT NeedL1 FROM Magic WHERE MagID=1").Single()[0]);
-            Assert.Single(Directory.GetDirectories(backups, "自动_*"));
+            Assert.Equal(24L, server.Query("SELECT NeedL1 FROM Magic WHERE MagID=1").Single()[0]);
+            var kept = Directory.GetDirectories(backups, "自动_*").Select(Path.GetFileName).ToList();
+            Assert.Equal(5, kept.Count);
+            Assert.Single(kept, k => !k.StartsWith("自动_old"));
         }
 
         [Fact]
