@@ -162,6 +162,8 @@ namespace AldaLia
                 WrapMode = DataGridViewTriState.True,
                 Padding = new Padding(3, 2, 3, 2)
             };
+            // 行高至少容纳一行带内边距的文字（Mono 不支持 AutoSizeRowsMode，行保持默认高度时文字画不出来）
+            dataGridView.RowTemplate.Height = dataGridView.DefaultCellStyle.Font.Height + dataGridView.DefaultCellStyle.Padding.Vertical + 10;
 
             dataGridView.AlternatingRowsDefaultCellStyle = new DataGridViewCellStyle
             {
