@@ -861,10 +861,9 @@ namespace AldaLia
                 // lower-cased.
                 var columnDict = columns.ToDictionary(c => c.Name.ToLower(), c => c);
                 
-                // The loop is capped at the column count, so header fields beyond that position
-                // are ignored. A header name that matches no column gets no entry, and that field
-                // is dropped from every row.
-                for (int i = 0; i < parseResult.Headers.Count && i < columns.Count; i++)
+                // Each header field is matched to a column by name, whatever its position. A header
+                // name that matches no column gets no entry, and that field is dropped from every row.
+                for (int i = 0; i < parseResult.Headers.Count; i++)
                 {
                     var headerName = parseResult.Headers[i].Trim().ToLower();
                     if (columnDict.TryGetValue(headerName, out var columnInfo))

@@ -59,7 +59,9 @@ namespace AldaLia.Tests
         {
             using var server = new TestServer();
             var csv = Path.Combine(server.Root, "items.csv");
-            File.WriteAllText(csv, "Idx,Name,StdMode,Price\r\n20,青铜剑,5,500\r\n21,银剑,5,\r\n", new UTF8Encoding(false));
+            // the export's shape: the grid's rowid first, one field more than the table, Price last
+            File.WriteAllText(csv, "rowid,Idx,Name,StdMode,Shape,AniCount,AC,AC2,MAC,MAC2,Need,NeedLevel,Price\r\n" +
+                "4,20,青铜剑,5,0,0,0,0,0,0,0,0,500\r\n5,21,银剑,5,0,0,0,0,0,0,0,0,\r\n", new UTF8Encoding(false));
             var form = server.StartForm();
 
             bool refused = false;
