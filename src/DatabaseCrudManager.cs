@@ -1141,6 +1141,29 @@ namespace AldaLia
                 whereConditions[primaryKeyColumn] = currentKeyValue;
             }
 
+            // A row added and saved in this session has no key yet; it is found as DeleteRowWithAdapter finds it
+            object keyValue = whereConditions[primaryKeyColumn];
+            if (keyValue == null || keyValue == DBNull.Value || string.IsNullOrEmpty(keyValue.ToString()))
+            {
+                whereConditions.Clear();
+                long? rowId = (_currentAdapter as SqliteAdapter)?.GetRowIdByAllFields(tableName, row);
+                if (rowId.HasValue)
+                {
+                    whereConditions["ROWID"] = rowId.Value;
+                }
+                else
+                {
+                    foreach (DataColumn column in row.Table.Columns)
+                    {
+                        object originalValue = row[column, DataRowVersion.Original];
+                        if (originalValue != DBNull.Value && !string.IsNullOrEmpty(originalValue.ToString()))
+                        {
+                            whereConditions[column.ColumnName] = originalValue;
+                        }
+                    }
+                }
+            }
+
             // 定义在UPDATE时应该跳过的只读字段（主键和ROWID）
             HashSet<string> readOnlyColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {

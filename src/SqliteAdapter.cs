@@ -619,6 +619,10 @@ namespace AldaLia
 
                 foreach (DataColumn col in row.Table.Columns)
                 {
+                    // the grid's rowid column is the one being looked for, not a field to match
+                    if (col.ColumnName.Equals("rowid", StringComparison.OrdinalIgnoreCase))
+                        continue;
+
                     // 获取原始值（修改前的值）
                     object? originalValue;
                     try

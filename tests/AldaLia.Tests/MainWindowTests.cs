@@ -57,10 +57,16 @@ namespace AldaLia.Tests
             var grid = TestServer.Get<DataGridView>(form, "dataGridView1");
 
             server.Run(() => TestServer.Get<Button>(form, "btnItemsAdd").PerformClick());
-            TestServer.EditCell(grid, "Name", grid.CurrentCell.RowIndex, "金剑");
+            int added = grid.CurrentCell.RowIndex;
+            TestServer.EditCell(grid, "Name", added, "金剑");
             server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
             Assert.Equal(4L, server.Query("SELECT COUNT(*) FROM StdItems").Single()[0]);
             Assert.Single(server.Query("SELECT Idx FROM StdItems WHERE Name='金剑'"));
+
+            // a later edit of that row, whose rowid cell is still empty, reaches the file too
+            TestServer.EditCell(grid, "Price", added, "55");
+            server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
+            Assert.Equal(55L, server.Query("SELECT Price FROM StdItems WHERE Name='金剑'").Single()[0]);
 
             grid.ClearSelection();
             grid.Rows[0].Cells["Name"].Selected = true;
