@@ -1607,13 +1607,13 @@ namespace AldaLia
                     foreach (var kvp in _attributeIdToFieldName)
                     {
                         string fieldName = kvp.Value;
-                        if (dataTable.Columns.Contains(fieldName))
+                        // a field that is a real sheet column (cfg_monster's SPEED, HIT) is saved to its own cell
+                        if (dataTable.Columns.Contains(fieldName) && !columnIndexMap.ContainsKey(fieldName))
                         {
                             // Attribute columns are int-typed, so each one that exists yields a
-                            // value, often "0". As a result, every present attribute column
-                            // contributes a block to the rebuilt text.
+                            // value, often "0"; zero values get no block, as in BuildAttributeField.
                             string attrValue = sourceRow[fieldName]?.ToString() ?? "0";
-                            if (!string.IsNullOrWhiteSpace(attrValue))
+                            if (!string.IsNullOrWhiteSpace(attrValue) && attrValue != "0")
                             {
                                 attrValues[fieldName] = attrValue;
                             }
@@ -1639,7 +1639,7 @@ namespace AldaLia
                 foreach (DataColumn col in dataTable.Columns)
                 {
                     // 跳过已经处理过的attribute相关字段
-                    if (_attributeIdToFieldName.ContainsValue(col.ColumnName))
+                    if (_attributeIdToFieldName.ContainsValue(col.ColumnName) && !columnIndexMap.ContainsKey(col.ColumnName))
                         continue;
 
                     if (columnIndexMap.ContainsKey(col.ColumnName))

@@ -47,7 +47,9 @@ namespace AldaLia.Tests
             iron["DC2"] = 11;
             server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
             Assert.Equal("999", XlsServer.Cell(server, "cfg_item.xls", 1, "Price"));
-            Assert.Contains("3#4#11", XlsServer.Cell(server, "cfg_item.xls", 1, "Attribute"));
+            Assert.Equal("3#3#5|3#4#11|", XlsServer.Cell(server, "cfg_item.xls", 1, "Attribute"));
+            // an untouched row keeps its Attribute, with no zero blocks added
+            Assert.Equal("3#3#2|3#4#5|", XlsServer.Cell(server, "cfg_item.xls", 0, "Attribute"));
 
             server.Run(() => TestServer.Get<Button>(form, "btnItemsAdd").PerformClick());
             server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
@@ -58,6 +60,14 @@ namespace AldaLia.Tests
             server.Run(() => TestServer.Get<Button>(form, "btnItemsDelete").PerformClick());
             Assert.Equal(2, XlsServer.RowCount(server, "cfg_item.xls"));
             Assert.NotEqual("木剑", XlsServer.Cell(server, "cfg_item.xls", 0, "Name"));
+
+            // cfg_monster's real SPEED column is saved to its own cell, not into Attribute
+            var deer = ((DataTable)TestServer.Get<DataGridView>(form, "dataGridView2").DataSource).Rows.Cast<DataRow>().Single(r => (string)r["Name"] == "鹿");
+            deer["SPEED"] = 20;
+            TestServer.ShowPage(form, "tabPage2");
+            server.Run(() => TestServer.Get<Button>(form, "btnMonsterSave").PerformClick());
+            Assert.Equal("20", XlsServer.Cell(server, "cfg_monster.xls", 1, "SPEED"));
+            Assert.Equal("3#1#20|", XlsServer.Cell(server, "cfg_monster.xls", 1, "Attribute"));
         }
 
         [Fact]
