@@ -513,11 +513,10 @@ namespace AldaLia
                 {
                     try
                     {
-                        Encoding encoding = Encoding.GetEncoding(encodingName);
+                        Encoding encoding = Encoding.GetEncoding(encodingName, EncoderFallback.ExceptionFallback, DecoderFallback.ExceptionFallback);
                         fileContent = File.ReadAllText(filePath, encoding);
-                        // The first encoding whose read does not throw wins. A UTF-8 decode
-                        // replaces invalid bytes and does not throw, so in practice the UTF-8 read
-                        // nearly always succeeds and the later entries are rarely reached.
+                        // The first encoding whose read does not throw wins. Invalid bytes throw,
+                        // so a file that is not valid UTF-8 is read as GBK.
                         break; // 成功读取则跳出循环
                     }
                     catch
@@ -620,8 +619,7 @@ namespace AldaLia
                 if (validFile != null)
                 {
                     // 读取文件内容并显示在数据编辑区
-                    string content = File.ReadAllText(validFile, System.Text.Encoding.UTF8);
-                    dataEditTextBox!.Text = content;
+                    LoadFileToEditArea(validFile);
                     
                     // 同时更新文件路径
                     if (pathInput != null)

@@ -62,6 +62,8 @@ namespace AldaLia.Tests
             // the export's shape: the grid's rowid first, one field more than the table, Price last
             File.WriteAllText(csv, "rowid,Idx,Name,StdMode,Shape,AniCount,AC,AC2,MAC,MAC2,Need,NeedLevel,Price\r\n" +
                 "4,20,青铜剑,5,0,0,0,0,0,0,0,0,500\r\n5,21,银剑,5,0,0,0,0,0,0,0,0,\r\n", new UTF8Encoding(false));
+            var gbk = Path.Combine(server.Root, "gbk.csv");
+            File.WriteAllText(gbk, "Idx,Name,StdMode,Price\r\n22,金剑,5,700\r\n", Encoding.GetEncoding("gbk"));
             var form = server.StartForm();
 
             bool refused = false;
@@ -73,6 +75,10 @@ namespace AldaLia.Tests
                 typeof(ImportDataDialog).GetMethod("LoadFileToEditArea", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance)!
                     .Invoke(dialog, new object[] { csv });
                 ok.PerformClick();
+                // a GBK file dropped on the edit area is read as GBK
+                TestServer.Raise(TestServer.Field<TextBox>(dialog, "dataEditTextBox"), "OnDragDrop",
+                    new DragEventArgs(new DataObject(DataFormats.FileDrop, new[] { gbk }), 0, 0, 0, DragDropEffects.Copy, DragDropEffects.Copy));
+                ok.PerformClick();
                 dialog.Close();
             });
 
@@ -82,6 +88,7 @@ namespace AldaLia.Tests
             // a blank field is NULL, not the row above's value
             Assert.Equal(DBNull.Value, server.Query("SELECT Price FROM StdItems WHERE Name='银剑'").Single()[0]);
             Assert.Contains("青铜剑", TestServer.VisibleNames(TestServer.Get<DataGridView>(form, "dataGridView1")));
+            Assert.Equal(700L, server.Query("SELECT Price FROM StdItems WHERE Name='金剑'").Single()[0]);
         }
 
         [Fact]
