@@ -38,9 +38,8 @@ namespace AldaLia
                     // 使用过滤状态管理器清除重复项过滤
                     FilterStateManager.SaveSelectedRow(dataGridView);
                     FilterStateManager.ClearFilter(dataGridView, FilterStateManager.FilterType.Duplicate);
-                    // Clearing the filter assumes an "Idx" column exists to restore the original
-                    // order.
-                    FilterStateManager.SetSort(dataGridView, "[Idx] ASC");
+                    // The loaded order: by Idx where the table has one, else the table's own order.
+                    FilterStateManager.SetSort(dataGridView, dataTable.Columns.Contains("Idx") ? "[Idx] ASC" : "");
                     FilterStateManager.RestoreSelectedRow(dataGridView);
                     return;
                 }

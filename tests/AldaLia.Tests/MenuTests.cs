@@ -40,7 +40,7 @@ namespace AldaLia.Tests
         public void DuplicateNamesOnlyAndBack()
         {
             using var server = new TestServer();
-            server.Execute("INSERT INTO StdItems VALUES(11,'铁剑',5,2,0,0,0,0,0,0,8,300)");
+            server.Execute("INSERT INTO StdItems VALUES(11,'铁剑',5,2,0,0,0,0,0,0,8,300); INSERT INTO Magic VALUES(3,'火球术',1,7,50,11,200,16,400)");
             var form = server.StartForm();
             var items = TestServer.Get<DataGridView>(form, "dataGridView1");
 
@@ -51,7 +51,8 @@ namespace AldaLia.Tests
             TestServer.ShowPage(form, "tabPage3");
             server.Run(() => Click(form, "duplicateMenuItem"));
             Assert.Equal(4, TestServer.VisibleNames(items).Length);
-            Assert.Equal(2, TestServer.VisibleNames(TestServer.Get<DataGridView>(form, "dataGridView3"), "MagName").Length);
+            // in the loaded order, not by name, on a page without Idx
+            Assert.Equal(new[] { "火球术", "治愈术", "火球术" }, TestServer.VisibleNames(TestServer.Get<DataGridView>(form, "dataGridView3"), "MagName"));
         }
 
         [Fact]
