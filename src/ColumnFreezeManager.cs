@@ -72,9 +72,8 @@ namespace AldaLia
                         // 保存原始列标题
                         if (!_originalHeaders[dataGridView].ContainsKey(column.Name))
                         {
-                            // Only the first header text seen is kept, because the painter draws
-                            // this stored text instead of HeaderText; a later Chinese header
-                            // change does not reach key columns once this text is stored.
+                            // Only the first header text seen is kept. The painter draws the
+                            // current HeaderText, so a later Chinese header change shows too.
                             _originalHeaders[dataGridView][column.Name] = column.HeaderText;
                         }
 
@@ -358,7 +357,7 @@ namespace AldaLia
                 {
                     // The text box takes 5 pixels of left padding and loses 25 pixels on the right
                     // for the star. A 100-pixel column leaves 75 pixels for text.
-                    var originalText = _originalHeaders[dataGridView][column.Name];
+                    var originalText = column.HeaderText;
                     var textBounds = new Rectangle(
                         e.CellBounds.Left + 5, 
                         e.CellBounds.Top, 
