@@ -1178,7 +1178,7 @@ namespace AldaLia
                 ShowCreateDropRateButton(true);
                 return;
             }
-            var content = string.Empty;
+            string? content = null;
 
             // 尝试不同编码读取
             string[] encodings = { "gb2312", "utf-8", "gbk", "utf-16" };
@@ -1204,9 +1204,8 @@ namespace AldaLia
                 }
             }
             
-            // An existing but empty file also ends up here with empty content, so it shows the
-            // read-error message.
-            if (!string.IsNullOrEmpty(content))
+            // A file that was read, even an empty one, is shown; only a failed read gives the error.
+            if (content != null)
             {
                 SetDropRateContent(content);
                 ShowCreateDropRateButton(false);
@@ -1460,7 +1459,7 @@ namespace AldaLia
                 }
                 
                 // Newly loaded content always counts as unmodified, so the save button goes grey.
-                // This also runs when the format option is toggled while edits are pending.
+                // OnFormatChanged, which also comes here, puts a pending edit's flag back.
                 _contentModified = false;
                 UpdateSaveButtonState();
 
@@ -2926,7 +2925,11 @@ namespace AldaLia
             if (!string.IsNullOrEmpty(_dropTextBox.Text))
             {
                 var currentContent = _dropTextBox.Text;
+                var wasModified = _contentModified;
                 SetDropRateContent(currentContent);
+                // a pending edit stays pending
+                _contentModified = wasModified;
+                UpdateSaveButtonState();
             }
         }
 

@@ -155,6 +155,8 @@ namespace AldaLia.Tests
             var monItems = Path.Combine(server.Root, "Mir200", "Envir", "MonItems");
             Directory.CreateDirectory(monItems);
             File.WriteAllText(Path.Combine(monItems, "鸡.txt"), "1/10 金币 100\r\n1/100 木剑\r\n#CHILD 1/1 [\\掉落\\宝箱.txt]\r\n", gbk);
+            File.WriteAllText(Path.Combine(monItems, "羊.txt"), "");
+            server.Execute("INSERT INTO Monster(Name) VALUES('羊')");
             var form = server.StartForm();
             TestServer.ShowPage(form, "tabPage2");
             var monsters = TestServer.Get<DataGridView>(form, "dataGridView2");
@@ -180,11 +182,25 @@ namespace AldaLia.Tests
             Assert.Contains(server.Messages, m => m.StartsWith("文件不存在: 文件不存在:\n" + linked));
             Assert.True(File.Exists(linked));
 
-            // 新增 adds a line, 保存 writes the file in its own encoding
-            TestServer.AllControls(panel).OfType<Button>().Single(b => b.Text == "新增").PerformClick();
+            // 新增 adds a line, 保存 writes the file in its own encoding; with 自动保存 off, toggling 格式规范 keeps the edit pending
+            TestServer.Field<CheckBox>(panel, "_autoSaveCheckBox").Checked = false;
+            var add = TestServer.AllControls(panel).OfType<Button>().Single(b => b.Text == "新增");
+            var save = TestServer.AllControls(panel).OfType<Button>().Single(b => b.Text == "保存");
+            add.PerformClick();
+            TestServer.Pump();
             Assert.Contains("1/1 新增爆率", drops.Text);
-            server.Run(() => TestServer.AllControls(panel).OfType<Button>().Single(b => b.Text == "保存").PerformClick());
+            format.Checked = false;
+            TestServer.Pump();
+            server.Run(() => save.PerformClick());
             Assert.Contains("1/1 新增爆率", File.ReadAllText(Path.Combine(monItems, "鸡.txt"), gbk));
+
+            // an empty file is shown empty and edited like any other
+            TestServer.Select(monsters, "Name", 2);
+            Assert.Equal("", drops.Text);
+            add.PerformClick();
+            TestServer.Pump();
+            server.Run(() => save.PerformClick());
+            Assert.Equal("1/1 新增爆率", File.ReadAllText(Path.Combine(monItems, "羊.txt"), gbk));
 
             // a monster without a file offers 创建爆率
             TestServer.Select(monsters, "Name", 1);
