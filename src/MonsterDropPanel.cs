@@ -1491,8 +1491,8 @@ namespace AldaLia
 
             try
             {
-                // 确保控件处于良好状态
-                if (_dropTextBox.IsDisposed || !_dropTextBox.IsHandleCreated)
+                // 确保控件处于良好状态 (Handle makes the handle of a page not shown yet, as the finally does)
+                if (_dropTextBox.IsDisposed || _dropTextBox.Handle == IntPtr.Zero)
                     return;
                     
                 _dropTextBox.SuspendLayout();

@@ -919,6 +919,8 @@ namespace AldaLia
         /// </summary>
         private void UpdateExtensionPanelDisplay(string monsterName)
         {
+            // the monster is recorded as handled, so the drop page (page 1) is kept on it too
+            _monsterDropPanel?.ShowDropRateInfo(monsterName);
         }
 
         /// <summary>

@@ -144,6 +144,10 @@ namespace AldaLia.Tests
             server.Run(() => TestServer.Raise(editor, "OnKeyDown", new KeyEventArgs(Keys.Enter)));
 
             Assert.Equal(99L, server.Query("SELECT Exp FROM Monster WHERE Name='鹿'").Single()[0]);
+
+            // the drop page, never shown before, is on the same monster when 爆率 is ticked
+            TestServer.Get<CheckBox>(form, "checkBoxDropRate").Checked = true;
+            Assert.Contains("未找到怪物 鹿 的爆率文件", TestServer.Field<RichTextBox>(form.GetMonsterDropPanel(), "_dropTextBox").Text);
         }
 
         [Fact]
