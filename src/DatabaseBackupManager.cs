@@ -224,8 +224,8 @@ namespace AldaLia
                 if (isXls)
                 {
                     // Cleanup happens after a successful copy, so a failed backup never triggers
-                    // deletions. The file name passed for MDB is not used by CleanOldBackups; only
-                    // the folder prefix and creation time decide what is kept.
+                    // deletions. For MDB/SQLite only the folders holding that file name count;
+                    // then the folder prefix and creation time decide what is kept.
                     CleanOldBackups(backupDir, null, keepCount);
                 }
                 else
@@ -557,13 +557,14 @@ namespace AldaLia
         {
             try
             {
-                // Only manual and automatic folders count toward the limit. Pre-restore folders
-                // and loose files in the root are never deleted here.
+                // Only manual and automatic folders of this database count toward the limit.
+                // Pre-restore folders and loose files in the root are never deleted here.
                 var dirs = Directory.GetDirectories(backupDir)
                     .Where(d => 
                     {
                         string dirName = Path.GetFileName(d);
-                        return dirName.StartsWith("手动_") || dirName.StartsWith("自动_");
+                        return (dirName.StartsWith("手动_") || dirName.StartsWith("自动_")) &&
+                            (baseFileName == null || File.Exists(Path.Combine(d, baseFileName)));
                     })
                     .Select(d => new DirectoryInfo(d))
                     .OrderByDescending(d => d.CreationTime)
