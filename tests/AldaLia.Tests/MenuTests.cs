@@ -169,11 +169,12 @@ namespace AldaLia.Tests
             Assert.True(ConfigurationManager.GetSetting("AutoBackup_OperationEnabled", false));
             Assert.Equal(10, ConfigurationManager.GetSetting("AutoBackup_OperationThreshold", 0));
 
-            // six older automatic backups: with 5个 kept, the oldest go
-            for (int i = 0; i < 6; i++)
+            // six older automatic backups of this database: with 5个 kept, the oldest go; another database's backup stays
+            for (int i = 0; i < 7; i++)
             {
                 var old = Directory.CreateDirectory(Path.Combine(backups, "自动_old" + i)).FullName;
-                Directory.SetLastWriteTime(old, new DateTime(2020, 1, 1 + i));
+                File.WriteAllText(Path.Combine(old, i < 6 ? "ApexM2.DB" : "GEEM2.DB"), "");
+                Directory.SetLastWriteTime(old, new DateTime(2020, 1, 1 + i % 6));
             }
 
             // ten saves: five with the items page's 保存, five levels edited in the magic pane
@@ -190,13 +191,14 @@ namespace AldaLia.Tests
             var levels = TestServer.AllControls(form).OfType<DataGridView>().Single(g => g.Columns.Contains("RequiredLevel"));
             for (int i = 0; i < 5; i++)
             {
-                Assert.Equal(6, Directory.GetDirectories(backups, "自动_*").Length);
+                Assert.Equal(7, Directory.GetDirectories(backups, "自动_*").Length);
                 TestServer.EditCell(levels, "RequiredLevel", 0, (20 + i).ToString());
             }
             Assert.Equal(24L, server.Query("SELECT NeedL1 FROM Magic WHERE MagID=1").Single()[0]);
             var kept = Directory.GetDirectories(backups, "自动_*").Select(Path.GetFileName).ToList();
-            Assert.Equal(5, kept.Count);
+            Assert.Equal(6, kept.Count);
             Assert.Single(kept, k => !k.StartsWith("自动_old"));
+            Assert.Contains("自动_old6", kept);
         }
 
         [Fact]
