@@ -1153,14 +1153,7 @@ namespace AldaLia
                 }
                 else
                 {
-                    foreach (DataColumn column in row.Table.Columns)
-                    {
-                        object originalValue = row[column, DataRowVersion.Original];
-                        if (originalValue != DBNull.Value && !string.IsNullOrEmpty(originalValue.ToString()))
-                        {
-                            whereConditions[column.ColumnName] = originalValue;
-                        }
-                    }
+                    AddNonEmptyOriginalFields(row, whereConditions);
                 }
             }
 
@@ -1274,24 +1267,7 @@ namespace AldaLia
                 {
                     // 使用所有已设置的字段作为查询条件
                     Console.WriteLine($"[DeleteRowWithAdapter] 未找到预查询的ROWID，使用所有非空字段");
-                    foreach (DataColumn column in row.Table.Columns)
-                    {
-                        try
-                        {
-                            object originalValue = row[column.ColumnName, DataRowVersion.Original];
-                            // Null, DBNull and empty-string fields are left out of the condition,
-                            // so the match uses only the fields that hold a value.
-                            if (originalValue != null && originalValue != DBNull.Value && !string.IsNullOrEmpty(originalValue.ToString()))
-                            {
-                                whereConditions[column.ColumnName] = originalValue;
-                                Console.WriteLine($"[DeleteRowWithAdapter] 添加WHERE条件: {column.ColumnName} = '{originalValue}'");
-                            }
-                        }
-                        catch (Exception ex)
-                        {
-                            Console.WriteLine($"[DeleteRowWithAdapter] 获取列 {column.ColumnName} 值失败: {ex.Message}");
-                        }
-                    }
+                    AddNonEmptyOriginalFields(row, whereConditions);
                 }
 
                 // 如果仍然没有删除条件，则不进行删除操作
@@ -1311,6 +1287,31 @@ namespace AldaLia
             _currentAdapter?.DeleteRecord(tableName, whereConditions);
 
             Console.WriteLine($"[DeleteRowWithAdapter] 删除操作已调用适配器");
+        }
+
+        /// <summary>
+        /// 以行的所有非空原始值作为WHERE条件（行没有主键值时使用）
+        /// </summary>
+        private static void AddNonEmptyOriginalFields(System.Data.DataRow row, Dictionary<string, object> whereConditions)
+        {
+            foreach (DataColumn column in row.Table.Columns)
+            {
+                try
+                {
+                    object originalValue = row[column.ColumnName, DataRowVersion.Original];
+                    // Null, DBNull and empty-string fields are left out of the condition,
+                    // so the match uses only the fields that hold a value.
+                    if (originalValue != null && originalValue != DBNull.Value && !string.IsNullOrEmpty(originalValue.ToString()))
+                    {
+                        whereConditions[column.ColumnName] = originalValue;
+                        Console.WriteLine($"[AddNonEmptyOriginalFields] 添加WHERE条件: {column.ColumnName} = '{originalValue}'");
+                    }
+                }
+                catch (Exception ex)
+                {
+                    Console.WriteLine($"[AddNonEmptyOriginalFields] 获取列 {column.ColumnName} 值失败: {ex.Message}");
+                }
+            }
         }
 
         /// <summary>
