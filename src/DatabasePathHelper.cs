@@ -134,7 +134,8 @@ namespace AldaLia
 
             // 优先检测XLS数据库
             var xlsResult = FindXlsDatabaseFiles(rootDir);
-            // XLS comes first, so a root holding both kinds is always reported as XLS.
+            // XLS comes first, so a root holding a cfg_ spreadsheet and a classic database is
+            // reported as XLS.
             if (xlsResult.found)
             {
                 return xlsResult;
@@ -204,9 +205,9 @@ namespace AldaLia
                     // 如果主要文件不存在，检查是否有任何XLS文件
                     try
                     {
-                        // "*.xls*" also matches .xlsx and .xlsm. Any such file marks the folder as
-                        // XLS whether or not a cfg_ file exists, because both branches below
-                        // return the same result.
+                        // "*.xls*" also matches .xlsx and .xlsm. A cfg_ file marks the folder as
+                        // XLS; any other spreadsheet does so only when no classic database is
+                        // found under the root.
                         var xlsFiles = Directory.GetFiles(possiblePath, "*.xls*", SearchOption.TopDirectoryOnly);
                         if (xlsFiles.Length > 0)
                         {
@@ -219,9 +220,9 @@ namespace AldaLia
                             {
                                 return (true, rootDir, "XLS");
                             }
-                            else
+                            else if (!FindTraditionalDatabaseFiles(rootDir).found)
                             {
-                                // 即使没有cfg文件，如果有XLS文件，也认为是XLS数据库
+                                // 即使没有cfg文件，如果有XLS文件（且没有传统数据库），也认为是XLS数据库
                                 return (true, rootDir, "XLS");
                             }
                         }
@@ -329,29 +330,28 @@ namespace AldaLia
                 {
                     // 在子目录中查找数据库
                     var (_, subDbPath, subDbType) = FindDatabaseInDirectory(subDir);
-                    // Only subfolders whose own search returned a path are looked at; the found
-                    // flag is discarded here.
+                    // The found flag is discarded here; a returned path is what counts.
                     if (!string.IsNullOrEmpty(subDbPath))
                     {
                         // Path.Combine returns the second argument when it is rooted, so an
-                        // absolute classic path passes through unchanged. An XLS result is a
-                        // folder, so File.Exists fails for it.
+                        // absolute classic path passes through unchanged. An XLS result is the
+                        // subfolder itself, a folder, not a file.
                         string fullPath = Path.Combine(subDir, subDbPath);
-                        if (File.Exists(fullPath))
+                        if (File.Exists(fullPath) || Directory.Exists(fullPath))
                         {
                             return (true, fullPath, subDbType);
                         }
+                    }
 
-                        // 递归搜索更深层的子目录
-                        if (maxDepth > 1)
+                    // 递归搜索更深层的子目录
+                    if (maxDepth > 1)
+                    {
+                        // Deeper levels are searched beneath every subfolder, whether or not its
+                        // own search found anything.
+                        var deepResult = SearchDatabaseInSubdirectories(subDir, maxDepth - 1);
+                        if (deepResult.found)
                         {
-                            // Deeper levels are searched only beneath a subfolder whose own search
-                            // already returned a path.
-                            var deepResult = SearchDatabaseInSubdirectories(subDir, maxDepth - 1);
-                            if (deepResult.found)
-                            {
-                                return deepResult;
-                            }
+                            return deepResult;
                         }
                     }
                 }

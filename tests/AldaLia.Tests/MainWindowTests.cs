@@ -135,6 +135,31 @@ namespace AldaLia.Tests
         }
 
         [Fact]
+        public void TypedFolderFindsTheDatabaseBeneathIt()
+        {
+            using var server = new TestServer();
+            // a spreadsheet beside Mud2 is not an XLS database
+            System.IO.File.WriteAllText(System.IO.Path.Combine(server.Root, "说明.xls"), "");
+            // a server two levels below a folder that holds no database itself
+            var deep = System.IO.Path.Combine(server.Root, "备份", "2024", "旧服", "Mud2", "DB");
+            System.IO.Directory.CreateDirectory(deep);
+            System.IO.File.Copy(server.DbPath, System.IO.Path.Combine(deep, "ApexM2.DB"));
+            server.Execute("DELETE FROM StdItems WHERE Idx=9");
+            var form = server.StartForm(remember: false);
+            var path = TestServer.Get<TextBox>(form, "textBox1");
+
+            path.Text = server.Root;
+            server.Run(() => TestServer.Raise(path, "OnKeyDown", new KeyEventArgs(Keys.Enter)));
+            Assert.True(TestServer.Get<RadioButton>(form, "radioButton1").Checked);
+            var grid = TestServer.Get<DataGridView>(form, "dataGridView1");
+            Assert.Equal(2, grid.Rows.Count);
+
+            path.Text = System.IO.Path.Combine(server.Root, "备份");
+            server.Run(() => TestServer.Raise(path, "OnKeyDown", new KeyEventArgs(Keys.Enter)));
+            Assert.Equal(3, grid.Rows.Count);
+        }
+
+        [Fact]
         public void FrozenColumnIsRemembered()
         {
             using var server = new TestServer();
