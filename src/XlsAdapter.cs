@@ -108,7 +108,8 @@ namespace AldaLia
 
         /// <summary>
         /// Empty names, the listed names and anything containing 未定义 are strings. Every other
-        /// column, including all attribute fields, is loaded as int.
+        /// column, including all attribute fields, is loaded as int, unless GetTableData finds a
+        /// cell in it that is not a whole number.
         /// </summary>
         private static bool IsStringColumn(string columnName)
         {
@@ -274,6 +275,7 @@ namespace AldaLia
                 int duraMaxColumnIndex = -1; // 记录duramax列的索引
                 int expColumnIndex = -1;     // 记录exp列的索引
                 List<string> tempColumns = new List<string>();
+                var sheetColumnNames = new Dictionary<int, string>(); // 表头循环给每个工作表列的列名（含重命名）
 
                 // LastCellNum is one past the last cell index, or -1 when the row has no cells. In
                 // the -1 case the loop does not run.
@@ -312,6 +314,7 @@ namespace AldaLia
                     {
                         columnName = $"{columnName}_{col}";
                     }
+                    sheetColumnNames[col] = columnName;
 
                     // ✅ 记录特殊列位置：attribute、duramax、exp
                     if (columnName.Equals("attribute", StringComparison.OrdinalIgnoreCase))
@@ -337,6 +340,13 @@ namespace AldaLia
                         // 正常列处理
                         tempColumns.Add(columnName);
                         Type dataType = GetColumnDataType(columnName);
+                        // A column whose cells are not all whole numbers (text, decimals, dates)
+                        // is loaded as text, so a save writes its values back unchanged.
+                        for (int r = headerRowIndex + 1; dataType == typeof(int) && r <= sheet.LastRowNum; r++)
+                        {
+                            var value = GetCellValue(sheet.GetRow(r)?.GetCell(col));
+                            if (!string.IsNullOrWhiteSpace(value) && !int.TryParse(value, out _)) dataType = typeof(string);
+                        }
                         dataTable.Columns.Add(columnName, dataType);
                     }
                 }
@@ -403,10 +413,10 @@ namespace AldaLia
                     // Values are matched to DataTable columns by the raw header text.
                     for (int col = 0; col < headerRow.LastCellNum; col++)
                     {
-                        var headerCell = headerRow.GetCell(col);
-                        // A missing header cell gives the placeholder "列<n>". That name never
-                        // matches a column added above, so those cells are not read.
-                        var columnName = headerCell != null ? GetCellValue(headerCell) : $"列{col + 1}";
+                        // The name the header loop gave this column: 未定义<n> for a blank header
+                        // with data, <name>_<col> for a repeated one. A blank header without data
+                        // has none, and its cells are not read.
+                        if (!sheetColumnNames.TryGetValue(col, out var columnName)) continue;
 
                         // ✅ 特殊处理attribute列：读取字符串值用于解析
                         if (columnName.Equals("attribute", StringComparison.OrdinalIgnoreCase))
@@ -1051,11 +1061,11 @@ namespace AldaLia
             if (columnIndex < 0)
                 throw new InvalidOperationException($"找不到列 {columnName}");
 
-            // 从表头行开始遍历所有行，删除指定列
+            // 从表头行开始遍历所有行，删除指定列（没有该列单元格的短行不动）
             for (int row = headerRowIndex; row <= sheet.LastRowNum; row++)
             {
                 var dataRow = sheet.GetRow(row);
-                if (dataRow != null)
+                if (dataRow != null && dataRow.LastCellNum > columnIndex)
                 {
                     // 移动单元格
                     for (int col = columnIndex; col < dataRow.LastCellNum - 1; col++)
@@ -1250,7 +1260,9 @@ namespace AldaLia
 
         /// <summary>
         /// Conversion is tried in the order number, date, boolean, then text. Because of this, "1"
-        /// is stored as a number and "true" as a boolean. Parsing uses the current culture.
+        /// is stored as a number and "true" as a boolean. Parsing uses the current culture. Text
+        /// is a number only when it reads back the same ("007" stays text), and a date only when
+        /// the value is a DateTime.
         /// </summary>
         private void SetCellValue(ICell cell, object value)
         {
@@ -1263,14 +1275,14 @@ namespace AldaLia
             string strValue = value.ToString();
 
             // 尝试解析为数字
-            if (double.TryParse(strValue, out double numValue))
+            if (double.TryParse(strValue, out double numValue) && numValue.ToString() == strValue)
             {
                 cell.SetCellValue(numValue);
                 return;
             }
 
-            // 尝试解析为日期
-            if (DateTime.TryParse(strValue, out DateTime dateValue))
+            // 日期值按日期保存（看起来像日期的文本仍是文本）
+            if (value is DateTime dateValue)
             {
                 cell.SetCellValue(dateValue);
                 return;
@@ -1394,12 +1406,12 @@ namespace AldaLia
                 foreach (var kvPair in attributeFieldValues)
                 {
                     // Merged values replace parsed ones. Attributes not in the edit keep their
-                    // parsed (possibly summed) values.
+                    // blocks as written.
                     existingAttributes[kvPair.Key] = kvPair.Value;
                 }
 
-                // 重新构建attribute字符串
-                string newAttributeValue = BuildAttributeField(existingAttributes, currentAttributeValue);
+                // 重新构建attribute字符串：只改写值有变化的属性块
+                string newAttributeValue = UpdateAttributeText(currentAttributeValue, existingAttributes);
 
                 if (attributeCell == null)
                 {
@@ -1549,6 +1561,14 @@ namespace AldaLia
             for (int i = 0; i < headerRow.LastCellNum; i++)
             {
                 var cell = headerRow.GetCell(i);
+                // A blank header with data, or a repeated one, is the DataTable's 未定义<n> or
+                // <name>_<i>, as GetTableData names it.
+                string renamed = string.IsNullOrWhiteSpace(GetCellValue(cell)) ? $"未定义{i + 1}" : $"{GetCellValue(cell)}_{i}";
+                if (dataTable.Columns.Contains(renamed))
+                {
+                    columnIndexMap[renamed] = i;
+                    continue;
+                }
                 if (cell != null)
                 {
                     string cellValue = GetCellValue(cell).Trim();
@@ -1611,19 +1631,15 @@ namespace AldaLia
                         if (dataTable.Columns.Contains(fieldName) && !columnIndexMap.ContainsKey(fieldName))
                         {
                             // Attribute columns are int-typed, so each one that exists yields a
-                            // value, often "0"; zero values get no block, as in BuildAttributeField.
-                            string attrValue = sourceRow[fieldName]?.ToString() ?? "0";
-                            if (!string.IsNullOrWhiteSpace(attrValue) && attrValue != "0")
-                            {
-                                attrValues[fieldName] = attrValue;
-                            }
+                            // value, often "0"; a zero value gets no block, as in UpdateAttributeText.
+                            attrValues[fieldName] = sourceRow[fieldName]?.ToString() ?? "0";
                         }
                     }
 
-                    // 构建规范的attribute字符串（只包含非空值）
-                    string newAttributeValue = BuildAttributeFieldFromValues(attrValues);
+                    // 只改写值有变化的属性块，其余块（包括未映射的ID）保持原样
                     var attributeCell = dataRow.GetCell(attributeColumnIndex) ?? dataRow.CreateCell(attributeColumnIndex);
                     string oldAttributeValue = GetCellValue(attributeCell);
+                    string newAttributeValue = UpdateAttributeText(oldAttributeValue, attrValues);
 
                     // Comparing the text forms avoids counting unchanged cells. This keeps
                     // updatedCellCount at 0 when nothing differs, and that lets the caller skip
@@ -2134,6 +2150,38 @@ namespace AldaLia
             {
                 return originalAttribute ?? string.Empty;
             }
+        }
+
+        /// <summary>
+        /// Rewrites only the blocks of the fields whose value differs from what the text holds. A
+        /// changed field's first block takes the new value with its own type prefix, its repeats
+        /// go, and a zero or blank value drops it; a field the text lacks is added at the end.
+        /// Every other block, unmapped IDs included, stays as written.
+        /// </summary>
+        private string UpdateAttributeText(string originalAttribute, Dictionary<string, string> values)
+        {
+            var parsed = ParseAttributeField(originalAttribute);
+            string ValueOf(Dictionary<string, string> fields, string field) =>
+                fields.TryGetValue(field, out var value) && !string.IsNullOrWhiteSpace(value) ? value.Trim() : "0";
+            var changed = new HashSet<string>(values.Keys.Where(f => ValueOf(values, f) != ValueOf(parsed, f)), StringComparer.OrdinalIgnoreCase);
+            if (changed.Count == 0)
+                return originalAttribute ?? string.Empty;
+
+            var fieldNameToId = _attributeIdToFieldName.ToDictionary(kvp => kvp.Value, kvp => kvp.Key, StringComparer.OrdinalIgnoreCase);
+            var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
+            var blocks = new List<string>();
+            foreach (var block in (originalAttribute ?? string.Empty).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
+            {
+                string[] parts = block.Split('#');
+                string field = parts.Length >= 3 && int.TryParse(parts[1], out int id) && _attributeIdToFieldName.TryGetValue(id, out var name) ? name : null;
+                if (field == null || !changed.Contains(field))
+                    blocks.Add(block);
+                else if (written.Add(field) && ValueOf(values, field) != "0")
+                    blocks.Add($"{parts[0]}#{parts[1]}#{ValueOf(values, field)}");
+            }
+            blocks.AddRange(changed.Where(f => !written.Contains(f) && ValueOf(values, f) != "0" && fieldNameToId.ContainsKey(f))
+                .OrderBy(f => fieldNameToId[f]).Select(f => $"3#{fieldNameToId[f]}#{ValueOf(values, f)}"));
+            return blocks.Count > 0 ? string.Join("|", blocks) + "|" : string.Empty;
         }
 
         #endregion

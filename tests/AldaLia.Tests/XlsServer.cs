@@ -24,8 +24,8 @@ namespace AldaLia.Tests
         private static void Write(TestServer server)
         {
             Directory.CreateDirectory(DataDirectory(server));
-            WriteBook(server, "cfg_item.xls", new[] { "Idx", "Name", "StdMode", "Attribute", "Price" },
-                new object[] { 3, "木剑", 5, "3#3#2|3#4#5|", 100 }, new object[] { 1, "铁剑", 5, "3#3#5|3#4#9|", 300 });
+            WriteBook(server, "cfg_item.xls", new[] { "Idx", "Name", "StdMode", "Attribute", "Price", "Memo" },
+                new object[] { 3, "木剑", 5, "3#3#2|3#4#5|3#99#1|", 100, "新手" }, new object[] { 1, "铁剑", 5, "2#3#5|3#4#9|3#99#7|", 300, "精品" });
             WriteBook(server, "cfg_monster.xls", new[] { "IDX", "Name", "Lvl", "Exp", "Attribute", "SPEED" },
                 new object[] { 0, "鸡", 1, 3, "3#1#5|", 10 }, new object[] { 1, "鹿", 3, 8, "3#1#20|", 10 });
             WriteBook(server, "cfg_magic.xls", new[] { "MagID", "MagName", "Job", "NeedL1", "L1Train" },

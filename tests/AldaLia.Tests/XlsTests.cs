@@ -14,6 +14,9 @@ namespace AldaLia.Tests
         {
             using var server = new TestServer(withDatabase: false);
             XlsServer.Create(server);
+            // the XLS server lies in a subfolder of the chosen one
+            Directory.CreateDirectory(Path.Combine(server.Root, "服务端"));
+            Directory.Move(Path.Combine(server.Root, "Mir200"), Path.Combine(server.Root, "服务端", "Mir200"));
             var form = server.StartForm(remember: false);
             TestServer.Get<TextBox>(form, "textBox1").Text = server.Root;
 
@@ -47,9 +50,11 @@ namespace AldaLia.Tests
             iron["DC2"] = 11;
             server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
             Assert.Equal("999", XlsServer.Cell(server, "cfg_item.xls", 1, "Price"));
-            Assert.Equal("3#3#5|3#4#11|", XlsServer.Cell(server, "cfg_item.xls", 1, "Attribute"));
-            // an untouched row keeps its Attribute, with no zero blocks added
-            Assert.Equal("3#3#2|3#4#5|", XlsServer.Cell(server, "cfg_item.xls", 0, "Attribute"));
+            // only the edited block changes: its type prefix and an ID without a column stay
+            Assert.Equal("2#3#5|3#4#11|3#99#7|", XlsServer.Cell(server, "cfg_item.xls", 1, "Attribute"));
+            // an untouched row keeps its Attribute as written, with no zero blocks added, and its text column
+            Assert.Equal("3#3#2|3#4#5|3#99#1|", XlsServer.Cell(server, "cfg_item.xls", 0, "Attribute"));
+            Assert.Equal("新手", XlsServer.Cell(server, "cfg_item.xls", 0, "Memo"));
 
             server.Run(() => TestServer.Get<Button>(form, "btnItemsAdd").PerformClick());
             server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
