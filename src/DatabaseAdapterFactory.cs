@@ -105,8 +105,12 @@ namespace AldaLia
             if (string.IsNullOrEmpty(filePath))
                 return false;
 
-            // dbType is ignored here. This extension list has to match the switch in
-            // CreateAdapter.
+            // A dbType that CreateAdapter recognizes opens the file whatever its extension.
+            // Otherwise this extension list has to match the switch in CreateAdapter.
+            string upperDbType = dbType?.ToUpper() ?? string.Empty;
+            if (upperDbType == "XLS" || upperDbType == "XLS数据库" || upperDbType.Contains("MDB") ||
+                upperDbType.Contains("APEX") || upperDbType.Contains("GEEM") || upperDbType.Contains(".DB"))
+                return true;
             string extension = Path.GetExtension(filePath).ToLower();
             return extension == ".mdb" || extension == ".accdb" ||
                    extension == ".sqlite" || extension == ".db" ||

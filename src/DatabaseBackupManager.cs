@@ -372,11 +372,12 @@ namespace AldaLia
                 else
                 {
                     // MDB数据库：还原单个文件
-                    string preBackupName = $"{Path.GetFileNameWithoutExtension(currentDatabasePath)}_还原前备份_{DateTime.Now:yyyyMMdd_HHmmss}{Path.GetExtension(currentDatabasePath)}";
-                    string preBackupPath = Path.Combine(backupDir, preBackupName);
-                    // The current file is copied into the backup root itself, not into a
-                    // timestamped folder. That copy fails with an exception if the file is
+                    string preBackupName = $"还原前备份_{DateTime.Now:yyyyMMdd_HHmmss}";
+                    string preBackupPath = Path.Combine(backupDir, preBackupName, Path.GetFileName(currentDatabasePath));
+                    // The current file is copied into a timestamped folder under its own name, as
+                    // the listing looks for it. That copy fails with an exception if the file is
                     // missing, before anything is overwritten.
+                    Directory.CreateDirectory(Path.GetDirectoryName(preBackupPath));
                     File.Copy(currentDatabasePath, preBackupPath, true);
 
                     // 还原数据库文件

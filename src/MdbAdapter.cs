@@ -40,7 +40,8 @@ namespace AldaLia
                 _connectionString = BuildConnectionString(filePath);
 
                 // If a second OpenDatabase is called on the same adapter, the earlier connection
-                // is replaced here without being closed.
+                // is closed before it is replaced.
+                _connection?.Dispose();
                 _connection = new OleDbConnection(_connectionString);
                 _connection.Open();
             }

@@ -1,4 +1,5 @@
 using System;
+using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
 
@@ -153,13 +154,13 @@ namespace AldaLia
 
                 // 测试读取游戏数据表
                 txtResult.AppendText($"\r\n=== 游戏数据表测试 ===\r\n");
-                // The check against tableNames is case-sensitive, so a table stored as "stditems"
-                // is reported as missing.
+                // The check against tableNames ignores case, as the database does, so a table
+                // stored as "stditems" is read too.
                 string[] gameTables = { "StdItems", "Monster", "Magic" };
                 
                 foreach (var tableName in gameTables)
                 {
-                    if (tableNames.Contains(tableName))
+                    if (tableNames.Contains(tableName, StringComparer.OrdinalIgnoreCase))
                     {
                         // A failed read of one table is logged and the remaining tables are still
                         // tested.

@@ -56,6 +56,7 @@ namespace AldaLia
                 _filePath = filePath;
                 _connectionString = $"Data Source={filePath}";
 
+                _connection?.Dispose();
                 _connection = new SqliteConnection(_connectionString);
                 _connection.Open();
             }
@@ -183,8 +184,7 @@ namespace AldaLia
                     var rowidColumn = dataTable.Columns["rowid"];
                     if (rowidColumn != null)
                     {
-                        rowidColumn.Unique = false;
-                        // 如果rowid被设置为主键，移除它
+                        // 如果rowid被设置为主键，先移除它（主键列的Unique不能改为false）
                         if (dataTable.PrimaryKey != null && dataTable.PrimaryKey.Length > 0)
                         {
                             // 只保留非rowid的主键列（如果有）
@@ -198,6 +198,7 @@ namespace AldaLia
                                 dataTable.PrimaryKey = validPrimaryKeys.Length > 0 ? validPrimaryKeys : null;
                             }
                         }
+                        rowidColumn.Unique = false;
                     }
                 }
 
@@ -876,14 +877,14 @@ namespace AldaLia
         /// </summary>
         private void RebuildTableWithoutColumn(string tableName, string columnName)
         {
+            // 获取表结构信息（在事务开始前读取：此命令不带事务）
+            var columns = GetTableColumns(tableName);
+
             // 开始事务
             using var transaction = _connection!.BeginTransaction();
 
             try
             {
-                // 获取表结构信息
-                var columns = GetTableColumns(tableName);
-
                 // 过滤掉要删除的列
                 var newColumns = columns.Where(c => !c.Name.Equals(columnName, StringComparison.OrdinalIgnoreCase)).ToList();
 
