@@ -260,6 +260,9 @@ namespace AldaLia
 
                             try
                             {
+                                // The grid row bound to the new record: a sorted or bound view may
+                                // show it elsewhere than insertIndex.
+                                newRowIndex = dataGridView.Rows.Cast<DataGridViewRow>().FirstOrDefault(r => (r.DataBoundItem as DataRowView)?.Row == newDataRow)?.Index ?? -1;
                                 // The index is checked again because the grid may have changed
                                 // during the delay.
                                 if (newRowIndex >= 0 && newRowIndex < dataGridView.Rows.Count)
@@ -498,14 +501,10 @@ namespace AldaLia
                                                 if (rowId.HasValue)
                                                 {
                                                     // 将ROWID存储到行的扩展属性中
-                                                    if (!dataRowView.Row.Table.ExtendedProperties.ContainsKey($"ROWID_{rowIndex}"))
-                                                    {
-                                                        // The key includes the grid row index, and only the
-                                                        // first value stored under a given key is kept.
-                                                        // DeleteRowWithAdapter reads any "ROWID_" key and
-                                                        // removes it once used.
-                                                        dataRowView.Row.Table.ExtendedProperties.Add($"ROWID_{rowIndex}", rowId.Value);
-                                                    }
+                                                    // The key is the row's original values, and a later
+                                                    // lookup replaces an earlier one. DeleteRowWithAdapter
+                                                    // reads the key of the row it deletes.
+                                                    dataRowView.Row.Table.ExtendedProperties[RowIdKey(dataRowView.Row)] = rowId.Value;
                                                 }
                                             }
                                             catch (Exception)
@@ -972,9 +971,11 @@ namespace AldaLia
                     // 检查适配器是否可用
                     if (_currentAdapter != null)
                     {
-                        // The return value is not shown to the user. Failures only appear on the
-                        // console.
-                        SaveToDatabase(dataTable, actualTableName);
+                        // A failure is shown to the user; its details go to the console.
+                        if (!SaveToDatabase(dataTable, actualTableName))
+                        {
+                            MessageBox.Show($"保存{GetTableDisplayName(tableName)}数据到数据库失败", "保存失败", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                        }
 
                         // 记录保存操作以备份自动保存计数
                         RecordSaveOperationForBackup();
@@ -1011,8 +1012,9 @@ namespace AldaLia
                     return;
                 }
 
-                // 处理每一行更改
-                foreach (System.Data.DataRow row in changedRows.Rows)
+                // 处理每一行更改：成功的行立即接受，失败的行保持待保存，最后报告失败
+                Exception? failure = null;
+                foreach (System.Data.DataRow row in dataTable.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Unchanged).ToList())
                 {
                     try
                     {
@@ -1030,10 +1032,16 @@ namespace AldaLia
                                 DeleteRowWithAdapter(row, tableName);
                                 break;
                         }
+                        row.AcceptChanges();
                     }
-                    catch (Exception)
+                    catch (Exception ex)
                     {
+                        failure ??= ex;
                     }
+                }
+                if (failure != null)
+                {
+                    throw failure;
                 }
 
                 // 接受所有更改
@@ -1157,10 +1165,10 @@ namespace AldaLia
                 }
             }
 
-            // 定义在UPDATE时应该跳过的只读字段（主键和ROWID）
+            // 定义在UPDATE时应该跳过的只读字段（主键和ROWID）；不是主键的ID列照常更新
             HashSet<string> readOnlyColumns = new HashSet<string>(StringComparer.OrdinalIgnoreCase)
             {
-                "M_ID", "ID", "AutoNumber", "Identity", "rowid"
+                "M_ID", "AutoNumber", "Identity", "rowid"
             };
 
             Console.WriteLine($"[UpdateRowWithAdapter] 只读字段列表: {string.Join(", ", readOnlyColumns)}");
@@ -1243,12 +1251,11 @@ namespace AldaLia
 
                 // 尝试从行中查找预查询的ROWID
                 bool foundPreQueriedRowId = false;
-                // The first stored "ROWID_" entry found is used for this row and then removed.
-                // That makes each stored ROWID single-use. The key is not matched against the row
-                // being deleted.
+                // The entry stored under this row's own key is used and then removed, so each
+                // stored ROWID is single-use.
                 foreach (string key in row.Table.ExtendedProperties.Keys)
                 {
-                    if (key.StartsWith("ROWID_"))
+                    if (key == RowIdKey(row))
                     {
                         object? storedRowId = row.Table.ExtendedProperties[key];
                         if (storedRowId != null)
@@ -1287,6 +1294,14 @@ namespace AldaLia
             _currentAdapter?.DeleteRecord(tableName, whereConditions);
 
             Console.WriteLine($"[DeleteRowWithAdapter] 删除操作已调用适配器");
+        }
+
+        /// <summary>
+        /// 预查询ROWID在扩展属性中的键：行的所有原始值
+        /// </summary>
+        private static string RowIdKey(System.Data.DataRow row)
+        {
+            return "ROWID_" + string.Join("\u0001", row.Table.Columns.Cast<DataColumn>().Select(c => row[c, DataRowVersion.Original]));
         }
 
         /// <summary>

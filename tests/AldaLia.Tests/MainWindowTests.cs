@@ -47,6 +47,13 @@ namespace AldaLia.Tests
             server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
 
             Assert.Equal(999L, server.Query("SELECT Price FROM StdItems WHERE Name='铁剑'").Single()[0]);
+
+            // a row the database refuses is reported, and stays pending
+            server.Execute("CREATE UNIQUE INDEX ItemName ON StdItems(Name)");
+            ((DataTable)grid.DataSource).Rows[1]["Name"] = "木剑";
+            server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
+            Assert.Contains(server.Messages, m => m.StartsWith("保存失败"));
+            Assert.Equal(DataRowState.Modified, ((DataTable)grid.DataSource).Rows[1].RowState);
         }
 
         [Fact]
@@ -56,8 +63,12 @@ namespace AldaLia.Tests
             var form = server.StartForm();
             var grid = TestServer.Get<DataGridView>(form, "dataGridView1");
 
+            // added with a middle row selected in a sorted grid: the current cell is on the new record
+            grid.Sort(grid.Columns["Price"], System.ComponentModel.ListSortDirection.Descending);
+            TestServer.Select(grid, "Name", 1);
             server.Run(() => TestServer.Get<Button>(form, "btnItemsAdd").PerformClick());
             int added = grid.CurrentCell.RowIndex;
+            Assert.Equal("新增数据", grid["Name", added].Value);
             TestServer.EditCell(grid, "Name", added, "金剑");
             server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
             Assert.Equal(4L, server.Query("SELECT COUNT(*) FROM StdItems").Single()[0]);
@@ -78,6 +89,21 @@ namespace AldaLia.Tests
             Assert.Equal(2, names.Count);
             Assert.DoesNotContain(deleted[0], names);
             Assert.DoesNotContain(deleted[1], names);
+
+            // rows added this session, deleted one at a time: each delete reaches its own record
+            foreach (var name in new[] { "银剑", "铜剑" })
+            {
+                server.Run(() => TestServer.Get<Button>(form, "btnItemsAdd").PerformClick());
+                TestServer.EditCell(grid, "Name", grid.CurrentCell.RowIndex, name);
+            }
+            server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
+            foreach (var name in new[] { "银剑", "铜剑" })
+            {
+                grid.ClearSelection();
+                grid.Rows.Cast<DataGridViewRow>().Single(r => r.Cells["Name"].Value as string == name).Cells["Name"].Selected = true;
+                server.Run(() => TestServer.Get<Button>(form, "btnItemsDelete").PerformClick());
+            }
+            Assert.Equal(names, server.Query("SELECT Name FROM StdItems").Select(r => r[0]));
         }
 
         [Fact]
