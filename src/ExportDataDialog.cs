@@ -675,8 +675,18 @@ namespace AldaLia
             }
 
             // The target folder is created before export, so a typed path to a new folder works. A
-            // failure stops here, before the callback runs.
-            string dir = Path.GetDirectoryName(pathInput.Text);
+            // failure, or a path with characters a path can't hold, stops here, before the
+            // callback runs.
+            string dir;
+            try
+            {
+                dir = Path.GetDirectoryName(pathInput.Text);
+            }
+            catch (ArgumentException ex)
+            {
+                MessageBox.Show("路径无效: " + ex.Message, "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                return;
+            }
             if (!string.IsNullOrEmpty(dir) && !Directory.Exists(dir))
             {
                 try

@@ -148,8 +148,8 @@ namespace AldaLia
                         }
                     }
                     
-                    // The success message follows any return from PerformImport, including an
-                    // import the user cancelled at a conflict prompt.
+                    // The success message follows a normal return from PerformImport; a cancel at
+                    // a conflict prompt or a failed row throws instead.
                     MessageBox.Show("数据导入成功！", "成功", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 }
             }
@@ -1202,7 +1202,7 @@ namespace AldaLia
                         try
                         {
                             // 检查表是否存在
-                            var columns = GetTableColumns(connection, tableName);
+                            var columns = GetTableColumns(connection, tableName, transaction);
                             if (columns.Count == 0)
                             {
                                 throw new InvalidOperationException($"表 {tableName} 不存在或没有列");
@@ -1210,10 +1210,10 @@ namespace AldaLia
                             
                             // 创建适配器并解析导入数据
                             var dummyAdapter = new SqliteAdapter(connectionString);
-                            // The rows were already split once, so they are rejoined with ';' and
+                            // The rows were already split once, so they are rejoined with a tab and
                             // detection runs again on the joined text. A field that itself
-                            // contains ';' is split into two fields at this point.
-                            var parseResult = ParseImportData(data.Select(row => string.Join(";", row)).ToArray(), tableName, dummyAdapter);
+                            // contains a tab is split into two fields at this point.
+                            var parseResult = ParseImportData(data.Select(row => string.Join("\t", row)).ToArray(), tableName, dummyAdapter);
                             
                             // 清空表数据（如果选择）
                             if (settings.ClearTable)
@@ -1340,6 +1340,12 @@ namespace AldaLia
                                         {
                                             command.Parameters.AddWithValue($"@{param.Key}", param.Value ?? DBNull.Value);
                                         }
+                                        // A blank or missing field is NULL: every column of the
+                                        // INSERT gets its parameter.
+                                        foreach (var name in fieldNames.Where(n => !values.ContainsKey(n)))
+                                        {
+                                            command.Parameters.AddWithValue($"@{name}", DBNull.Value);
+                                        }
                                         
                                         command.ExecuteNonQuery();
                                         importedCount++;
@@ -1462,12 +1468,13 @@ namespace AldaLia
         /// <summary>
         /// 获取表的列名
         /// </summary>
-        private static List<string> GetTableColumns(SqliteConnection connection, string tableName)
+        private static List<string> GetTableColumns(SqliteConnection connection, string tableName, SqliteTransaction transaction)
         {
             var columns = new List<string>();
             
+            // The command joins the pending transaction; the provider refuses one without it.
             var sql = $"PRAGMA table_info([{EscapeIdentifier(tableName)}])";
-            using (var command = new SqliteCommand(sql, connection))
+            using (var command = new SqliteCommand(sql, connection, transaction))
             using (var reader = command.ExecuteReader())
             {
                 while (reader.Read())
@@ -1628,7 +1635,8 @@ namespace AldaLia
                 }
                 
                 // 解析导入数据（自动检测表头）
-                var parseResult = ParseImportData(data.Select(row => string.Join(";", row)).ToArray(), tableName, adapter);
+                // 已拆分的行用制表符重新连接（字段中的逗号、分号不会再被拆开）
+                var parseResult = ParseImportData(data.Select(row => string.Join("\t", row)).ToArray(), tableName, adapter);
                 
                 if (parseResult.DataRows.Count == 0)
                 {
@@ -1791,6 +1799,16 @@ namespace AldaLia
                                                                     throw new InvalidOperationException($"MDB数据库记录缺少必需的主键字段M_ID，无法执行更新操作。表: {tableName}");
                                                                 }
                                                             }
+                                                            // SQLite：rowid是只读字段，不在导入记录中；按冲突的唯一约束列定位现有记录
+                                                            else if (insertEx.Message.Contains("UNIQUE constraint failed: "))
+                                                            {
+                                                                string constraintColumns = insertEx.Message.Substring(insertEx.Message.IndexOf("UNIQUE constraint failed: ") + "UNIQUE constraint failed: ".Length).TrimEnd('.', '\'');
+                                                                foreach (string column in constraintColumns.Split(new[] { ", " }, StringSplitOptions.None))
+                                                                {
+                                                                    string name = column.Substring(column.LastIndexOf('.') + 1);
+                                                                    whereCondition[name] = singleRecord.TryGetValue(name, out var value) ? value : null;
+                                                                }
+                                                            }
                                                             // 对于SQLite数据库，使用rowid作为主键
                                                             else if (singleRecord.ContainsKey("rowid") && singleRecord["rowid"] != null)
                                                             {
@@ -1813,9 +1831,9 @@ namespace AldaLia
                                                     default:
                                                         // Cancel leaves the method at once. Earlier batches
                                                         // stay written, the remaining rows are not
-                                                        // processed, and the caller still shows its success
-                                                        // message.
-                                                        return; // 提前退出导入过程
+                                                        // processed, and the caller shows this instead of
+                                                        // its success message.
+                                                        throw new OperationCanceledException($"导入已取消：已导入 {importedCount} 条，其余数据未导入"); // 提前退出导入过程
                                                 }
                                             }
                                             else
@@ -1865,6 +1883,12 @@ namespace AldaLia
                             }
                         }
                     }
+                }
+
+                // 有失败的行时报告结果，而不是显示导入成功
+                if (errorCount > 0)
+                {
+                    throw new InvalidOperationException($"已导入 {importedCount} 条，跳过 {skippedCount} 条，{errorCount} 条导入失败");
                 }
             }
             catch (Exception)

@@ -62,7 +62,9 @@ namespace AldaLia.Tests
             var csv = Path.Combine(server.Root, "items.csv");
             // the export's shape: the grid's rowid first, one field more than the table, Price last
             File.WriteAllText(csv, "rowid,Idx,Name,StdMode,Shape,AniCount,AC,AC2,MAC,MAC2,Need,NeedLevel,Price\r\n" +
-                "4,20,青铜剑,5,0,0,0,0,0,0,0,0,500\r\n5,21,银剑,5,0,0,0,0,0,0,0,0,\r\n", new UTF8Encoding(false));
+                "4,20,青铜剑,5,0,0,0,0,0,0,0,0,500\r\n5,21,银剑,5,0,0,0,0,0,0,0,0,\r\n1,5,木剑,5,1,0,0,0,0,0,0,1,150\r\n", new UTF8Encoding(false));
+            // names are unique: 木剑 is a conflict, and the answer 更新 updates the stored 木剑
+            server.Execute("CREATE UNIQUE INDEX ItemName ON StdItems(Name)");
             var gbk = Path.Combine(server.Root, "gbk.csv");
             File.WriteAllText(gbk, "Idx,Name,StdMode,Price\r\n22,金剑,5,700\r\n", Encoding.GetEncoding("gbk"));
             var form = server.StartForm();
@@ -90,6 +92,7 @@ namespace AldaLia.Tests
             Assert.Equal(DBNull.Value, server.Query("SELECT Price FROM StdItems WHERE Name='银剑'").Single()[0]);
             Assert.Contains("青铜剑", TestServer.VisibleNames(TestServer.Get<DataGridView>(form, "dataGridView1")));
             Assert.Equal(700L, server.Query("SELECT Price FROM StdItems WHERE Name='金剑'").Single()[0]);
+            Assert.Equal(150L, server.Query("SELECT Price FROM StdItems WHERE Name='木剑'").Single()[0]);
         }
 
         [Fact]
