@@ -116,6 +116,9 @@ namespace AldaLia
                 _cellButton.FlatAppearance.MouseOverBackColor = Color.FromArgb(200, 200, 200);
                 _cellButton.FlatAppearance.MouseDownBackColor = Color.FromArgb(180, 180, 180);
 
+                // 按钮销毁时释放它自己的字体
+                _cellButton.Disposed += (s, e) => ((Control)s).Font.Dispose();
+
                 // 添加按钮点击事件处理器
                 _cellButton.Click += OnCellButtonClick;
                 

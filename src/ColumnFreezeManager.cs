@@ -34,8 +34,8 @@ namespace AldaLia
         /// <param name="tableName">表名</param>
         public static void InitializeColumnFreeze(DataGridView dataGridView, string tableName)
         {
-            // All state is kept per grid instance in static dictionaries, so each grid must be
-            // removed with ClearFreezeStates or its entries stay for the life of the process.
+            // All state is kept per grid instance in static dictionaries; a grid is removed with
+            // ClearFreezeStates when it is disposed.
             if (dataGridView == null) return;
 
             try
@@ -124,6 +124,10 @@ namespace AldaLia
                 // 绑定列标题绘制事件
                 dataGridView.CellPainting -= OnCellPainting;
                 dataGridView.CellPainting += OnCellPainting;
+
+                // 控件销毁时释放它在静态字典中的状态
+                dataGridView.Disposed -= OnGridDisposed;
+                dataGridView.Disposed += OnGridDisposed;
             }
             catch (Exception ex)
             {
@@ -235,13 +239,14 @@ namespace AldaLia
                         }
                         else
                         {
-                            // 不在星星区域，清除悬停状态
-                            if (_hoveredColumns.ContainsKey(dataGridView) && _hoveredColumns[dataGridView] == hitTest.ColumnIndex)
+                            // 不在星星区域，清除悬停状态（也包括从相邻关键列的星星直接移过来的情况）
+                            if (_hoveredColumns.ContainsKey(dataGridView) && _hoveredColumns[dataGridView] >= 0)
                             {
                                 // -1 marks "no hover"; the key stays in the dictionary, so every
                                 // check below tests both the key and the value being 0 or more.
+                                var previousIndex = _hoveredColumns[dataGridView];
                                 _hoveredColumns[dataGridView] = -1;
-                                dataGridView.InvalidateColumn(hitTest.ColumnIndex);
+                                dataGridView.InvalidateColumn(previousIndex);
                                 dataGridView.Cursor = Cursors.Default;
                             }
                         }
@@ -577,11 +582,16 @@ namespace AldaLia
         {
             if (dataGridView == null) return;
             
-            // Hover entries in _hoveredColumns are not removed here, and event handlers stay
-            // attached to the grid.
+            // Event handlers stay attached to the grid.
             _freezeStates.Remove(dataGridView);
+            _hoveredColumns.Remove(dataGridView);
             _originalHeaders.Remove(dataGridView);
             _tableNames.Remove(dataGridView);
+        }
+
+        private static void OnGridDisposed(object? sender, EventArgs e)
+        {
+            ClearFreezeStates(sender as DataGridView);
         }
 
         /// <summary>

@@ -179,7 +179,9 @@ namespace AldaLia
         /// </summary>
         private static void ScaleFont(Control control, float scaleFactor)
         {
-            if (control.Font != null)
+            // A control inside a scaled container that inherits the container's font already has
+            // the scaled font; scaling it again would shrink nested text once per level.
+            if (control.Font != null && !(control.Parent != null && !(control.Parent is Form) && control.Font.Equals(control.Parent.Font)))
             {
                 // 计算字体缩放比例
                 float fontScaleFactor = GetFontScaleFactor(scaleFactor);
@@ -250,8 +252,8 @@ namespace AldaLia
                     // Only the height changes; the width of group boxes, buttons and layout panels
                     // is left as designed.
                     int newHeight = (int)(control.Height * controlSizeScale);
-                    // 限制分组框高度范围
-                    newHeight = Math.Max(35, Math.Min(120, newHeight));
+                    // 限制分组框最小高度（较高的分组框按比例缩小，不截断内容）
+                    newHeight = Math.Max(35, newHeight);
                     // 只有在有显著改变时才修改高度
                     if (Math.Abs(newHeight - control.Height) > 1)
                     {
@@ -281,15 +283,15 @@ namespace AldaLia
                 int originalWidth = control.Width;
                 int originalHeight = control.Height;
                 
-                // The 200–600 width clamp is applied even at 150%, so a designed 150px text box is
-                // widened to 200 there.
+                // The 200–600 width clamp never widens a box past its designed width: a designed
+                // 100px text box stays 100px.
                 int newWidth = (int)(originalWidth * controlSizeScale);
                 // TextBox height uses its own bands (0.67 at 100%) rather than controlSizeScale,
                 // while the width uses controlSizeScale.
                 int newHeight = GetTextBoxHeight(originalHeight, scaleFactor);
                 
                 // 限制输入框宽度范围
-                newWidth = Math.Max(200, Math.Min(600, newWidth));
+                newWidth = Math.Max(Math.Min(200, originalWidth), Math.Min(600, newWidth));
                 // 限制输入框高度范围
                 newHeight = Math.Max(16, Math.Min(40, newHeight));
 

@@ -326,12 +326,12 @@ namespace AldaLia
             if (rowIds.Count == 0)
                 return "1=0";
 
-            // 使用主键列直接过滤
-            string rowIdList = string.Join(",", rowIds.Select(id =>
+            // 使用主键列直接过滤（没有主键值的行，如未保存的新增行，不放进列表）
+            string rowIdList = string.Join(",", rowIds.Where(id => id != null && id != DBNull.Value).Select(id =>
                 id is string ? $"'{id.ToString().Replace("'", "''")}'" : id.ToString()
             ));
             
-            return $"[{primaryKeyColumn}] IN ({rowIdList})";
+            return rowIdList.Length > 0 ? $"[{primaryKeyColumn}] IN ({rowIdList})" : "1=0";
         }
     }
 }

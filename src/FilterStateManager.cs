@@ -57,6 +57,7 @@ namespace AldaLia
             {
                 _filterStates[key] = new Dictionary<FilterType, string>();
             }
+            _filterStates[key].TryGetValue(filterType, out string previousExpression);
 
             // 如果筛选条件为空，移除该筛选类型
             if (string.IsNullOrWhiteSpace(filterExpression))
@@ -70,8 +71,13 @@ namespace AldaLia
                 _filterStates[key][filterType] = filterExpression;
             }
 
-            // 应用组合筛选
-            ApplyCombinedFilter(dgv);
+            // 应用组合筛选；表达式无法应用时恢复之前的筛选条件，不保存错误的表达式
+            if (!ApplyCombinedFilter(dgv))
+            {
+                if (previousExpression == null) _filterStates[key].Remove(filterType);
+                else _filterStates[key][filterType] = previousExpression;
+                ApplyCombinedFilter(dgv);
+            }
         }
 
         /// <summary>
@@ -139,6 +145,7 @@ namespace AldaLia
             if (dgv == null) return;
 
             int key = GetKey(dgv);
+            _sortStates.TryGetValue(key, out string previousSort);
 
             if (string.IsNullOrWhiteSpace(sortExpression))
             {
@@ -150,8 +157,13 @@ namespace AldaLia
             }
 
             // The raw argument is applied even when blank, so an empty or whitespace sort clears
-            // the view's sort as well as the stored entry.
-            ApplySortToDataSource(dgv, sortExpression);
+            // the view's sort as well as the stored entry. A sort the view refuses leaves the
+            // previous one in effect, and stored.
+            if (!ApplySortToDataSource(dgv, sortExpression))
+            {
+                if (previousSort == null) _sortStates.Remove(key);
+                else _sortStates[key] = previousSort;
+            }
         }
 
         /// <summary>
@@ -174,9 +186,9 @@ namespace AldaLia
         /// <summary>
         /// 应用组合筛选
         /// </summary>
-        private static void ApplyCombinedFilter(DataGridView dgv)
+        private static bool ApplyCombinedFilter(DataGridView dgv)
         {
-            if (dgv == null) return;
+            if (dgv == null) return true;
 
             int key = GetKey(dgv);
 
@@ -184,8 +196,7 @@ namespace AldaLia
             if (!_filterStates.ContainsKey(key) || _filterStates[key].Count == 0)
             {
                 // 没有筛选条件，清除筛选
-                ApplyFilterToDataSource(dgv, string.Empty);
-                return;
+                return ApplyFilterToDataSource(dgv, string.Empty);
             }
 
             // 组合所有筛选条件
@@ -207,17 +218,17 @@ namespace AldaLia
             string combinedFilter = filterParts.Count > 0 ? string.Join(" AND ", filterParts) : string.Empty;
             
             // 应用组合筛选
-            ApplyFilterToDataSource(dgv, combinedFilter);
+            return ApplyFilterToDataSource(dgv, combinedFilter);
         }
 
         /// <summary>
         /// 应用筛选到数据源
         /// </summary>
-        private static void ApplyFilterToDataSource(DataGridView dgv, string filter)
+        private static bool ApplyFilterToDataSource(DataGridView dgv, string filter)
         {
             try
             {
-                if (dgv?.DataSource == null) return;
+                if (dgv?.DataSource == null) return true;
 
                 // Only a DataTable, or a BindingSource directly over a DataTable, is handled;
                 // other sources are silently ignored.
@@ -232,12 +243,12 @@ namespace AldaLia
                         bsDataTable.DefaultView.RowFilter = filter;
                     }
                 }
+                return true;
             }
             catch (Exception ex)
             {
-                // A bad RowFilter expression throws here; the fallback clears the view's filter
-                // entirely, so the grid shows all rows while the stored filter states still hold
-                // the failing expression.
+                // A bad RowFilter expression throws here; the fallback clears the view's filter,
+                // and SetFilter then drops the failing expression and applies the rest again.
                 Console.WriteLine($"[FilterStateManager] 应用筛选失败: {ex.Message}");
                 // 如果出错，尝试清除筛选
                 try
@@ -252,17 +263,18 @@ namespace AldaLia
                     }
                 }
                 catch { }
+                return false;
             }
         }
 
         /// <summary>
         /// 应用排序到数据源
         /// </summary>
-        private static void ApplySortToDataSource(DataGridView dgv, string sort)
+        private static bool ApplySortToDataSource(DataGridView dgv, string sort)
         {
             try
             {
-                if (dgv?.DataSource == null) return;
+                if (dgv?.DataSource == null) return true;
 
                 if (dgv.DataSource is DataTable dataTable)
                 {
@@ -275,12 +287,13 @@ namespace AldaLia
                         bsDataTable.DefaultView.Sort = sort;
                     }
                 }
+                return true;
             }
             catch (Exception ex)
             {
-                // A failed sort is only logged; the stored sort expression is kept even though the
-                // view did not accept it.
+                // A failed sort is logged, and SetSort puts the previous stored sort back.
                 Console.WriteLine($"[FilterStateManager] 应用排序失败: {ex.Message}");
+                return false;
             }
         }
 

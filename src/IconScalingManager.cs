@@ -6,6 +6,10 @@ namespace AldaLia
 {
     public static class IconScalingManager
     {
+        // 每个按钮的原始图标：每次缩放都从原图计算，不会在已缩放的图上再缩放
+        private static readonly System.Runtime.CompilerServices.ConditionalWeakTable<Button, Image> _originalImages =
+            new System.Runtime.CompilerServices.ConditionalWeakTable<Button, Image>();
+
         // DPI感知方法，自动检测并设置正确的图标缩放比例
         public static void InitializeDpiAwareIcons(Form form)
         {
@@ -40,7 +44,7 @@ namespace AldaLia
                 float scaleFactor = (dpiX / 96f) <= 1.0f ? 0.8f : 1.2f;
                 
                 // 创建缩放后的图标
-                Image originalImage = button.Image;
+                Image originalImage = _originalImages.GetValue(button, b => b.Image);
                 // The truncating cast rounds down, and a tiny source image can end up 0 wide,
                 // which makes the Bitmap constructor throw; the caller swallows that.
                 int newWidth = (int)(originalImage.Width * scaleFactor);
@@ -56,8 +60,13 @@ namespace AldaLia
                         newG.DrawImage(originalImage, 0, 0, newWidth, newHeight);
                     }
                     
-                    // 设置缩放后的图标
+                    // 设置缩放后的图标，释放上一次缩放出的图标
+                    Image previousImage = button.Image;
                     button.Image = scaledImage;
+                    if (previousImage != originalImage)
+                    {
+                        previousImage.Dispose();
+                    }
                 }
             }
         }
@@ -65,8 +74,8 @@ namespace AldaLia
         // 处理DPI变化事件
         public static void HandleDpiChanged(Form form)
         {
-            // The current image is scaled again on each call, so repeated DPI changes compound the
-            // factor.
+            // The button's original image is scaled again on each call, so repeated DPI changes do
+            // not compound the factor.
             InitializeDpiAwareIcons(form);
         }
     }

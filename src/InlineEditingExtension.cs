@@ -87,6 +87,9 @@ namespace AldaLia
 
                 // 将现有的事件处理程序重新绑定到新实例
                 _editingTextBox.KeyDown += EditingTextBox_KeyDown;
+                // A single-line box lets Tab move the focus away; as an input key it reaches
+                // KeyDown, which switches to the second box.
+                _editingTextBox.PreviewKeyDown += (s, e) => e.IsInputKey |= e.KeyCode == Keys.Tab;
                 // Leaving the box commits the edit, so clicking elsewhere saves rather than
                 // discards.
                 _editingTextBox.Leave += EditingTextBox_Leave;
@@ -122,6 +125,7 @@ namespace AldaLia
 
                 // 将现有的事件处理程序重新绑定到新实例
                 _secondEditingTextBox.KeyDown += SecondEditingTextBox_KeyDown;
+                _secondEditingTextBox.PreviewKeyDown += (s, e) => e.IsInputKey |= e.KeyCode == Keys.Tab;
                 // The second box has its own Leave handler so focus moving back to the first box
                 // does not end editing.
                 _secondEditingTextBox.Leave += SecondEditingTextBox_Leave;
@@ -294,7 +298,11 @@ namespace AldaLia
                 return;
             }
 
-            // 检查是否悬停在可编辑区域上
+            // 检查是否悬停在可编辑区域上（按这个文本框自己的数据行取模式；编辑中不改动当前行）
+            if (!_isEditing)
+            {
+                _currentDataRow = textBox.Tag as DataRow;
+            }
             var editInfo = FindEditableValueAtPosition(textBox.Text, charIndex);
             if (editInfo != null)
             {
@@ -1231,7 +1239,7 @@ namespace AldaLia
         }
 
         /// <summary>
-        /// 编辑文本框文本变化事件 - 限制只能输入数字
+        /// 编辑文本框文本变化事件 - 数值字段限制只能输入数字
         /// </summary>
         private static void EditingTextBox_TextChanged(object sender, EventArgs e)
         {
@@ -1243,6 +1251,12 @@ namespace AldaLia
 
             // 如果文本为空，则不处理
             if (string.IsNullOrEmpty(currentText))
+                return;
+
+            // 文本字段（如怪物名称：文本列且存的不是数字）保留输入的文字，数值字段限制为数字
+            string fieldName = GetActualFieldName(_currentDataRow, sender == _secondEditingTextBox ? _secondEditingTextBox.Tag?.ToString() : _editingFieldName);
+            if (fieldName != "" && _currentDataRow.Table.Columns[fieldName].DataType == typeof(string) &&
+                !System.Text.RegularExpressions.Regex.IsMatch(_currentDataRow[fieldName]?.ToString() ?? "", @"^\d+$"))
                 return;
 
             // 检查是否只包含数字，如果不是则过滤掉非数字字符
@@ -1358,6 +1372,9 @@ namespace AldaLia
             }
             finally
             {
+                // 先结束编辑状态：隐藏有焦点的编辑框会触发Leave，此时不能再保存（Esc放弃的值）
+                _isEditing = false;
+
                 // 隐藏编辑框
                 _editingTextBox.Visible = false;
                 if (_secondEditingTextBox != null)
@@ -1365,7 +1382,6 @@ namespace AldaLia
                     _secondEditingTextBox.Visible = false;
                 }
 
-                _isEditing = false;
                 _editingFieldName = null;
 
                 // 恢复焦点到RichTextBox，确保能继续交互

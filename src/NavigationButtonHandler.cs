@@ -106,7 +106,8 @@ namespace AldaLia
 
             // With no current row this is -1, so the move goes to row 0 instead of skipping it.
             int currentRowIndex = _dataGridView.CurrentRow?.Index ?? -1;
-            int lastRowIndex = _dataGridView.Rows.Count - 1;
+            // The new-row placeholder at the end of an editable grid is not a data row.
+            int lastRowIndex = _dataGridView.Rows.Count - (_dataGridView.Rows[_dataGridView.Rows.Count - 1].IsNewRow ? 2 : 1);
 
             if (currentRowIndex >= lastRowIndex)
             {
@@ -151,7 +152,10 @@ namespace AldaLia
             if (_dataGridView.Rows.Count == 0)
                 return;
 
-            int lastRowIndex = _dataGridView.Rows.Count - 1;
+            // The new-row placeholder at the end of an editable grid is not a data row.
+            int lastRowIndex = _dataGridView.Rows.Count - (_dataGridView.Rows[_dataGridView.Rows.Count - 1].IsNewRow ? 2 : 1);
+            if (lastRowIndex < 0)
+                return;
             int currentColumnIndex = _dataGridView.CurrentCell?.ColumnIndex ?? GetFirstVisibleColumnIndex();
 
             ClearAllRowBackgroundColors();

@@ -59,7 +59,8 @@ namespace AldaLia
         {
             try
             {
-                if (dataGridView?.DataSource == null) return;
+                // A grid without a data source (filled by hand) is filtered by row visibility below.
+                if (dataGridView == null) return;
 
 
                 // 检查数据源类型并应用过滤
@@ -180,9 +181,10 @@ namespace AldaLia
             if (string.IsNullOrEmpty(input))
                 return input;
 
-            // '[' is escaped before '%' and '_', so the brackets those add are not escaped again.
-            // Input "a_b" becomes "a[_]b"; "it's" becomes "it''s".
-            return input.Replace("'", "''").Replace("[", "[[]").Replace("%", "[%]").Replace("_", "[_]");
+            // Each of [ ] * % _ is put in brackets in one pass, so the brackets added are not
+            // escaped again. Input "a_b" becomes "a[_]b", "a*b" becomes "a[*]b"; "it's" becomes
+            // "it''s".
+            return System.Text.RegularExpressions.Regex.Replace(input.Replace("'", "''"), @"[\[\]*%_]", "[$0]");
         }
 
         /// <summary>
@@ -253,6 +255,8 @@ namespace AldaLia
             int visibleCount = 0;
             foreach (DataGridViewRow row in dataGridView.Rows)
             {
+                // The new-row placeholder can't be hidden.
+                if (row.IsNewRow) continue;
                 bool match = false;
                 
                 foreach (DataGridViewCell cell in row.Cells)
@@ -270,7 +274,12 @@ namespace AldaLia
                     }
                 }
                 
-                row.Visible = match;
+                // A bound grid can't hide the row at its current position: that row stays and the
+                // rest are still filtered.
+                if (match || dataGridView.DataSource == null || row.Index != dataGridView.CurrentRow?.Index)
+                {
+                    row.Visible = match;
+                }
                 if (match) visibleCount++;
             }
             
@@ -314,8 +323,8 @@ namespace AldaLia
                     // ones; non-object columns are first converted to text so numbers can match.
                     if (dataGridViewColumn?.Visible == true)
                     {
-                        // 对搜索文本进行更简单的转义
-                        string escapedText = effectiveSearch.Replace("'", "''");
+                        // 转义引号和 LIKE 模式中的特殊字符（[ ] * %）
+                        string escapedText = EscapeLikePattern(effectiveSearch);
 
                         if (col.DataType == typeof(object))
                         {
@@ -764,6 +773,11 @@ namespace AldaLia
                 throw;
             }
         }
+        private static void DataGridView_Disposed(object sender, EventArgs e)
+        {
+            _searchKeywords.Remove((DataGridView)sender);
+        }
+
         /// <summary>
         /// 应用搜索高亮 - 通过 CellPainting 事件实现关键词黄色背景高亮
         /// </summary>
@@ -783,6 +797,9 @@ namespace AldaLia
                 // 绑定 CellPainting 事件（先解绑再绑定，避免重复）
                 dataGridView.CellPainting -= DataGridView_CellPainting;
                 dataGridView.CellPainting += DataGridView_CellPainting;
+                // 表格销毁时移除关键词，不让静态字典留住已关闭的窗体
+                dataGridView.Disposed -= DataGridView_Disposed;
+                dataGridView.Disposed += DataGridView_Disposed;
 
                 // 刷新界面触发重绘
                 dataGridView.Invalidate();

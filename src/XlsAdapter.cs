@@ -870,13 +870,16 @@ namespace AldaLia
                 }
 
 
-                // 创建查询字典：pkValue -> newIdx
-                Dictionary<string, int> updateDict = new Dictionary<string, int>();
+                // 创建查询字典：pkValue -> newIdx（同一主键值出现多次时，按顺序依次分配）
+                Dictionary<string, Queue<int>> updateDict = new Dictionary<string, Queue<int>>();
                 // Keys are compared as ToString text, and a null key becomes the empty string. A
-                // key given twice keeps its last new index.
+                // key given more than once, such as a repeated Idx used as the key, hands its new
+                // indices to the matching rows in sheet order.
                 foreach (var (oldKey, newIdx) in updates)
                 {
-                    updateDict[oldKey?.ToString() ?? ""] = newIdx;
+                    string key = oldKey?.ToString() ?? "";
+                    if (!updateDict.ContainsKey(key)) updateDict[key] = new Queue<int>();
+                    updateDict[key].Enqueue(newIdx);
                 }
 
                 // 遍历每一行，找到匹配的更新
@@ -892,8 +895,9 @@ namespace AldaLia
                     string rowPkValue = GetCellValueAsString(pkCell);
 
                     // 检查是否需要更新
-                    if (updateDict.TryGetValue(rowPkValue, out int newIdx))
+                    if (updateDict.TryGetValue(rowPkValue, out var newIndexes) && newIndexes.Count > 0)
                     {
+                        int newIdx = newIndexes.Dequeue();
                         // A row with no idx cell yet gets one created, so that row is still
                         // counted.
                         ICell idxCell = dataRow.GetCell(idxColumnIndex) ?? dataRow.CreateCell(idxColumnIndex);

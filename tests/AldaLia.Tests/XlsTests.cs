@@ -86,6 +86,13 @@ namespace AldaLia.Tests
             var byName = Enumerable.Range(0, 2).ToDictionary(r => XlsServer.Cell(server, "cfg_item.xls", r, "Name"), r => XlsServer.Cell(server, "cfg_item.xls", r, "Idx"));
             Assert.Equal("0", byName["铁剑"]);
             Assert.Equal("1", byName["木剑"]);
+
+            // a repeated Idx (Idx is the key of an XLS sheet) still gives each row its own number
+            var items = (DataTable)TestServer.Get<DataGridView>(form, "dataGridView1").DataSource;
+            foreach (DataRow row in items.Rows) row["Idx"] = 3;
+            server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
+            server.Run(() => TestServer.Get<Button>(form, "button6").PerformClick());
+            Assert.Equal(new[] { "0", "1" }, Enumerable.Range(0, 2).Select(r => XlsServer.Cell(server, "cfg_item.xls", r, "Idx")).OrderBy(i => i));
         }
 
         [Fact]
