@@ -364,15 +364,16 @@ namespace AldaLia
         /// </summary>
         private void UpdateControlsEnabled()
         {
-            // This enables or disables the trigger and setting controls together based only on the
-            // master checkbox. The labels are left untouched.
+            // This enables or disables the trigger and setting controls together based on the
+            // master checkbox; the interval and threshold combos also follow their own trigger.
+            // The labels are left untouched.
             bool isEnabled = chkEnabled.Checked;
             chkTimerBackup.Enabled = isEnabled;
             chkOperationBackup.Enabled = isEnabled;
             chkOnCloseBackup.Enabled = isEnabled;
             chkOnOpenBackup.Enabled = isEnabled;
-            cmbTimerInterval.Enabled = isEnabled;
-            cmbOperationCount.Enabled = isEnabled;
+            cmbTimerInterval.Enabled = isEnabled && chkTimerBackup.Checked;
+            cmbOperationCount.Enabled = isEnabled && chkOperationBackup.Checked;
             cmbMaxBackup.Enabled = isEnabled;
             chkSilentMode.Enabled = isEnabled;
         }

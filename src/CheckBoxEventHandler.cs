@@ -207,8 +207,9 @@ namespace AldaLia
                 // 移除MonsterEditCheckBox的事件，避免触发它的切换逻辑
                 RemoveCheckBoxEventHandlers();
                 
-                // 取消勾选MonsterEditCheckBox，确保只有一个处于勾选状态
+                // 取消勾选MonsterEditCheckBox，确保只有一个处于勾选状态（它的设置也随之保存）
                 _checkBoxControls.MonsterEditCheckBox.Checked = false;
+                ConfigurationManager.SaveSetting("ExtensionPanelMonster", false);
                 
                 // 重新添加事件处理
                 AddCheckBoxEventHandlers();
@@ -239,8 +240,9 @@ namespace AldaLia
                 // 移除MonsterDropCheckBox的事件，避免触发它的切换逻辑
                 RemoveCheckBoxEventHandlers();
                 
-                // 取消勾选MonsterDropCheckBox，确保只有一个处于勾选状态
+                // 取消勾选MonsterDropCheckBox，确保只有一个处于勾选状态（它的设置也随之保存）
                 _checkBoxControls.MonsterDropCheckBox.Checked = false;
+                ConfigurationManager.SaveSetting("ShowDropRate", false);
                 
                 // 重新添加事件处理
                 AddCheckBoxEventHandlers();

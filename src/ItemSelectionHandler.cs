@@ -155,6 +155,8 @@ namespace AldaLia
             {
                 _itemDataGridView.SelectionChanged -= OnItemSelectionChanged;
                 _itemDataGridView.CellClick -= OnItemCellClick;
+                // 静态事件也要退订，否则旧的处理器一直被引用并继续响应编辑
+                InlineEditingExtension.OnDataChanged -= OnDataChanged;
                 
             }
             catch (Exception)

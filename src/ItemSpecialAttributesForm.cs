@@ -254,7 +254,7 @@ namespace AldaLia
             dataTable.Rows.Add("134", "魔血手镯", "");
             dataTable.Rows.Add("135", "魔血项链", "");
             dataTable.Rows.Add("136", "虹魔戒指", "");
-            dataTable.Rows.Add("137", "虹魔戒指", "");
+            dataTable.Rows.Add("137", "虹魔手镯", "");
             dataTable.Rows.Add("138", "虹魔项链", "");
             dataTable.Rows.Add("139", "防麻", "防麻痹功能，可以使被攻击方的麻痹功能失效(不防怪物麻痹）");
             dataTable.Rows.Add("140", "无敌(未完全)", "");

@@ -108,6 +108,8 @@ namespace AldaLia
             {
                 _magicDataGridView.SelectionChanged -= OnMagicSelectionChanged;
                 _magicDataGridView.CellClick -= OnMagicCellClick;
+                // 静态事件也要退订，否则旧的处理器一直被引用并继续响应编辑
+                InlineEditingExtension.OnDataChanged -= OnDataChanged;
 
                 // 解绑等级需求表格事件
                 if (_levelRequirementGrid != null)
@@ -678,9 +680,10 @@ namespace AldaLia
                     _editTextBox.Text = detailsText;
                 }
             }
-            catch (Exception)
+            catch (Exception ex)
             {
-                // 静默处理错误
+                // 保存失败时告知用户（数据库保存本身的失败由 SaveChangesToDatabase 提示）
+                MessageBox.Show($"保存等级需求失败：{ex.Message}", "错误", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
         }
 

@@ -38,6 +38,10 @@ namespace AldaLia
         private Form _parentForm;
         private string _originalContent = "";
         private string _currentEncoding = "utf-8"; // 保存当前文件的编码格式
+        // 本面板的两种怪物分类筛选条件，一起放在 FilterStateManager 的 Category 筛选中
+        private string _hpMpFilter = "";
+        private string _customMonsterFilter = "";
+        private Font _linkFont; // 超链接使用的常规字体（只创建一次）
 
         // 格式化优化相关字段
         private bool _isFormatting = false;
@@ -938,29 +942,9 @@ namespace AldaLia
                         }
                     }
                     
-                    // 应用到DataTable.DefaultView
-                    var dataView = dataTable.DefaultView;
-                    var existingFilter = dataView.RowFilter ?? "";
-                    var newFilter = string.Join(" AND ", filterConditions);
-                    
-                    // 如果存在则与现有筛选器结合
-                    string combinedFilter;
-                    if (string.IsNullOrEmpty(existingFilter))
-                    {
-                        combinedFilter = newFilter;
-                    }
-                    else if (string.IsNullOrEmpty(newFilter))
-                    {
-                        combinedFilter = existingFilter; // 保持现有筛选器
-                    }
-                    else
-                    {
-                        // The existing RowFilter is kept and ANDed, so applying twice nests the
-                        // earlier conditions in parentheses instead of replacing them.
-                        combinedFilter = $"({existingFilter}) AND ({newFilter})";
-                    }
-                    
-                    dataView.RowFilter = combinedFilter;
+                    // 新的范围替换之前的HP/MP条件；搜索、重复和自定义怪物筛选保持不变
+                    _hpMpFilter = string.Join(" AND ", filterConditions);
+                    ApplyMonsterCategoryFilter(dataGridView);
                 }
             }
             catch (Exception ex)
@@ -969,6 +953,19 @@ namespace AldaLia
             }
         }
         
+        /// <summary>
+        /// HP/MP范围和自定义怪物条件一起作为 Category 筛选，与搜索、重复筛选组合；无法应用时提示用户
+        /// </summary>
+        private void ApplyMonsterCategoryFilter(DataGridView dataGridView)
+        {
+            string filter = string.Join(" AND ", new[] { _hpMpFilter, _customMonsterFilter }.Where(f => !string.IsNullOrEmpty(f)).Select(f => $"({f})"));
+            FilterStateManager.SetFilter(dataGridView, FilterStateManager.FilterType.Category, filter);
+            if (FilterStateManager.GetFilter(dataGridView, FilterStateManager.FilterType.Category) != filter)
+            {
+                MessageBox.Show("筛选条件无法应用（例如该列不是数值列），表格保持原来的筛选。", "筛选失败", MessageBoxButtons.OK, MessageBoxIcon.Warning);
+            }
+        }
+
         /// <summary>
         /// 根据列名获取实际的列名（不区分大小写）
         /// </summary>
@@ -1003,8 +1000,9 @@ namespace AldaLia
                 var dataGridView = FindMonsterDataGridView();
                 if (dataGridView?.DataSource is DataTable dataTable)
                 {
-                    // 清除行过滤器
-                    dataTable.DefaultView.RowFilter = "";
+                    // 清除HP/MP条件（其他筛选保持不变）
+                    _hpMpFilter = "";
+                    ApplyMonsterCategoryFilter(dataGridView);
                 }
             }
             catch (Exception ex)
@@ -1027,31 +1025,21 @@ namespace AldaLia
                     string raceColumnName = GetColumnName(dataTable, "Race");
                     string raceImgColumnName = GetColumnName(dataTable, "RaceImg");
                     
-                    var dataView = dataTable.DefaultView;
-                    
                     if (isChecked)
                     {
                         // 勾选时：应用筛选 Race: 154~157(自定义) AND RaceImg=156
                         if (!string.IsNullOrEmpty(raceColumnName) && !string.IsNullOrEmpty(raceImgColumnName))
                         {
-                            // 获取现有筛选（如果有）
-                            var existingFilter = dataView.RowFilter ?? "";
-                            
-                            // 为自定义怪物调整筛选条件
-                            var customMonsterFilter = $"([{raceColumnName}] >= 154 AND [{raceColumnName}] <= 157 AND [{raceImgColumnName}] = 156)";
-                            
-                            // 如果存在则与现有筛选器结合，否则单独应用
-                            var combinedFilter = string.IsNullOrEmpty(existingFilter) 
-                                ? customMonsterFilter 
-                                : "(" + existingFilter + ") AND " + customMonsterFilter;
-                                
-                            dataView.RowFilter = combinedFilter;
+                            // 为自定义怪物调整筛选条件，与HP/MP等其他筛选结合
+                            _customMonsterFilter = $"([{raceColumnName}] >= 154 AND [{raceColumnName}] <= 157 AND [{raceImgColumnName}] = 156)";
+                            ApplyMonsterCategoryFilter(dataGridView);
                         }
                     }
                     else
                     {
-                        // 未勾选时：清除筛选条件
-                        dataView.RowFilter = "";
+                        // 未勾选时：只清除自定义怪物条件，HP/MP等其他筛选保持不变
+                        _customMonsterFilter = "";
+                        ApplyMonsterCategoryFilter(dataGridView);
                     }
                 }
             }
@@ -1213,6 +1201,8 @@ namespace AldaLia
             else
             {
                 var readError = $"无法读取爆率文件: {dropFilePath}";
+                // The path is dropped, so neither 保存 nor auto-save writes this message into the file.
+                _currentFilePath = "";
                 SetDropRateContent(readError);
                 ShowCreateDropRateButton(false);
             }
@@ -1532,7 +1522,9 @@ namespace AldaLia
                 // 强制重绘
                 _dropTextBox.Invalidate();
                 // Reattached in finally so that an exception during formatting still leaves change
-                // detection wired. Every path through the try has detached it first.
+                // detection wired. An early return in the try comes before the detach, so it is
+                // detached here first and never subscribed twice.
+                _dropTextBox.TextChanged -= OnTextChanged;
                 _dropTextBox.TextChanged += OnTextChanged;
                 _dropTextBox.ResumeLayout(true);
             }
@@ -2269,8 +2261,8 @@ namespace AldaLia
                     }
                 }
                 
-                // 获取编码格式，默认为utf-8
-                var encoderToUse = Encoding.GetEncoding(_currentEncoding);
+                // 获取编码格式，默认为utf-8（UTF-8不写字节顺序标记，文件开头保持原样）
+                var encoderToUse = _currentEncoding == "utf-8" ? new UTF8Encoding(false) : Encoding.GetEncoding(_currentEncoding);
                 
                 File.WriteAllText(_currentFilePath, content, encoderToUse);
                 
@@ -2470,7 +2462,7 @@ namespace AldaLia
                     _dropTextBox.SelectionColor = Color.Blue;
                     // Regular style is set so a link inherits no bold or italic left from earlier
                     // selections.
-                    _dropTextBox.SelectionFont = new Font(_dropTextBox.Font, FontStyle.Regular);
+                    _dropTextBox.SelectionFont = _linkFont ??= new Font(_dropTextBox.Font, FontStyle.Regular);
                 }
                 
                 _dropTextBox.Select(0, 0);

@@ -123,6 +123,8 @@ namespace AldaLia
             // Without AcceptsTab, the Tab key moves focus between controls instead of inserting a
             // tab.
             _editContainer.Controls.Add(_editTextBox);
+            // 编辑内容改变时启用保存和重置按钮
+            _editTextBox.TextChanged += OnEditContentChanged;
 
             // 操作按钮区域
             _actionButtonsPanel = CreateActionButtonsPanel();

@@ -69,6 +69,8 @@ namespace AldaLia
             {
                 _monsterDataGridView.SelectionChanged -= OnMonsterSelectionChanged;
                 _monsterDataGridView.CellClick -= OnMonsterCellClick;
+                // 静态事件也要退订，否则旧的处理器一直被引用并继续响应编辑
+                InlineEditingExtension.OnDataChanged -= OnDataChanged;
 
                 Console.WriteLine("怪物编辑选择事件解绑成功");
             }

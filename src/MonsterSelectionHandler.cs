@@ -18,6 +18,8 @@ namespace AldaLia
         private const int MIN_INTERVAL_MS = 50; // 最小间隔：50毫秒
         private string _lastSelectedMonster = string.Empty; // 最后选中的怪物名称
         private DateTime _lastDebounceCallTime = DateTime.MinValue; // 防抖函数的最后调用时间
+        private System.Windows.Forms.Timer _trailingTimer; // 间隔内跳过的选择在间隔结束后补执行
+        private string _pendingMonster = string.Empty; // 间隔内最后一次跳过的怪物
         
         // 统计防抖函数的调用次数
         private int _debounceCallCount = 0; // 防抖函数的总调用次数
@@ -122,6 +124,8 @@ namespace AldaLia
                 monsterDataGridView.CellClick -= OnMonsterCellClick;
                 monsterDataGridView.MouseDown -= OnMonsterMouseDown;
                 monsterDataGridView.MouseUp -= OnMonsterMouseUp;
+                // 解绑后不再补执行等待中的选择
+                _trailingTimer?.Stop();
             }
             catch (Exception ex)
             {
@@ -310,17 +314,27 @@ namespace AldaLia
             System.TimeSpan elapsedTime = _lastDebounceCallTime == System.DateTime.MinValue ? 
                 System.TimeSpan.Zero : (startTime - _lastDebounceCallTime);
             
-            // Only an executed call moves _lastDebounceCallTime. If monster A runs at t=0, B at
-            // t=30 ms is dropped, and C at t=60 ms runs. A dropped name is not stored as the last
-            // selection, so selecting it again later still runs.
+            // Only an executed call moves _lastDebounceCallTime. If monster A runs at t=0 and B
+            // comes at t=30 ms, B waits and runs at t=50 ms, unless C comes first and takes its
+            // place. A skipped name is not stored as the last selection.
             if (_lastDebounceCallTime != System.DateTime.MinValue && 
                 elapsedTime.TotalMilliseconds < MIN_INTERVAL_MS)
             {
-                // 时间间隔不足，跳过
+                // 时间间隔不足：记下这次选择，间隔结束后补执行，停在这个怪物上时面板也会跟上
+                _pendingMonster = monsterName;
+                if (_trailingTimer == null)
+                {
+                    _trailingTimer = new System.Windows.Forms.Timer();
+                    _trailingTimer.Tick += (s, e) => { _trailingTimer.Stop(); ProcessMonsterSelectionWithDebounce(_pendingMonster); };
+                }
+                _trailingTimer.Stop();
+                _trailingTimer.Interval = Math.Max(1, MIN_INTERVAL_MS - (int)elapsedTime.TotalMilliseconds);
+                _trailingTimer.Start();
                 return;
             }
             
-            // 更新状态
+            // 更新状态（执行这次选择，之前等待补执行的选择作废）
+            _trailingTimer?.Stop();
             _lastDebounceCallTime = startTime;
             // This is stored before the work runs. If the work fails, the same name is still
             // treated as done and is skipped until another monster is chosen.
@@ -1007,6 +1021,7 @@ namespace AldaLia
         {
             try
             {
+                _trailingTimer?.Dispose();
                 Console.WriteLine("怪物选择事件处理器资源已清理");
             }
             catch (Exception ex)

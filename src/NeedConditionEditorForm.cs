@@ -408,9 +408,11 @@ namespace AldaLia
             }
             else
             {
-                // With no stored Need value, no row is preselected, and later clicks work
-                // normally.
+                // With no stored Need value, code 0 (the first row) is in effect, and its input is
+                // shown; later clicks work normally.
                 _isInitializing = false;
+                UpdateInputControls();
+                UpdateSpecialConditionDisplay();
             }
         }
         
@@ -631,6 +633,11 @@ namespace AldaLia
                     labelInput2.Visible = true;
                     textBoxInput2.Visible = true;
                     break;
+                case 101: // 计时物品 X 分钟后消失
+                    labelInput1.Text = "物品持续分钟数：";
+                    labelInput1.Visible = true;
+                    textBoxInput1.Visible = true;
+                    break;
                 // 其他条件不需要输入
             }
             
@@ -684,8 +691,7 @@ namespace AldaLia
         
         private void CalculateNeedLevel()
         {
-            // A failed parse, or a code with no case below (6-8, 60, 70, 101), stores NeedLevel as
-            // "0".
+            // A failed parse, or a code with no case below (6-8, 60, 70), stores NeedLevel as "0".
             long needLevel = 0;
             
             try
@@ -697,6 +703,7 @@ namespace AldaLia
                     case 2: // 魔法
                     case 3: // 道术
                     case 5: // 声望
+                    case 101: // 计时物品分钟数
                         // Single-value codes store the number unchanged, with no packing.
                         if (long.TryParse(textBoxInput1.Text.Trim(), out long val1))
                         {
@@ -796,6 +803,7 @@ namespace AldaLia
                     case 3: // 道术
                     case 4: // 转生
                     case 5: // 声望
+                    case 101: // 计时物品分钟数
                         textBoxInput1.Text = needLevel.ToString();
                         break;
                         

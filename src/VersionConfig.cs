@@ -186,7 +186,7 @@ namespace AldaLia
         /// <summary>
         /// 简化版权声明（用于显示）
         /// </summary>
-        public static string CopyrightShort => $"© 2025-2035 {AuthorFull}";
+        public static string CopyrightShort => $"© {CopyrightYears} {AuthorFull}";
 
         #endregion
 

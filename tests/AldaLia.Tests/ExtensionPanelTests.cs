@@ -96,6 +96,18 @@ namespace AldaLia.Tests
             TestServer.Select(items, "Name", 0);
             var pane = TestServer.AllControls(ExtensionPanel(form, "tabPage1")).OfType<RichTextBox>().Single();
             Assert.Contains("特殊条件：佩带需 法师 职业且等级 40", pane.Text);
+
+            // 101, a timed item: the minutes are entered and kept as NeedLevel
+            TestServer.Raise(items, "OnCellClick", new DataGridViewCellEventArgs(items.Columns["Need"].Index, 1));
+            server.Run(() => items.Controls.OfType<Button>().Single(b => b.Text == "...").PerformClick(), editor =>
+            {
+                var conditions = TestServer.Field<DataGridView>(editor, "dataGridViewConditions");
+                conditions.CurrentCell = conditions.Rows.Cast<DataGridViewRow>().First(r => r.Cells["Code"].Value?.ToString() == "101").Cells["Code"];
+                Assert.True(TestServer.Field<TextBox>(editor, "textBoxInput1").Visible);
+                TestServer.Field<TextBox>(editor, "textBoxInput1").Text = "30";
+                TestServer.Field<Button>(editor, "buttonOK").PerformClick();
+            });
+            Assert.Equal(new object[] { 101L, 30L }, server.Query("SELECT Need, NeedLevel FROM StdItems WHERE Name='铁剑'").Single());
         }
 
         [Fact]
@@ -144,6 +156,12 @@ namespace AldaLia.Tests
             server.Run(() => TestServer.Raise(editor, "OnKeyDown", new KeyEventArgs(Keys.Enter)));
 
             Assert.Equal(99L, server.Query("SELECT Exp FROM Monster WHERE Name='鹿'").Single()[0]);
+
+            // a quick move on to another monster, then a stop there: the pane follows
+            monsters.CurrentCell = monsters["Name", 0];
+            monsters.CurrentCell = monsters["Name", 1];
+            TestServer.Pump();
+            Assert.Contains("生命值: 20", pane.Text);
 
             // the drop page, never shown before, is on the same monster when 爆率 is ticked
             TestServer.Get<CheckBox>(form, "checkBoxDropRate").Checked = true;
@@ -227,15 +245,31 @@ namespace AldaLia.Tests
 
             panel.Controls.Find("hpMinTextBox", true).Single().Text = "10";
             panel.Controls.Find("hpMaxTextBox", true).Single().Text = "100";
-            TestServer.AllControls(panel).OfType<Button>().Single(b => b.Text == "应用筛选").PerformClick();
+            var apply = TestServer.AllControls(panel).OfType<Button>().Single(b => b.Text == "应用筛选");
+            apply.PerformClick();
             TestServer.Pump();
             Assert.Equal(new[] { "鹿" }, TestServer.VisibleNames(monsters));
+
+            // a wider range replaces the narrower one
+            panel.Controls.Find("hpMaxTextBox", true).Single().Text = "1000";
+            apply.PerformClick();
+            TestServer.Pump();
+            Assert.Equal(new[] { "鹿", "自定义怪" }, TestServer.VisibleNames(monsters));
+
+            // the custom-monster box narrows further; unticked, the range stays
+            var custom = (CheckBox)panel.Controls.Find("customMonsterCheckBox", true).Single();
+            custom.Checked = true;
+            TestServer.Pump();
+            Assert.Equal(new[] { "自定义怪" }, TestServer.VisibleNames(monsters));
+            custom.Checked = false;
+            TestServer.Pump();
+            Assert.Equal(new[] { "鹿", "自定义怪" }, TestServer.VisibleNames(monsters));
 
             TestServer.AllControls(panel).OfType<Button>().Single(b => b.Text == "清除筛选").PerformClick();
             TestServer.Pump();
             Assert.Equal(3, TestServer.VisibleNames(monsters).Length);
 
-            ((CheckBox)panel.Controls.Find("customMonsterCheckBox", true).Single()).Checked = true;
+            custom.Checked = true;
             TestServer.Pump();
             Assert.Equal(new[] { "自定义怪" }, TestServer.VisibleNames(monsters));
         }
