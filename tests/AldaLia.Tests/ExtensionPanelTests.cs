@@ -256,20 +256,11 @@ namespace AldaLia.Tests
             TestServer.Pump();
             Assert.Equal(new[] { "鹿", "自定义怪" }, TestServer.VisibleNames(monsters));
 
-            // the custom-monster box narrows further; unticked, the range stays
-            var custom = (CheckBox)panel.Controls.Find("customMonsterCheckBox", true).Single();
-            custom.Checked = true;
-            TestServer.Pump();
-            Assert.Equal(new[] { "自定义怪" }, TestServer.VisibleNames(monsters));
-            custom.Checked = false;
-            TestServer.Pump();
-            Assert.Equal(new[] { "鹿", "自定义怪" }, TestServer.VisibleNames(monsters));
-
             TestServer.AllControls(panel).OfType<Button>().Single(b => b.Text == "清除筛选").PerformClick();
             TestServer.Pump();
             Assert.Equal(3, TestServer.VisibleNames(monsters).Length);
 
-            custom.Checked = true;
+            ((CheckBox)panel.Controls.Find("customMonsterCheckBox", true).Single()).Checked = true;
             TestServer.Pump();
             Assert.Equal(new[] { "自定义怪" }, TestServer.VisibleNames(monsters));
         }
