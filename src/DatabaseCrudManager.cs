@@ -1005,16 +1005,16 @@ namespace AldaLia
                     return;
                 }
 
-                // 获取所有更改的行
-                var changedRows = dataTable.GetChanges();
-                if (changedRows == null || changedRows.Rows.Count == 0)
+                // 获取所有更改的行（表自己的行，成功保存的行可以逐行接受）
+                var changedRows = dataTable.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Unchanged).ToList();
+                if (changedRows.Count == 0)
                 {
                     return;
                 }
 
                 // 处理每一行更改：成功的行立即接受，失败的行保持待保存，最后报告失败
                 Exception? failure = null;
-                foreach (System.Data.DataRow row in dataTable.Rows.Cast<DataRow>().Where(r => r.RowState != DataRowState.Unchanged).ToList())
+                foreach (System.Data.DataRow row in changedRows)
                 {
                     try
                     {
@@ -1253,21 +1253,15 @@ namespace AldaLia
                 bool foundPreQueriedRowId = false;
                 // The entry stored under this row's own key is used and then removed, so each
                 // stored ROWID is single-use.
-                foreach (string key in row.Table.ExtendedProperties.Keys)
+                string key = RowIdKey(row);
+                object? storedRowId = row.Table.ExtendedProperties[key];
+                if (storedRowId != null)
                 {
-                    if (key == RowIdKey(row))
-                    {
-                        object? storedRowId = row.Table.ExtendedProperties[key];
-                        if (storedRowId != null)
-                        {
-                            whereConditions["ROWID"] = storedRowId;
-                            Console.WriteLine($"[DeleteRowWithAdapter] 使用预查询的ROWID: {storedRowId}");
-                            // 清理扩展属性避免影响后续操作
-                            row.Table.ExtendedProperties.Remove(key);
-                            foundPreQueriedRowId = true;
-                            break;
-                        }
-                    }
+                    whereConditions["ROWID"] = storedRowId;
+                    Console.WriteLine($"[DeleteRowWithAdapter] 使用预查询的ROWID: {storedRowId}");
+                    // 清理扩展属性避免影响后续操作
+                    row.Table.ExtendedProperties.Remove(key);
+                    foundPreQueriedRowId = true;
                 }
 
                 if (!foundPreQueriedRowId)

@@ -106,8 +106,7 @@ namespace AldaLia
 
             // With no current row this is -1, so the move goes to row 0 instead of skipping it.
             int currentRowIndex = _dataGridView.CurrentRow?.Index ?? -1;
-            // The new-row placeholder at the end of an editable grid is not a data row.
-            int lastRowIndex = _dataGridView.Rows.Count - (_dataGridView.Rows[_dataGridView.Rows.Count - 1].IsNewRow ? 2 : 1);
+            int lastRowIndex = GetLastDataRowIndex();
 
             if (currentRowIndex >= lastRowIndex)
             {
@@ -152,8 +151,7 @@ namespace AldaLia
             if (_dataGridView.Rows.Count == 0)
                 return;
 
-            // The new-row placeholder at the end of an editable grid is not a data row.
-            int lastRowIndex = _dataGridView.Rows.Count - (_dataGridView.Rows[_dataGridView.Rows.Count - 1].IsNewRow ? 2 : 1);
+            int lastRowIndex = GetLastDataRowIndex();
             if (lastRowIndex < 0)
                 return;
             int currentColumnIndex = _dataGridView.CurrentCell?.ColumnIndex ?? GetFirstVisibleColumnIndex();
@@ -172,6 +170,15 @@ namespace AldaLia
             // first displayed row becomes 92.
             _dataGridView.FirstDisplayedScrollingRowIndex = Math.Max(0, lastRowIndex - _dataGridView.DisplayedRowCount(false) + 1);
             Console.WriteLine($"[NavigationButtonHandler] 导航到最后一行 (行 {lastRowIndex})，列:{currentColumnIndex}");
+        }
+
+        /// <summary>
+        /// Index of the last data row: the new-row placeholder at the end of an editable grid is
+        /// not one. Callers have checked that the grid has rows.
+        /// </summary>
+        private int GetLastDataRowIndex()
+        {
+            return _dataGridView.Rows.Count - (_dataGridView.Rows[_dataGridView.Rows.Count - 1].IsNewRow ? 2 : 1);
         }
 
         /// <summary>

@@ -410,7 +410,7 @@ namespace AldaLia
                     var dataRow = dataTable.NewRow();
                     string attributeValue = string.Empty;
 
-                    // Values are matched to DataTable columns by the raw header text.
+                    // Values are matched to DataTable columns by the names the header loop gave.
                     for (int col = 0; col < headerRow.LastCellNum; col++)
                     {
                         // The name the header loop gave this column: 未定义<n> for a blank header
@@ -2121,42 +2121,6 @@ namespace AldaLia
         }
 
         /// <summary>
-        /// 构建attribute字段字符串（从属性字典）
-        /// </summary>
-        private string BuildAttributeField(Dictionary<string, string> attributes, string originalAttribute)
-        {
-            if (attributes == null || attributes.Count == 0)
-                return originalAttribute ?? string.Empty;
-
-            try
-            {
-                List<string> blocks = new List<string>();
-
-                // 构建反向映射
-                Dictionary<string, int> fieldNameToId = _attributeIdToFieldName.ToDictionary(
-                    kvp => kvp.Value, kvp => kvp.Key, StringComparer.OrdinalIgnoreCase);
-
-                foreach (var kvp in attributes)
-                {
-                    string fieldName = kvp.Key;
-                    string value = kvp.Value;
-
-                    if (!string.IsNullOrWhiteSpace(value) && value != "0" && fieldNameToId.ContainsKey(fieldName))
-                    {
-                        int attributeId = fieldNameToId[fieldName];
-                        blocks.Add($"3#{attributeId}#{value}|");
-                    }
-                }
-
-                return string.Join(string.Empty, blocks);
-            }
-            catch
-            {
-                return originalAttribute ?? string.Empty;
-            }
-        }
-
-        /// <summary>
         /// Rewrites only the blocks of the fields whose value differs from what the text holds. A
         /// changed field's first block takes the new value with its own type prefix, its repeats
         /// go, and a zero or blank value drops it; a field the text lacks is added at the end.
@@ -2171,7 +2135,6 @@ namespace AldaLia
             if (changed.Count == 0)
                 return originalAttribute ?? string.Empty;
 
-            var fieldNameToId = _attributeIdToFieldName.ToDictionary(kvp => kvp.Value, kvp => kvp.Key, StringComparer.OrdinalIgnoreCase);
             var written = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             var blocks = new List<string>();
             foreach (var block in (originalAttribute ?? string.Empty).Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
@@ -2183,9 +2146,9 @@ namespace AldaLia
                 else if (written.Add(field) && ValueOf(values, field) != "0")
                     blocks.Add($"{parts[0]}#{parts[1]}#{ValueOf(values, field)}");
             }
-            blocks.AddRange(changed.Where(f => !written.Contains(f) && ValueOf(values, f) != "0" && fieldNameToId.ContainsKey(f))
-                .OrderBy(f => fieldNameToId[f]).Select(f => $"3#{fieldNameToId[f]}#{ValueOf(values, f)}"));
-            return blocks.Count > 0 ? string.Join("|", blocks) + "|" : string.Empty;
+            // Fields the text lacks are built as BuildAttributeFieldFromValues builds a new text.
+            var added = changed.Where(f => !written.Contains(f) && ValueOf(values, f) != "0").ToDictionary(f => f, f => ValueOf(values, f));
+            return (blocks.Count > 0 ? string.Join("|", blocks) + "|" : string.Empty) + BuildAttributeFieldFromValues(added);
         }
 
         #endregion
