@@ -1664,11 +1664,9 @@ namespace AldaLia
                 // 获取主键字段信息 - 基于数据库类型判断
                 HashSet<string> readOnlyFields = new HashSet<string>(StringComparer.OrdinalIgnoreCase) { "AutoNumber", "Identity" };
                 
-                if (isMdbDatabase)
-                {
-                    readOnlyFields.Add("M_ID");
-                }
-                else
+                // MDB: M_ID stays in the record, where an 更新 at a conflict finds the stored
+                // record by it; MdbAdapter's inserts leave M_ID out themselves.
+                if (!isMdbDatabase)
                 {
                     readOnlyFields.Add("rowid");
                 }
@@ -1819,7 +1817,11 @@ namespace AldaLia
                                                                 throw new InvalidOperationException($"SQLite数据库记录缺少必需的主键字段rowid，无法执行更新操作。表: {tableName}");
                                                             }
                                                             
-                                                            adapter.UpdateRecord(tableName, singleRecord, whereCondition);
+                                                            // The stored record keeps its key and, for StdItems, its Idx: the
+                                                            // Idx generated for a new row is not written over it.
+                                                            var updateValues = singleRecord.Where(field => !whereCondition.ContainsKey(field.Key) && !(isStdItemsTable && field.Key == "Idx"))
+                                                                .ToDictionary(field => field.Key, field => field.Value);
+                                                            if (updateValues.Count > 0) adapter.UpdateRecord(tableName, updateValues, whereCondition);
                                                             importedCount++;
                                                         }
                                                         catch (Exception)
@@ -1849,6 +1851,10 @@ namespace AldaLia
                                 }
                             }
                         }
+                    }
+                    catch (OperationCanceledException)
+                    {
+                        throw;
                     }
                     catch (Exception)
                     {

@@ -35,18 +35,20 @@ namespace AldaLia
         /// SelectionChanged and CellClick that move raises do not reload the edit area.
         /// </summary>
         private bool _isProcessingSelection = false; // 防止选择事件循环的标志
+        private static MagicSelectionHandler? _initializedHandler; // Initialize最近创建的处理器
 
         /// <summary>
         /// 初始化事件处理
         /// </summary>
         public static void Initialize(DataGridView magicDataGridView, RichTextBox editTextBox, DataGridView levelRequirementGrid)
         {
-            // The handler is not stored anywhere. The grid event subscriptions are the only
-            // references that keep it alive, so nothing can unbind it later.
+            // The handler made last is kept, so a second Initialize unbinds it, static event
+            // included, before binding the new one.
             try
             {
                 // 创建并初始化技能选择处理器
-                var handler = new MagicSelectionHandler();
+                _initializedHandler?.UnbindMagicSelectionEvents();
+                var handler = _initializedHandler = new MagicSelectionHandler();
                 handler.BindMagicSelectionEvents(magicDataGridView, editTextBox, null, levelRequirementGrid);
             }
             catch (Exception ex)

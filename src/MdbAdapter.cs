@@ -685,8 +685,35 @@ namespace AldaLia
                         // fail, and the whole batch is rolled back.
                         var paramPk = cmd.Parameters.Add("@pkValue", OleDbType.Integer);
  
+                        // Idx as its own key (a table without M_ID): the rows are read before any
+                        // change, and each update takes the next row of its old Idx, found by all
+                        // its stored fields, so a repeated Idx gives its rows their own numbers and
+                        // no update reaches a row that an earlier one renumbered.
+                        var rowsByIdx = new Dictionary<string, Queue<DataRow>>();
+                        if (pkColumnName.Equals(idxColumnName, StringComparison.OrdinalIgnoreCase))
+                        {
+                            var stored = new DataTable();
+                            using (var select = new OleDbDataAdapter(new OleDbCommand($"SELECT * FROM [{tableName}]", _connection, transaction))) select.Fill(stored);
+                            foreach (DataRow row in stored.Rows)
+                            {
+                                string key = row[idxColumnName]?.ToString() ?? "";
+                                if (!rowsByIdx.ContainsKey(key)) rowsByIdx[key] = new Queue<DataRow>();
+                                rowsByIdx[key].Enqueue(row);
+                            }
+                        }
+
                         foreach (var (pkValue, idx) in updates)
                         {
+                            if (rowsByIdx.TryGetValue(pkValue?.ToString() ?? "", out var rows) && rows.Count > 0)
+                            {
+                                var row = rows.Dequeue();
+                                var fields = row.Table.Columns.Cast<DataColumn>().Where(c => row[c] != DBNull.Value && !(row[c] is byte[])).ToList();
+                                using var rowCmd = new OleDbCommand($"UPDATE [{tableName}] SET [{idxColumnName}] = ? WHERE " + string.Join(" AND ", fields.Select(c => $"[{c.ColumnName}] = ?")), _connection, transaction);
+                                rowCmd.Parameters.Add(new OleDbParameter { Value = idx });
+                                fields.ForEach(c => rowCmd.Parameters.Add(new OleDbParameter { Value = row[c] }));
+                                affectedRows += rowCmd.ExecuteNonQuery();
+                                continue;
+                            }
                             paramIdx.Value = idx;
                             paramPk.Value = pkValue;
                             

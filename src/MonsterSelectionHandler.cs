@@ -303,9 +303,10 @@ namespace AldaLia
             // 统计防抖函数调用次数
             _debounceCallCount++;
             
-            // 如果怪物没变化，直接返回
+            // 如果怪物没变化，直接返回（回到已处理的怪物：等待补执行的选择作废）
             if (monsterName == _lastSelectedMonster)
             {
+                _trailingTimer?.Stop();
                 _debounceSkipCount++;
                 return;
             }

@@ -1546,7 +1546,7 @@ namespace AldaLia
 
         /// <summary>
         /// 增量更新DataTable到现有工作簿（支持新增行、修改列名等）
-        /// 注意：只修改工作簿中的单元格，不写文件，返回实际更新的单元格数
+        /// 注意：只修改工作簿中的单元格，不写文件，返回实际更新的单元格数（含删除的行数）
         /// </summary>
         private int IncrementalUpdateFromDataTable(IWorkbook workbook, string tableName, DataTable dataTable)
         {
@@ -1593,16 +1593,27 @@ namespace AldaLia
 
             // ✅ 修复：先收集所有非删除的行，然后按顺序写入（确保行序和连续性）
             var activeRows = new List<DataRow>();
+            // The Attribute text of each sheet row, read as GetTableData reads the rows. The rows
+            // not added since the last load or save stand in the DataTable in this order, so each
+            // active row merges with its own text even when it moves; an added row has none.
+            var loadedAttributes = new Queue<string>();
+            for (int r = headerRowIndex + 1; attributeColumnIndex >= 0 && r <= sheet.LastRowNum; r++)
+            {
+                if (sheet.GetRow(r) != null) loadedAttributes.Enqueue(GetCellValue(sheet.GetRow(r).GetCell(attributeColumnIndex)));
+            }
+            var rowAttributes = new List<string>();
             // Rows in the Deleted state are skipped because reading their current values throws.
             // Leaving them out also closes the gap, so the rows after them move up one sheet row.
             foreach (DataRow row in dataTable.Rows)
             {
+                string ownAttribute = row.RowState == DataRowState.Added || loadedAttributes.Count == 0 ? string.Empty : loadedAttributes.Dequeue();
                 if (row.RowState == DataRowState.Deleted)
                 {
                     deletedRowCount++;
                     continue;
                 }
                 activeRows.Add(row);
+                rowAttributes.Add(ownAttribute);
             }
 
             int totalActiveRows = activeRows.Count;
@@ -1640,10 +1651,10 @@ namespace AldaLia
                         }
                     }
 
-                    // 只改写值有变化的属性块，其余块（包括未映射的ID）保持原样
+                    // 只改写值有变化的属性块，其余块（包括未映射的ID）保持原样；合并的是这一行自己的原文
                     var attributeCell = dataRow.GetCell(attributeColumnIndex) ?? dataRow.CreateCell(attributeColumnIndex);
                     string oldAttributeValue = GetCellValue(attributeCell);
-                    string newAttributeValue = UpdateAttributeText(oldAttributeValue, attrValues);
+                    string newAttributeValue = UpdateAttributeText(rowAttributes[i], attrValues);
 
                     // Comparing the text forms avoids counting unchanged cells. This keeps
                     // updatedCellCount at 0 when nothing differs, and that lets the caller skip
@@ -1691,6 +1702,7 @@ namespace AldaLia
                     if (currentRow != null)
                     {
                         sheet.RemoveRow(currentRow);
+                        updatedCellCount++; // 删除的行也要写入文件（例如删除最后一行时没有单元格变化）
                     }
                 }
             }

@@ -162,10 +162,15 @@ namespace AldaLia.Tests
             monsters.CurrentCell = monsters["Name", 1];
             TestServer.Pump();
             Assert.Contains("生命值: 20", pane.Text);
+            // and a quick move back to the monster handled last: the drop page stays on it
+            monsters.CurrentCell = monsters["Name", 0];
+            monsters.CurrentCell = monsters["Name", 1];
+            monsters.CurrentCell = monsters["Name", 0];
+            TestServer.Pump();
 
             // the drop page, never shown before, is on the same monster when 爆率 is ticked
             TestServer.Get<CheckBox>(form, "checkBoxDropRate").Checked = true;
-            Assert.Contains("未找到怪物 鹿 的爆率文件", TestServer.Field<RichTextBox>(form.GetMonsterDropPanel(), "_dropTextBox").Text);
+            Assert.Contains("未找到怪物 鸡 的爆率文件", TestServer.Field<RichTextBox>(form.GetMonsterDropPanel(), "_dropTextBox").Text);
         }
 
         [Fact]

@@ -92,7 +92,7 @@ namespace AldaLia.Tests
             Assert.Equal(DBNull.Value, server.Query("SELECT Price FROM StdItems WHERE Name='银剑'").Single()[0]);
             Assert.Contains("青铜剑", TestServer.VisibleNames(TestServer.Get<DataGridView>(form, "dataGridView1")));
             Assert.Equal(700L, server.Query("SELECT Price FROM StdItems WHERE Name='金剑'").Single()[0]);
-            Assert.Equal(150L, server.Query("SELECT Price FROM StdItems WHERE Name='木剑'").Single()[0]);
+            Assert.Equal(new object[] { 150L, 5L }, server.Query("SELECT Price, Idx FROM StdItems WHERE Name='木剑'").Single());
         }
 
         [Fact]

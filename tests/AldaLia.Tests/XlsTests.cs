@@ -56,15 +56,26 @@ namespace AldaLia.Tests
             Assert.Equal("3#3#2|3#4#5|3#99#1|", XlsServer.Cell(server, "cfg_item.xls", 0, "Attribute"));
             Assert.Equal("新手", XlsServer.Cell(server, "cfg_item.xls", 0, "Memo"));
 
+            // each row keeps its own Attribute when rows move: a new row above it, then a deleted row
+            string AttributeOf(string name) => Enumerable.Range(0, XlsServer.RowCount(server, "cfg_item.xls"))
+                .Where(r => XlsServer.Cell(server, "cfg_item.xls", r, "Name") == name).Select(r => XlsServer.Cell(server, "cfg_item.xls", r, "Attribute")).Single();
+            TestServer.Select(items, "Name", 0);
             server.Run(() => TestServer.Get<Button>(form, "btnItemsAdd").PerformClick());
             server.Run(() => TestServer.Get<Button>(form, "btnItemsSave").PerformClick());
             Assert.Equal(3, XlsServer.RowCount(server, "cfg_item.xls"));
+            Assert.Equal("2#3#5|3#4#11|3#99#7|", AttributeOf("铁剑"));
 
             items.ClearSelection();
             items.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Name"].Value == "木剑").Cells["Name"].Selected = true;
             server.Run(() => TestServer.Get<Button>(form, "btnItemsDelete").PerformClick());
             Assert.Equal(2, XlsServer.RowCount(server, "cfg_item.xls"));
             Assert.NotEqual("木剑", XlsServer.Cell(server, "cfg_item.xls", 0, "Name"));
+            Assert.Equal("2#3#5|3#4#11|3#99#7|", AttributeOf("铁剑"));
+            // the last row too: nothing else changes, and the file still loses it
+            items.ClearSelection();
+            items.Rows.Cast<DataGridViewRow>().First(r => (string)r.Cells["Name"].Value == "铁剑").Cells["Name"].Selected = true;
+            server.Run(() => TestServer.Get<Button>(form, "btnItemsDelete").PerformClick());
+            Assert.Equal(1, XlsServer.RowCount(server, "cfg_item.xls"));
 
             // cfg_monster's real SPEED column is saved to its own cell, not into Attribute
             var deer = ((DataTable)TestServer.Get<DataGridView>(form, "dataGridView2").DataSource).Rows.Cast<DataRow>().Single(r => (string)r["Name"] == "鹿");
