@@ -56,7 +56,6 @@ namespace AldaLia
                     // Only LastDbDir decides the result. An empty or missing value returns "", and
                     // so does any registry error.
                     string dir = key?.GetValue(CONFIG_KEY_LAST_DIR, "")?.ToString() ?? "";
-                    string lastPath = key?.GetValue(CONFIG_KEY_LAST_PATH, "")?.ToString();
                     
                     // 优先使用 LastDbDir（游戏根目录）
                     if (!string.IsNullOrEmpty(dir))

@@ -20,7 +20,7 @@ namespace AldaLia
         private string _connectionString = string.Empty;
         private string _filePath = string.Empty;
         /// <summary>
-        /// Never assigned in the shown code; the provider is fixed in BuildConnectionString.
+        /// Never assigned; the provider is fixed in BuildConnectionString.
         /// </summary>
         private string _currentProvider = string.Empty; // 记录当前使用的驱动
 
@@ -165,7 +165,7 @@ namespace AldaLia
         }
 
         /// <summary>
-        /// Not called in the shown code. It reports true for any failure except an argument error
+        /// Not called. It reports true for any failure except an argument error
         /// or a "provider not registered" message, because with a usable driver a missing test.mdb
         /// still fails to open.
         /// </summary>

@@ -1,16 +1,12 @@
 using System;
 using System.Collections.Generic;
 using System.Data;
-using System.Data.Common;
 using System.Text;
 using System.Windows.Forms;
 using Microsoft.Data.Sqlite;
 using System.Diagnostics;
-using NPOI.XSSF.UserModel;
-using NPOI.SS.UserModel;
 using System.IO;
 using System.Linq;
-using System.Text.RegularExpressions;
 
 namespace AldaLia
 {

@@ -476,7 +476,7 @@ namespace AldaLia
                                 {
                                     object currentValue = dataRow[fieldName];
                                     if (currentValue == null || currentValue == DBNull.Value ||
-                                        (currentValue is int && (int)currentValue == 0))
+                                        currentValue is 0)
                                     {
                                         dataRow[fieldName] = 0;
                                     }
