@@ -83,31 +83,22 @@ namespace AldaLia
         /// </summary>
         public DataTable GetTableData(string tableName)
         {
-            var totalStopwatch = System.Diagnostics.Stopwatch.StartNew();
-
             if (_connection == null)
                 throw new InvalidOperationException("数据库未打开");
 
-             // 步骤1: 查询字段顺序
-            var metadataStopwatch = System.Diagnostics.Stopwatch.StartNew();
+            // 查询字段顺序
             // Only StdItems can get an ORDER BY; every other table comes back in the order the
             // driver returns rows.
             string orderBy = GetOrderByClause(tableName);
-            // 步骤3: 构建并执行SQL
+            // 构建并执行SQL
 
             string sql = $"SELECT * FROM [{tableName}]{orderBy}";
-            // These timers are restarted and stopped but never read, so they do not affect the
-            // result.
-            metadataStopwatch.Restart();
 
             using (OleDbDataAdapter adapter = new OleDbDataAdapter(sql, _connection))
             {
-                metadataStopwatch.Restart();
-
                 DataTable result = new DataTable(tableName);
                 adapter.Fill(result);
 
-                totalStopwatch.Stop();
                 return result;
             }
         }
@@ -666,7 +657,6 @@ namespace AldaLia
             if (updates == null || updates.Count == 0)
                 return 0;
 
-            var stopwatch = System.Diagnostics.Stopwatch.StartNew();
             int affectedRows = 0;
  
             using (var transaction = _connection.BeginTransaction())
@@ -723,7 +713,6 @@ namespace AldaLia
                     }
                     
                     transaction.Commit();
-                    stopwatch.Stop();
                    
                 }
                 catch (Exception)

@@ -822,7 +822,6 @@ namespace AldaLia
             if (updates == null || updates.Count == 0)
                 return 0;
 
-            var totalStopwatch = System.Diagnostics.Stopwatch.StartNew();
             int updatedRows = 0;
 
             try
@@ -924,10 +923,6 @@ namespace AldaLia
                         }
                     }
                 }
-
-
-                totalStopwatch.Stop();
-
             }
             catch (Exception)
             {
