@@ -5,7 +5,6 @@ using Microsoft.Data.Sqlite;
 using System;
 using System.Collections.Generic;
 using System.Reflection;
-using System.Diagnostics;
 using System.Linq;
 
 namespace AldaLia
@@ -948,8 +947,6 @@ namespace AldaLia
         /// <param name="tableName">表名</param>
         public static void SaveChangesToDatabase(DataGridView dataGridView, string tableName)
         {
-            var saveStopwatch = Stopwatch.StartNew();
-
             try
             {
                 if (dataGridView?.DataSource == null)
