@@ -196,12 +196,8 @@ namespace AldaLia
                 if (_currentDataGridView == null || _currentRowIndex < 0 || _currentColumnIndex < 0)
                     return;
 
-                // 检查是否是Need条件编辑器
-                string currentValue = _currentDataGridView[_currentColumnIndex, _currentRowIndex].Value?.ToString();
-                // currentValue and columnName are read but not used below; both Need and NeedLevel
-                // are always edited together, whichever of the two cells was clicked.
-                var columnName = _currentDataGridView.Columns[_currentColumnIndex].Name;
-                
+                // Both Need and NeedLevel are always edited together, whichever of the two cells
+                // was clicked.
                 // 获取Need和NeedLevel相关信息
                 var needIndex = -1;
                 var needLevelIndex = -1;

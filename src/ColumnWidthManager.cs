@@ -1,5 +1,4 @@
 using System;
-using System.Diagnostics;
 using System.Drawing;
 using System.Windows.Forms;
 
@@ -17,22 +16,15 @@ namespace AldaLia
         /// <param name="tableName">数据库表名</param>
         public static void SetupColumnWidths(DataGridView dataGridView, string tableName)
         {
-            // The stopwatches are stopped but never read, so timing has no effect on behaviour.
-            Stopwatch totalStopwatch = Stopwatch.StartNew();
             try
             {
-                // 第1步：性能优化
-                Stopwatch step1 = Stopwatch.StartNew();
+                // 性能优化
                 OptimizeDataGridViewPerformance(dataGridView);
-                step1.Stop();
                 
-                // 第2步：获取字段映射
-                Stopwatch step2 = Stopwatch.StartNew();
+                // 获取字段映射
                 var widthMapping = DatabaseConstants.GetFieldWidthMapping(tableName);
-                step2.Stop();
                 
-                // 第3步：设置列宽
-                Stopwatch step3 = Stopwatch.StartNew();
+                // 设置列宽
                 // Layout is suspended here, and the finally block below resumes it even when the
                 // loop throws.
                 dataGridView.SuspendLayout();
@@ -50,17 +42,8 @@ namespace AldaLia
                     
                     // 临时禁止调整列标题高度
                     dataGridView.ColumnHeadersHeightSizeMode = DataGridViewColumnHeadersHeightSizeMode.DisableResizing;
-
-                    // step3 is stopped both here and in the finally block; the second stop has no
-                    // further effect.
-                    step3.Stop();
                     
-                    // 第4步：循环设置每个列
-                    Stopwatch step4 = Stopwatch.StartNew();
-                    var columnCount = dataGridView.Columns.Count;
-                    
-                    int mappedColumns = 0, unmappedColumns = 0;
-                    
+                    // 循环设置每个列
                     foreach (DataGridViewColumn column in dataGridView.Columns)
                     {
                         // 设置列宽
@@ -69,13 +52,11 @@ namespace AldaLia
                             // Widths come from the table mapping. Columns with no entry get
                             // DefaultColumnWidth, and MinimumWidth then applies to both.
                             column.Width = width;
-                            mappedColumns++;
                         }
                         else
                         {
                             // 如果没有找到特定宽度，使用默认宽度
                             column.Width = DatabaseConstants.DefaultColumnWidth;
-                            unmappedColumns++;
                         }
 
                         // 设置列属性
@@ -113,8 +94,6 @@ namespace AldaLia
                             column.DefaultCellStyle.Alignment = DataGridViewContentAlignment.MiddleRight;
                         }
                     }
-
-                    step4.Stop();
                 }
                 finally
                 {
@@ -126,29 +105,20 @@ namespace AldaLia
                     // repaint.
                     dataGridView.ResumeLayout(false);
                     dataGridView.Invalidate();
-                    
-                    step3.Stop();
                 }
                 
-                // 第5步：设置事件处理
-                Stopwatch step5 = Stopwatch.StartNew();
+                // 设置事件处理
                 // This must run after the column loop, and the freeze setup must run last, because
                 // it reads the sort modes and header texts set up by now.
                 SetupColumnHeaderClickEvent(dataGridView, tableName);
-                step5.Stop();
                 
-                // 第6步：初始化列冻结功能
-                Stopwatch step6 = Stopwatch.StartNew();
+                // 初始化列冻结功能
                 // The freeze manager attaches its own ColumnHeaderMouseClick handler next to the
                 // one above, so one header click reaches both.
                 ColumnFreezeManager.InitializeColumnFreeze(dataGridView, tableName);
-                step6.Stop();
-                
-                totalStopwatch.Stop();
             }
             catch (Exception ex)
             {
-                totalStopwatch.Stop();
                 Console.WriteLine($"设置列宽时发生错误 ({tableName}): {ex.Message}");
             }
         }

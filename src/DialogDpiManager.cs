@@ -75,8 +75,6 @@ namespace AldaLia
         /// </summary>
         private static void ScaleDialogSize(Form dialog, float scaleFactor)
         {
-            var originalSize = dialog.Size;
-            
             // 计算尺寸缩放比例，但使用更保守的缩放策略
             // 高DPI模式下，我们需要考虑DPI缩放后控件自动放大的影响
             float sizeScaleFactor = GetSizeScaleFactor(scaleFactor);
@@ -153,12 +151,6 @@ namespace AldaLia
             // are still processed.
             try
             {
-                // 保存原始尺寸和字体，防止意外修改
-                var originalSize = control.Size;
-                // These saved values are never read again, so nothing is restored if a later step
-                // throws.
-                var originalFontSize = control.Font?.Size;
-                
                 // 调整字体
                 ScaleFont(control, scaleFactor);
                 
@@ -198,7 +190,6 @@ namespace AldaLia
                 // 只有在字号改变时才应用新字体
                 if (Math.Abs(newFontSize - originalFontSize) > 0.5f)
                 {
-                    var originalFont = control.Font;
                     // A new Font is assigned only when the size moves by more than half a point,
                     // so small fonts already near the 8pt floor are left unchanged.
                     control.Font = new Font(
@@ -241,7 +232,6 @@ namespace AldaLia
         {
             // 计算控件尺寸缩放系数，考虑DPI模式
             float controlSizeScale = GetControlSizeScale(scaleFactor);
-            var originalSize = control.Size;
 
             // 特殊处理某些控件类型
             if (control is GroupBox)

@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
-using AldaLia;
 
 namespace AldaLia
 {
@@ -93,15 +92,10 @@ namespace AldaLia
                 // 获取当前StdMode的字段映射配置
                 var fieldMappings = StdModeFieldMappings[stdMode];
 
-                // These counters are only incremented and are never reported.
-                var updatedColumns = 0;
-                var totalColumns = 0;
-
                 // 只更新指定的字段
                 foreach (DataGridViewColumn column in dataGridView.Columns)
                 {
                     string columnName = column.Name;
-                    totalColumns++;
 
                     // 检查当前字段是否需要特殊映射
                     var specialMapping = fieldMappings.FirstOrDefault(kvp => 
@@ -111,12 +105,10 @@ namespace AldaLia
                     // and comparing against default is how a miss is detected.
                     if (!specialMapping.Equals(default(KeyValuePair<string, string>)))
                     {
-                        string oldChineseName = column.HeaderText;
                         string newChineseName = specialMapping.Value;
 
                         // 更新表头文本
                         column.HeaderText = newChineseName;
-                        updatedColumns++;
 
                         // 强制立即刷新UI
                         dataGridView.Invalidate();

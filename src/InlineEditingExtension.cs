@@ -4,7 +4,6 @@ using System.Data;
 using System.Drawing;
 using System.Text.RegularExpressions;
 using System.Linq;
-using System.Collections.Generic;
 
 namespace AldaLia
 {
@@ -189,7 +188,7 @@ namespace AldaLia
             // static, so only one edit can be open across all enabled controls.
             _currentTextBox = textBox;
 
-            // 优化：直接使用GetCharIndexFromPosition获取准确的字符位置
+            // 直接使用GetCharIndexFromPosition获取准确的字符位置
             int charIndex = GetAccurateCharIndexFromPosition(textBox, e.Location);
             if (charIndex < 0)
                 return;
@@ -244,7 +243,7 @@ namespace AldaLia
             var editInfo = FindEditableValueAtPosition(textBox.Text, charIndex);
             if (editInfo != null)
             {
-                // 新增：检查是否是Need字段并且包含条件格式
+                // 检查是否是Need字段并且包含条件格式
                 if (editInfo.FieldName == "need" && editInfo.SecondFieldName == "needlevel")
                 {
                     // 打开Need条件编辑器
@@ -272,7 +271,7 @@ namespace AldaLia
             if (!(sender is RichTextBox textBox))
                 return;
 
-            // 优化：使用准确的字符位置获取
+            // 使用准确的字符位置获取
             int charIndex = GetAccurateCharIndexFromPosition(textBox, e.Location);
             // Repeats the range test already done in GetAccurateCharIndexFromPosition, where any
             // out-of-range index comes back as -1.
@@ -1494,19 +1493,19 @@ namespace AldaLia
             public string Value { get; set; } = string.Empty;
             public int StartIndex { get; set; }
             public int EndIndex { get; set; }
-            public bool IsDualValue { get; set; }  // 新增：标记是否为双数值
-            public string SecondFieldName { get; set; } = string.Empty;  // 新增：第二个字段名
+            public bool IsDualValue { get; set; }  // 标记是否为双数值
+            public string SecondFieldName { get; set; } = string.Empty;  // 第二个字段名
             /// <summary>
             /// Filled from the displayed text but not used when saving; saved values come from the
             /// boxes.
             /// </summary>
-            public string SecondValue { get; set; } = string.Empty;  // 新增：第二个值
-            public int SecondStartIndex { get; set; }  // 新增：第二个值的起始位置
-            public int SecondEndIndex { get; set; }  // 新增：第二个值的结束位置
+            public string SecondValue { get; set; } = string.Empty;  // 第二个值
+            public int SecondStartIndex { get; set; }  // 第二个值的起始位置
+            public int SecondEndIndex { get; set; }  // 第二个值的结束位置
             /// <summary>
             /// Set when the click fell on the second number of a pair.
             /// </summary>
-            public bool FocusSecondBox { get; set; }  // 新增：是否需要聚焦到第二个编辑框
+            public bool FocusSecondBox { get; set; }  // 是否需要聚焦到第二个编辑框
         }
     }
 }

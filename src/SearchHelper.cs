@@ -4,7 +4,6 @@ using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using System.Data;
-using System.Threading;
 
 namespace AldaLia
 {
@@ -407,48 +406,28 @@ namespace AldaLia
                 return;
             }
             
-            int totalRows = 0;
-            int visibleRows = 0;
-            int hiddenRows = 0;
-            int cellsProcessed = 0;
-            var matchingColumns = new HashSet<string>();
-            
             foreach (DataGridViewRow row in dataGridView.Rows)
             {
                 if (row.IsNewRow) continue;
-                totalRows++;
                 
                 bool rowVisible = false;
-                string debugInfo = "";
                 
                 foreach (DataGridViewCell cell in row.Cells)
                 {
-                    cellsProcessed++;
                     if (cell.Value != null)
                     {
-                        // 优化：使用统一的类型转换和搜索逻辑
+                        // 使用统一的类型转换和搜索逻辑
                         string cellStringValue = ConvertCellValueToSearchableString(cell.Value);
 
                         if (cellStringValue.ToLower().Contains(effectiveSearch))
                         {
                             rowVisible = true;
-                            debugInfo = dataGridView.Columns[cell.ColumnIndex].Name;
-                            matchingColumns.Add(debugInfo);
                             break;
                         }
                     }
                 }
 
                 row.Visible = rowVisible;
-
-                if (rowVisible)
-                {
-                    visibleRows++;
-                }
-                else
-                {
-                    hiddenRows++;
-                }
             }
             
             // 应用搜索高亮
@@ -973,7 +952,6 @@ namespace AldaLia
                     {
                         string beforeText = text.Substring(lastEnd, matchIndex - lastEnd);
                         var beforeSize = TextRenderer.MeasureText(graphics, beforeText, font, Size.Empty, TextFormatFlags.NoPadding);
-                        var beforeRect = new RectangleF(currentX, textBounds.Y, beforeSize.Width, textBounds.Height);
                         TextRenderer.DrawText(graphics, beforeText, font,
                             new Point((int)currentX, textBounds.Y), foreColor, TextFormatFlags.NoPadding);
                         currentX += beforeSize.Width;
@@ -1007,7 +985,6 @@ namespace AldaLia
                 if (lastEnd < text.Length && currentX < textBounds.Right)
                 {
                     string afterText = text.Substring(lastEnd);
-                    var afterSize = TextRenderer.MeasureText(graphics, afterText, font, Size.Empty, TextFormatFlags.NoPadding);
                     TextRenderer.DrawText(graphics, afterText, font,
                         new Point((int)currentX, textBounds.Y), foreColor, TextFormatFlags.NoPadding);
                 }
