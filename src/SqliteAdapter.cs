@@ -135,7 +135,6 @@ namespace AldaLia
                         }
 
                         // 读取数据并保持与数据库相同的值
-                        int rowIndex = 0;
                         while (retryReader.Read())
                         {
                             var row = dataTable.NewRow();
@@ -158,7 +157,6 @@ namespace AldaLia
                                 }
                             }
                             dataTable.Rows.Add(row);
-                            rowIndex++;
                         }
                         // AcceptChanges marks the reloaded rows as Unchanged, so they count as
                         // original data and not as pending inserts.

@@ -261,7 +261,7 @@ namespace AldaLia
                 var sheet = workbook.GetSheetAt(0); // XLS通常只有一个工作表
                 var dataTable = new DataTable(tableName);
 
-                // ✅ 修复：找到真正的表头行（跳过前面的注释行）
+                // 找到真正的表头行（跳过前面的注释行）
                 int headerRowIndex = FindHeaderRowIndex(sheet);
                 var headerRow = sheet.GetRow(headerRowIndex);
 
@@ -284,7 +284,7 @@ namespace AldaLia
                     var cell = headerRow.GetCell(col);
                     var columnName = cell != null ? GetCellValue(cell) : string.Empty;
 
-                    // ✅ 修复空列名和重复列名
+                    // 修复空列名和重复列名
                     if (string.IsNullOrWhiteSpace(columnName))
                     {
                         // 检查这一列是否有数据
@@ -316,7 +316,7 @@ namespace AldaLia
                     }
                     sheetColumnNames[col] = columnName;
 
-                    // ✅ 记录特殊列位置：attribute、duramax、exp
+                    // 记录特殊列位置：attribute、duramax、exp
                     if (columnName.Equals("attribute", StringComparison.OrdinalIgnoreCase))
                     {
                         // The attribute column is not added to the DataTable. Its text is expanded
@@ -351,7 +351,7 @@ namespace AldaLia
                     }
                 }
 
-                // ✅ 如果有attribute列，重新排序列：在duramax或exp右边插入基础属性字段
+                // 如果有attribute列，重新排序列：在duramax或exp右边插入基础属性字段
                 if (attributeColumnIndex >= 0)
                 {
                     if (tableName.Equals("Monster", StringComparison.OrdinalIgnoreCase) ||
@@ -401,7 +401,7 @@ namespace AldaLia
                     }
                 }
 
-                // ✅ 读取数据行：从header的下一行到最后
+                // 读取数据行：从header的下一行到最后
                 for (int row = headerRowIndex + 1; row <= sheet.LastRowNum; row++)
                 {
                     var excelRow = sheet.GetRow(row);
@@ -418,7 +418,7 @@ namespace AldaLia
                         // has none, and its cells are not read.
                         if (!sheetColumnNames.TryGetValue(col, out var columnName)) continue;
 
-                        // ✅ 特殊处理attribute列：读取字符串值用于解析
+                        // 特殊处理attribute列：读取字符串值用于解析
                         if (columnName.Equals("attribute", StringComparison.OrdinalIgnoreCase))
                         {
                             var valueCell = excelRow.GetCell(col);
@@ -426,13 +426,13 @@ namespace AldaLia
                             continue; // 跳过，不添加到列（已经没有attribute列了）
                         }
 
-                        // ✅ 处理其他正常列
+                        // 处理其他正常列
                         if (dataTable.Columns.Contains(columnName))
                         {
                             var valueCell = excelRow.GetCell(col);
                             var value = valueCell != null ? GetCellValue(valueCell) : string.Empty;
 
-                            // ✅ 对于int类型列，转换为整数（失败则默认为0）
+                            // 对于int类型列，转换为整数（失败则默认为0）
                             if (dataTable.Columns[columnName].DataType == typeof(int))
                             {
                                 // int.TryParse uses the current culture and rejects decimals. A
@@ -463,7 +463,7 @@ namespace AldaLia
                         }
                     }
 
-                    // ✅ 解析attribute字段并填充到属性字段列
+                    // 解析attribute字段并填充到属性字段列
                     if (attributeColumnIndex >= 0)
                     {
                         if (tableName.Equals("Monster", StringComparison.OrdinalIgnoreCase) ||
@@ -532,7 +532,7 @@ namespace AldaLia
                 var workbook = _workbooks[tableName];
                 var sheet = workbook.GetSheetAt(0);
 
-                // ✅ 修复：找到真正的表头行
+                // 找到真正的表头行
                 int headerRowIndex = FindHeaderRowIndex(sheet);
                 var headerRow = sheet.GetRow(headerRowIndex);
 
@@ -543,12 +543,12 @@ namespace AldaLia
                     var cell = headerRow.GetCell(col);
                     string rawName = cell != null ? GetCellValue(cell) : string.Empty;
 
-                    // ✅ 为 null 或空的列名生成默认名，并打标记
+                    // 为 null 或空的列名生成默认名，并打标记
                     string columnName = string.IsNullOrWhiteSpace(rawName)
                         ? $"未定义{col + 1}"
                         : rawName;
 
-                    // ✅ 根据名称决定类型
+                    // 根据名称决定类型
                     Type dataType = GetColumnDataType(columnName);
 
                     columns.Add(new ColumnInfo
@@ -582,12 +582,12 @@ namespace AldaLia
                 var sheet = workbook.GetSheetAt(0);
 
 
-                // ✅ 修复：使用真正的表头行
+                // 使用真正的表头行
                 int headerRowIndex = FindHeaderRowIndex(sheet);
                 var headerRow = sheet.GetRow(headerRowIndex);
 
 
-                // ✅ 在最后一行末尾添加新行
+                // 在最后一行末尾添加新行
                 int newRowIndex = sheet.LastRowNum + 1;
                 var newRow = sheet.CreateRow(newRowIndex);
 
@@ -627,13 +627,13 @@ namespace AldaLia
                 var workbook = _workbooks[tableName];
                 var sheet = workbook.GetSheetAt(0);
 
-                // ✅ 修复：使用真正的表头行
+                // 使用真正的表头行
                 int headerRowIndex = FindHeaderRowIndex(sheet);
                 var headerRow = sheet.GetRow(headerRowIndex);
 
                 foreach (var record in records)
                 {
-                    // ✅ 在最后一行末尾添加新行
+                    // 在最后一行末尾添加新行
                     int newRowIndex = sheet.LastRowNum + 1;
                     var newRow = sheet.CreateRow(newRowIndex);
 
@@ -671,7 +671,7 @@ namespace AldaLia
                 var workbook = _workbooks[tableName];
                 var sheet = workbook.GetSheetAt(0);
 
-                // ✅ 修复：使用真正的表头行
+                // 使用真正的表头行
                 int headerRowIndex = FindHeaderRowIndex(sheet);
                 IRow headerRow = sheet.GetRow(headerRowIndex);
 
@@ -714,7 +714,7 @@ namespace AldaLia
                 var workbook = _workbooks[tableName];
                 var sheet = workbook.GetSheetAt(0);
 
-                // ✅ 修复：使用真正的表头行
+                // 使用真正的表头行
                 int headerRowIndex = FindHeaderRowIndex(sheet);
                 IRow headerRow = sheet.GetRow(headerRowIndex);
 
@@ -744,7 +744,7 @@ namespace AldaLia
                     WriteFileWithRetry(workbook, filePath);
 
 
-                    // ✅ 删除成功之后，重置该表的计时器和脏数据状态
+                    // 删除成功之后，重置该表的计时器和脏数据状态
                     lock (_saveLock)
                     {
                         _modifiedTables.Remove(tableName);
@@ -779,7 +779,7 @@ namespace AldaLia
                 var sheet = workbook.GetSheetAt(0);
 
 
-                // ✅ 修复：保留表头行
+                // 保留表头行
                 // 从最后一行开始，向前删除到表头行+1（保留表头）
                 int headerRowIndex = FindHeaderRowIndex(sheet);
                 for (int row = sheet.LastRowNum; row > headerRowIndex; row--)
@@ -997,7 +997,7 @@ namespace AldaLia
             var workbook = _workbooks[tableName];
             var sheet = workbook.GetSheetAt(0);
 
-            // ✅ 修复：使用真正的表头行
+            // 使用真正的表头行
             int headerRowIndex = FindHeaderRowIndex(sheet);
             var headerRow = sheet.GetRow(headerRowIndex);
             if (headerRow == null)
@@ -1039,7 +1039,7 @@ namespace AldaLia
             var workbook = _workbooks[tableName];
             var sheet = workbook.GetSheetAt(0);
 
-            // ✅ 修复：使用真正的表头行
+            // 使用真正的表头行
             int headerRowIndex = FindHeaderRowIndex(sheet);
             var headerRow = sheet.GetRow(headerRowIndex);
             if (headerRow == null)
@@ -1157,7 +1157,7 @@ namespace AldaLia
         /// </summary>
         private int FindHeaderRowIndex(ISheet sheet)
         {
-            // ✅ XLS Excel布局：跳过前面的注释行
+            // XLS Excel布局：跳过前面的注释行
             // 策略：扫描前几行，找到第一个非注释、列名明显的行（idx, name等）
             for (int rowIdx = 0; rowIdx <= Math.Min(5, sheet.LastRowNum); rowIdx++)
             {
@@ -1177,7 +1177,7 @@ namespace AldaLia
                 if (string.IsNullOrWhiteSpace(cellValue))
                     continue;
 
-                // ✅ 找到列头行：第一个非注释、非空的行
+                // 找到列头行：第一个非注释、非空的行
                 // 但需要确保是英文字段名
                 if (cellValue.ToLower().StartsWith("idx") ||
                     cellValue.ToLower().StartsWith("id") ||
@@ -1479,16 +1479,16 @@ namespace AldaLia
                 var workbook = _workbooks[tableName];
                 var filePath = _filePaths[tableName];
 
-                // 【增量更新】用DataTable的值刷新工作簿
+                // 增量更新：用DataTable的值刷新工作簿
                 int updatedCells = IncrementalUpdateFromDataTable(workbook, tableName, dataTable);
                 Console.WriteLine($"[XLS保存] IncrementalUpdate 返回 - 更新单元格数: {updatedCells}");
 
-                // 【关键优化】只有实际修改了单元格才写文件
+                // 只有实际修改了单元格才写文件
                 if (updatedCells == 0)
                 {
                     Console.WriteLine("[XLS保存] 跳过文件写入 - 无单元格实际更新");
 
-                    // 【优化】即使没有写文件，也要重置行状态防止下次重复检测
+                    // 即使没有写文件，也要重置行状态防止下次重复检测
                     dataTable.AcceptChanges();
                     Console.WriteLine("[XLS保存] 已重置行状态 (AcceptChanges)");
                     return;
@@ -1498,7 +1498,7 @@ namespace AldaLia
                 Console.WriteLine($"[XLS保存] ✓ 执行文件写入 -> {filePath}");
                 WriteFileWithRetry(workbook, filePath);
                     
-                // 【重置行状态】数据提交后自动重置 RowState 为 Unchanged（关键！）
+                // 数据提交后自动重置 RowState 为 Unchanged
                 dataTable.AcceptChanges();
                 Console.WriteLine("[XLS保存] ✓ 保存完成，已重置行状态 (AcceptChanges)");
             }
@@ -1553,7 +1553,7 @@ namespace AldaLia
             var headerRow = sheet.GetRow(headerRowIndex);
             if (headerRow == null) return 0;
 
-            // 【第一阶段】读取列名 -> 列索引映射，并找到attribute列
+            // 读取列名 -> 列索引映射，并找到attribute列
             var columnIndexMap = new Dictionary<string, int>(StringComparer.OrdinalIgnoreCase);
             int attributeColumnIndex = -1;
 
@@ -1582,11 +1582,10 @@ namespace AldaLia
                 }
             }
 
-            // 【第二阶段】批量写入所有单元格（不保存文件！）
+            // 批量写入所有单元格（不保存文件！）
             int updatedCellCount = 0;
-            int deletedRowCount = 0;
 
-            // ✅ 修复：先收集所有非删除的行，然后按顺序写入（确保行序和连续性）
+            // 先收集所有非删除的行，然后按顺序写入（确保行序和连续性）
             var activeRows = new List<DataRow>();
             // The Attribute text of each sheet row, read as GetTableData reads the rows. The rows
             // not added since the last load or save stand in the DataTable in this order, so each
@@ -1604,7 +1603,6 @@ namespace AldaLia
                 string ownAttribute = row.RowState == DataRowState.Added || loadedAttributes.Count == 0 ? string.Empty : loadedAttributes.Dequeue();
                 if (row.RowState == DataRowState.Deleted)
                 {
-                    deletedRowCount++;
                     continue;
                 }
                 activeRows.Add(row);
@@ -1615,7 +1613,7 @@ namespace AldaLia
             // Data row count in the sheet before any rows are written. It is used after the loop
             // to trim leftovers. Example: header at 2 and LastRowNum 12 gives 10.
             int totalExcelRows = sheet.LastRowNum - headerRowIndex;
-            // ✅ 按顺序处理所有活动行（确保行间连续性）
+            // 按顺序处理所有活动行（确保行间连续性）
             for (int i = 0; i < totalActiveRows; i++)
             {
                 int dataRowIndex = headerRowIndex + 1 + i;
@@ -1687,7 +1685,7 @@ namespace AldaLia
                 }
             }
 
-            // ✅ 【关键修复】删除超出数据源的多余行（确保Excel行数与DataTable同步）
+            // 删除超出数据源的多余行（确保Excel行数与DataTable同步）
             // 如果Excel中有更多行，删除从totalActiveRows开始的所有行
             if (totalExcelRows > totalActiveRows)
             {
@@ -1772,7 +1770,7 @@ namespace AldaLia
             var headerRow = sheet.GetRow(headerRowIndex);
             if (headerRow == null) return;
             
-            // ✅【关键】删除表头之后的所有旧数据行
+            // 删除表头之后的所有旧数据行
             for (int row = sheet.LastRowNum; row > headerRowIndex; row--)
             {
                 var currentRow = sheet.GetRow(row);
@@ -1957,14 +1955,12 @@ namespace AldaLia
 
             // 清除所有旧数据行（保留表头）
             int lastRow = sheet.LastRowNum;
-            int deletedRows = 0;
             for (int i = lastRow; i > headerRowIndex; i--)
             {
                 var row = sheet.GetRow(i);
                 if (row != null)
                 {
                     sheet.RemoveRow(row);
-                    deletedRows++;
                 }
             }
 
