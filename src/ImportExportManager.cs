@@ -1233,7 +1233,6 @@ namespace AldaLia
                             var mappingStrategy = CreateFieldMappingStrategy(parseResult, dbColumns);
                             
                             // 批量插入数据
-                            int importedCount = 0;
                             int autoIndex = 0;
                             
                             // 检查是否需要自动生成Idx（仅对StdItems表）
@@ -1284,9 +1283,6 @@ namespace AldaLia
                             {
                                 insertSql = $"INSERT OR REPLACE INTO [{EscapeIdentifier(tableName)}] ({fields}) VALUES ({parameters})";
                             }
-                            
-                            // 错误计数器
-                            int errorCount = 0;
                             
                             // 批量导入数据
                             // 获取适配器信息以正确判断数据库类型
@@ -1347,12 +1343,9 @@ namespace AldaLia
                                         }
                                         
                                         command.ExecuteNonQuery();
-                                        importedCount++;
                                     }
                                     catch (Exception ex)
                                     {
-                                        errorCount++;
-                                        
                                         // Under "error", one failing row throws, and the outer
                                         // catch rolls back every row inserted so far. Other modes
                                         // count the failure and go on.
@@ -1444,7 +1437,6 @@ namespace AldaLia
                     }
                     
                     // 添加数据行
-                    int rowCount = 0;
                     while (reader.Read())
                     {
                         var values = new List<string>();
@@ -1455,7 +1447,6 @@ namespace AldaLia
                             values.Add(reader.GetValue(i)?.ToString() ?? "");
                         }
                         lines.Add(string.Join(settings.Delimiter.ToString(), values));
-                        rowCount++;
                     }
                     
                     // 写入文件
@@ -1569,7 +1560,6 @@ namespace AldaLia
                 }
                 
                 // 添加数据行
-                int rowCount = 0;
                 foreach (DataRow row in dataTable.Rows)
                 {
                     var values = new List<string>();
@@ -1590,7 +1580,6 @@ namespace AldaLia
                     
                     var dataLine = string.Join(settings.Delimiter.ToString(), values);
                     lines.Add(dataLine);
-                    rowCount++;
                 }
                 
                 // 写入文件
@@ -1669,9 +1658,6 @@ namespace AldaLia
                 {
                     readOnlyFields.Add("rowid");
                 }
-                
-                // 处理失败的行数
-                int failedRowCount = 0;
                 
                 // 列结构字典
                 Dictionary<string, ColumnInfo> columnStructure = new Dictionary<string, ColumnInfo>();
@@ -1859,7 +1845,6 @@ namespace AldaLia
                     {
                         // A row whose mapping throws is counted and skipped; the rest of the
                         // import continues.
-                        failedRowCount++;
                         errorCount++;
                     }
                 }
