@@ -46,7 +46,7 @@ namespace AldaLia
         private Panel _editContainer; // 编辑区域容器,用于动态添加按钮
         private bool _isEventsBound = false;
         
-        // 编码检测优化：缓存编码对象，避免重复创建
+        // 编码检测：缓存编码对象，避免重复创建
         private static System.Collections.Generic.Dictionary<string, System.Text.Encoding> _encodingCache = null;
         
         // ========================================
@@ -1094,7 +1094,7 @@ namespace AldaLia
         }
         
         // ========================================
-        // 打开文件并定位到指定内容（优化版）
+        // 打开文件并定位到指定内容
         // ========================================
         private void OpenFileAndLocate(string filePath, string searchText)
         {
@@ -1351,7 +1351,7 @@ namespace AldaLia
         }
         
         // ========================================
-        // 智能文件读取（自动检测编码）- 优化版
+        // 智能文件读取（自动检测编码）
         // ========================================
         private bool TryReadFileWithEncodingDetection(string filePath, out string fileContent, out Encoding usedEncoding)
         {
@@ -1408,7 +1408,7 @@ namespace AldaLia
         }
         
         // ========================================
-        // 获取编码缓存（优化：避免重复创建编码对象）
+        // 获取编码缓存（避免重复创建编码对象）
         // ========================================
         private System.Collections.Generic.Dictionary<string, System.Text.Encoding> GetEncodingCache()
         {
@@ -1437,7 +1437,7 @@ namespace AldaLia
             if (string.IsNullOrEmpty(text))
                 return false;
             
-            // 优化：只检查前1000个字符，而不是整个文件
+            // 只检查前1000个字符，而不是整个文件
             int checkLength = Math.Min(text.Length, 1000);
             
             for (int i = 0; i < checkLength; i++)

@@ -91,7 +91,7 @@ namespace AldaLia
 
             // This label is local rather than a field, because nothing changes it after it is
             // added to the panel. Its smaller font and red colour mark it as a warning.
-            var noteLabel1b = new Label
+            var warningLabel = new Label
             {
                 Text = "注: 如自身学习了流星火雨请不要佩带触发此技能首饰，否则拿下首饰原流星火雨戒指将被删除!",
                 Location = new Point(15, 35),
@@ -112,7 +112,7 @@ namespace AldaLia
             };
 
             headerPanel.Controls.Add(noteLabel1);
-            headerPanel.Controls.Add(noteLabel1b);
+            headerPanel.Controls.Add(warningLabel);
             headerPanel.Controls.Add(noteLabel2);
 
             // 数据表格

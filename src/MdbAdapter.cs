@@ -19,10 +19,6 @@ namespace AldaLia
         private OleDbConnection? _connection;
         private string _connectionString = string.Empty;
         private string _filePath = string.Empty;
-        /// <summary>
-        /// Never assigned; the provider is fixed in BuildConnectionString.
-        /// </summary>
-        private string _currentProvider = string.Empty; // 记录当前使用的驱动
 
         public string DatabaseType => "MDB";
 

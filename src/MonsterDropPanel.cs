@@ -5,7 +5,6 @@ using System.Diagnostics;
 using System.Drawing;
 using System.IO;
 using System.Linq;
-using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -23,7 +22,6 @@ namespace AldaLia
         private RichTextBox _dropTextBox;
         private RichTextBox _filterEditTextBox;
         private RichTextBox _currentMonsterLabel; // 改为RichTextBox以支持颜色高亮
-        private Label _titleLabel;
         private CheckBox _autoSaveCheckBox;
         private CheckBox _formatCheckBox;
         private Button _saveButton;
@@ -46,12 +44,6 @@ namespace AldaLia
         // 格式化优化相关字段
         private bool _isFormatting = false;
         private bool _isInitializing = false; // 标记是否正在初始化，避免触发自动保存
-        private string _lastSetContent = string.Empty;
-        
-        // 快速调用检测
-        private int _rapidCallCount = 0;
-        private DateTime _lastShowDropRateCall = DateTime.MinValue;
-        private const int RAPID_CALL_THRESHOLD_MS = 100;
 
         // P/Invoke for SendMessage
         [DllImport("user32.dll")]
@@ -564,7 +556,7 @@ namespace AldaLia
                 
                 return dataGridView;
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 return null;
             }
@@ -608,13 +600,9 @@ namespace AldaLia
         {
             // 检测屏幕分辨率类型 - 使用DPI缩放因子
             // 默认96 DPI = 100%缩放基准线
-            using (Graphics g = Graphics.FromHwnd(IntPtr.Zero))
-            {
-                float currentDpiX = g.DpiX;
-                // 笔记本屏幕: 125% (120 DPI)
-                // 高分辨率笔记本: 150% (144 DPI)  
-                // 标准大屏幕: 100% (96 DPI)
-            }
+            // 笔记本屏幕: 125% (120 DPI)
+            // 高分辨率笔记本: 150% (144 DPI)  
+            // 标准大屏幕: 100% (96 DPI)
 
             // With the 144-DPI base, 96 DPI (0.667) counts as small and 144 DPI (1.0) as medium.
             // 120 DPI (0.833) falls between and takes the third set of sizes.
@@ -732,7 +720,7 @@ namespace AldaLia
             };
             
             // "到"标签
-            var toLabel1 = new Label
+            var hpToLabel = new Label
             {
                 Text = "到",
                 Font = new Font("微软雅黑", isSmallScreen ? 7.5f : 9f), // 笔记本25%缩放时相应减小字体  
@@ -753,7 +741,7 @@ namespace AldaLia
                 Margin = isSmallScreen ? new Padding(0, 1, 0, 1) : new Padding(3)
             };
             
-            hpRow.Controls.AddRange(new Control[] { hpLabel, hpMinTextBox, toLabel1, hpMaxTextBox });
+            hpRow.Controls.AddRange(new Control[] { hpLabel, hpMinTextBox, hpToLabel, hpMaxTextBox });
 
             // MP筛选控件 - 单行布局（响应式）
             var mpRow = new Panel 
@@ -787,7 +775,7 @@ namespace AldaLia
             };
             
             // "到"标签
-            var toLabel2 = new Label
+            var mpToLabel = new Label
             {
                 Text = "到",
                 Font = new Font("微软雅黑", isSmallScreen ? 7.5f : 9f), // 笔记本25%缩放时相应减小字体  
@@ -808,7 +796,7 @@ namespace AldaLia
                 Margin = isSmallScreen ? new Padding(0, 1, 0, 1) : new Padding(3)
             };
             
-            mpRow.Controls.AddRange(new Control[] { mpLabel, mpMinTextBox, toLabel2, mpMaxTextBox });
+            mpRow.Controls.AddRange(new Control[] { mpLabel, mpMinTextBox, mpToLabel, mpMaxTextBox });
 
             // 3. 底部按钮区域 - 响应式按钮布局
             var buttonRow = new Panel
@@ -947,7 +935,7 @@ namespace AldaLia
                     ApplyMonsterCategoryFilter(dataGridView);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // 静默错误处理
             }
@@ -1005,7 +993,7 @@ namespace AldaLia
                     ApplyMonsterCategoryFilter(dataGridView);
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // 静默错误处理
             }
@@ -1043,7 +1031,7 @@ namespace AldaLia
                     }
                 }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
                 // 静默错误处理
             }
@@ -1083,13 +1071,13 @@ namespace AldaLia
             _formatCheckBox.CheckedChanged += OnFormatChanged;
 
             // 笔记本25%缩放时按钮尺寸响应式
-            int buttonTopMargin2 = scaleFactor < 0.8f ? Math.Max(0, (int)(availableHeight * 0.15f)) : Math.Max(0, (int)(3 * scaleFactor));
+            int buttonTopMargin = scaleFactor < 0.8f ? Math.Max(0, (int)(availableHeight * 0.15f)) : Math.Max(0, (int)(3 * scaleFactor));
             int buttonHeight = scaleFactor < 0.8f ? 24 : (int)(32 * scaleFactor);  
             int buttonWidth = scaleFactor < 0.8f ? 48 : (int)(70 * scaleFactor);   
             // Both buttons are placed from the panel's right edge at construction time and
             // anchored right. At 96 DPI the add button starts 96 px from the edge and save starts
             // 45 px from it, each 48 px wide.
-            int backX = scaleFactor < 0.8f ? (int)(145 * scaleFactor) : (int)(150 * scaleFactor); 
+            int addX = scaleFactor < 0.8f ? (int)(145 * scaleFactor) : (int)(150 * scaleFactor); 
 
             // 新建按钮 - 位于右下角另一个位置
             _addButton = new Button
@@ -1097,7 +1085,7 @@ namespace AldaLia
                 Text = "新增",
                 Font = new Font("微软雅黑", 9),
                 Size = new Size(buttonWidth, buttonHeight),
-                Location = new Point(controlPanel.Width - backX, buttonTopMargin2), // 与右侧按钮栏有相同填充
+                Location = new Point(controlPanel.Width - addX, buttonTopMargin), // 与右侧按钮栏有相同填充
                 Anchor = AnchorStyles.Top | AnchorStyles.Right, // 匹配停靠按钮顶部填充
                 FlatStyle = FlatStyle.Flat,
                 Enabled = false // 初始禁用
@@ -1114,7 +1102,7 @@ namespace AldaLia
                 Text = "保存",
                 Font = new Font("微软雅黑", 9),
                 Size = new Size(buttonWidth, buttonHeight),
-                Location = new Point(controlPanel.Width - saveX, buttonTopMargin2), // 与右侧按钮栏有相同填充
+                Location = new Point(controlPanel.Width - saveX, buttonTopMargin), // 与右侧按钮栏有相同填充
                 Anchor = AnchorStyles.Top | AnchorStyles.Right, // 匹配停靠按钮顶部填充
                 Enabled = false,
                 FlatStyle = FlatStyle.Flat
@@ -1243,11 +1231,10 @@ namespace AldaLia
                 // branch below.
                 var lines = content.Split(new[] { '\r', '\n' }, StringSplitOptions.RemoveEmptyEntries);
                 var formattedLines = new List<string>();
-                var dropRateLines = new List<(string prefix, string numerator, string slash, string rest, string originalLine)>();
+                var dropRateLines = new List<(string prefix, string numerator, string denominator, string rest, string originalLine)>();
                 
                 // 第一步：收集所有爆率行并找出最大分子长度用于对齐
                 int maxNumeratorLength = 0;
-                int dropRateLineCount = 0;
                 
                 for (int i = 0; i < lines.Length; i++)
                 {
@@ -1269,10 +1256,7 @@ namespace AldaLia
                         var denominator = match.Groups[2].Value;
                         var rest = match.Groups[3].Value;
                         
-                        dropRateLineCount++;
                         maxNumeratorLength = Math.Max(maxNumeratorLength, numerator.Length);
-                        // The tuple field named "slash" holds the denominator, not the slash
-                        // character.
                         dropRateLines.Add(("", numerator, denominator, rest, line));
                     }
                     else
@@ -1286,7 +1270,7 @@ namespace AldaLia
                 foreach (var lineInfo in dropRateLines)
                 {
                     var numerator = lineInfo.numerator;
-                    var denominator = lineInfo.slash;
+                    var denominator = lineInfo.denominator;
                     var rest = lineInfo.rest;
                     var originalLine = lineInfo.originalLine;
                     
@@ -1724,7 +1708,7 @@ namespace AldaLia
                         _dropTextBox.Select(range.Start, range.Length);
                         _dropTextBox.SelectionColor = range.Color;
                     }
-                    catch (Exception ex)
+                    catch (Exception)
                     {
                         // 如果无法应用颜色则跳过此范围
                     }
@@ -2242,7 +2226,7 @@ namespace AldaLia
                             }
                         }
                     }
-                    catch (Exception attrEx)
+                    catch (Exception)
                     {
                     }
                 }
@@ -2256,7 +2240,7 @@ namespace AldaLia
                         backupPath = _currentFilePath + ".backup";
                         File.Copy(_currentFilePath, backupPath, true);
                     }
-                    catch (Exception backupEx)
+                    catch (Exception)
                     {
                     }
                 }
@@ -2273,7 +2257,7 @@ namespace AldaLia
                     {
                         File.Delete(backupPath);
                     }
-                    catch (Exception deleteEx)
+                    catch (Exception)
                     {
                     }
                 }
@@ -2289,12 +2273,12 @@ namespace AldaLia
                 // 触发保存事件通知其他组件
                 DropRateSaved?.Invoke(this, new DropRateSavedEventArgs(_currentMonster, content));
             }
-            catch (UnauthorizedAccessException ex)
+            catch (UnauthorizedAccessException)
             {
                 MessageBox.Show($"没有权限访问文件 {Path.GetFileName(_currentFilePath)}。\n\n可能的解决方案:\n1. 以管理员身份运行程序\n2. 检查文件是否被其他程序占用\n3. 确保文件不是只读状态", 
                     "权限不足", MessageBoxButtons.OK, MessageBoxIcon.Error);
             }
-            catch (DirectoryNotFoundException ex)
+            catch (DirectoryNotFoundException)
             {
                 MessageBox.Show($"找不到目录 {Path.GetDirectoryName(_currentFilePath)}。\n\n请确保游戏服务器目录结构完整。", 
                     "目录不存在", MessageBoxButtons.OK, MessageBoxIcon.Error);
@@ -2394,7 +2378,7 @@ namespace AldaLia
                         }
                     }
                 }
-                catch (Exception ex)
+                catch (Exception)
                 {
                 }
             }
@@ -2455,7 +2439,6 @@ namespace AldaLia
                 {
                     var startIndex = match.Index;
                     var length = match.Length;
-                    var linkText = match.Value;
                     
                     // 将超链接格式应用到文本（蓝色）
                     _dropTextBox.Select(startIndex, length);
@@ -2853,7 +2836,7 @@ namespace AldaLia
         }
 
         /// <summary>
-        /// 文本变化事件 - 简化优化的文本处理
+        /// 文本变化事件
         /// </summary>
         private void OnTextChanged(object sender, EventArgs e)
         {

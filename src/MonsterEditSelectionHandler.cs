@@ -240,7 +240,6 @@ namespace AldaLia
                 bool isXlsDatabase = currentAdapter?.DatabaseType == "XLS";
 
                 // 基本信息
-                var name = GetFieldValue(dataRow, "Name");
                 var lvl = GetFieldValue(dataRow, "Lvl");
                 var exp = GetFieldValue(dataRow, "Exp");
                 var hp = GetFieldValue(dataRow, "HP");

@@ -1,6 +1,5 @@
 using System;
 using System.Drawing;
-using System.Linq;
 using System.Windows.Forms;
 
 namespace AldaLia
@@ -20,11 +19,6 @@ namespace AldaLia
         private DateTime _lastDebounceCallTime = DateTime.MinValue; // 防抖函数的最后调用时间
         private System.Windows.Forms.Timer _trailingTimer; // 间隔内跳过的选择在间隔结束后补执行
         private string _pendingMonster = string.Empty; // 间隔内最后一次跳过的怪物
-        
-        // 统计防抖函数的调用次数
-        private int _debounceCallCount = 0; // 防抖函数的总调用次数
-        private int _debounceSkipCount = 0; // 防抖函数跳过的调用次数
-        private int _debounceExecuteCount = 0; // 防抖函数实际执行的调用次数
 
         /// <summary>
         /// 获取当前选中行的索引（统一使用第1个选中的单元格）
@@ -300,14 +294,10 @@ namespace AldaLia
             // reference time.
             var startTime = System.DateTime.Now;
             
-            // 统计防抖函数调用次数
-            _debounceCallCount++;
-            
             // 如果怪物没变化，直接返回（回到已处理的怪物：等待补执行的选择作废）
             if (monsterName == _lastSelectedMonster)
             {
                 _trailingTimer?.Stop();
-                _debounceSkipCount++;
                 return;
             }
             
@@ -353,9 +343,6 @@ namespace AldaLia
             // selections.
             try
             {
-                // 统计防抖函数实际执行的调用次数
-                _debounceExecuteCount++;
-                
                 // 确保面板引用正确
                 InitializeMonsterDropPanel();
 

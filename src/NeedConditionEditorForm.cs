@@ -377,7 +377,6 @@ namespace AldaLia
                     int.TryParse(conditionCode, out _currentConditionCode);
                     
                     // 在列表中选中对应的行
-                    bool found = false;
                     foreach (DataGridViewRow row in dataGridViewConditions.Rows)
                     {
                         if (row.Cells["Code"].Value?.ToString() == conditionCode)
@@ -386,7 +385,6 @@ namespace AldaLia
                             // This scrolls the matched row into view, because the list is taller
                             // than the grid.
                             dataGridViewConditions.FirstDisplayedScrollingRowIndex = row.Index;
-                            found = true;
                             break;
                         }
                     }
