@@ -143,7 +143,7 @@ namespace AldaLia
         {
             // Only the left button starts a click; the press point is kept so MouseUp can tell a
             // click from a drag.
-            if (sender is DataGridView dataGridView && e.Button == MouseButtons.Left)
+            if (sender is DataGridView && e.Button == MouseButtons.Left)
             {
                 _mouseDownPoint = e.Location;
             }
